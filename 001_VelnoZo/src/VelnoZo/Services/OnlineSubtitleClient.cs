@@ -1,0 +1,306 @@
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using VelnoZo.Core;
+
+namespace VelnoZo.Services;
+
+/// <summary>One page of subtitle results or a plain Chinese message line.</summary>
+public sealed class OnlineSubtitlePage
+{
+    public bool Ok { get; init; }
+    public string Message { get; init; } = "";
+    public IReadOnlyList<OnlineSubtitleHit> Items { get; init; } = Array.Empty<OnlineSubtitleHit>();
+}
+
+/// <summary>A cached local subtitle file, or a Chinese line when nothing can be loaded.</summary>
+public sealed class OnlineSubtitleDownload
+{
+    public bool Ok { get; init; }
+    public string Message { get; init; } = "";
+    public string Path { get; init; } = "";
+}
+
+/// <summary>
+/// Subtitles from the app's own server over HTTPS, with OpenSubtitles as a public fallback.
+/// </summary>
+public static class OnlineSubtitleClient
+{
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    /// <summary>Local folder where downloaded subtitles are cached.</summary>
+    public static string CacheDirectory()
+    {
+        return Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "VelnoZo",
+            "Subtitles");
+    }
+
+    /// <summary>Server catalog search with public fallback. <paramref name="season"/> and
+    /// <paramref name="episode"/> override the values parsed from the query.</summary>
+    public static OnlineSubtitlePage Search(
+        string apiBaseUrl,
+        string query,
+        string movieHash,
+        int? season = null,
+        int? episode = null)
+    {
+        var parsed = OnlineSubtitle.ParseQuery(query);
+        var text = parsed.Text;
+        if (text.Length == 0)
+        {
+            return new OnlineSubtitlePage { Message = "先填片名或文件名" };
+        }
+        var explicitSeason = season ?? parsed.Season;
+        var explicitEpisode = episode ?? parsed.Episode;
+        var hash = OnlineSubtitle.NormalizeHash(movieHash);
+        var path = OnlineSubtitle.HouseSearchPath(text, hash, explicitSeason, explicitEpisode);
+        try
+        {
+            using var message = new HttpRequestMessage(HttpMethod.Get, AccountClient.Root(apiBaseUrl) + path);
+            using var response = Http.Send(message);
+            var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            if (!OnlineSubtitle.TryParseCatalog(body, out var message2, out var items))
+            {
+                return SearchPublic(text, hash, explicitSeason, explicitEpisode, "网络不好，稍后再试");
+            }
+            var ok = response.StatusCode == HttpStatusCode.OK;
+            if (!ok && message2.Length == 0)
+            {
+                message2 = response.StatusCode == HttpStatusCode.ServiceUnavailable
+                    ? "暂时找不到在线字幕，稍后再试"
+                    : "网络不好，稍后再试";
+            }
+            if (ok && items.Count == 0 && message2.Length == 0)
+            {
+                message2 = "没有找到字幕";
+            }
+            var result = new OnlineSubtitlePage
+            {
+                Ok = ok,
+                Message = message2,
+                Items = OnlineSubtitle.Order(items)
+            };
+            if (result.Items.Count > 0)
+            {
+                return result.Message != "暂时找不到在线字幕，稍后再试"
+                    ? result
+                    : new OnlineSubtitlePage { Ok = true, Items = result.Items };
+            }
+            if (result.Ok && result.Message != "暂时找不到在线字幕，稍后再试") return result;
+            if (result.Message == "暂时找不到在线字幕，稍后再试" && !HasPublicKey())
+            {
+                return new OnlineSubtitlePage { Message = "暂时找不到在线字幕，稍后再试" };
+            }
+            return SearchPublic(text, hash, explicitSeason, explicitEpisode, result.Message);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        {
+            return SearchPublic(text, hash, explicitSeason, explicitEpisode, "网络不好，稍后再试");
+        }
+    }
+
+    /// <summary>Public fallback search, one request per pass until a pass returns results.</summary>
+    private static OnlineSubtitlePage SearchPublic(
+        string query,
+        string hash,
+        int? season,
+        int? episode,
+        string houseMessage)
+    {
+        try
+        {
+            IReadOnlyList<OnlineSubtitleHit> items = Array.Empty<OnlineSubtitleHit>();
+            foreach (var pass in OnlineSubtitle.SearchPasses(hash, season, episode))
+            {
+                var url = "https://api.opensubtitles.com/api/v1/subtitles?"
+                          + OnlineSubtitle.UpstreamSearchQuery(query, pass.Hash, pass.Season, pass.Episode);
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
+                AddPublicHeaders(request);
+                using var response = Http.Send(request);
+                var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                if (!response.IsSuccessStatusCode) return ClosedOr(houseMessage, "网络不好，稍后再试");
+                items = OnlineSubtitle.ParseUpstream(body);
+                if (items.Count > 0) break;
+            }
+            return new OnlineSubtitlePage { Ok = true, Items = items, Message = items.Count == 0 ? "没有找到字幕" : "" };
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or JsonException)
+        {
+            return ClosedOr(houseMessage, "网络不好，稍后再试");
+        }
+    }
+
+    private static OnlineSubtitlePage ClosedOr(string houseMessage, string fallback)
+    {
+        if (houseMessage == "暂时找不到在线字幕，稍后再试")
+        {
+            return new OnlineSubtitlePage { Message = "暂时找不到在线字幕，稍后再试" };
+        }
+        return new OnlineSubtitlePage { Message = string.IsNullOrEmpty(houseMessage) ? fallback : houseMessage };
+    }
+
+    /// <summary>Server file first; falls back to the public source when the server is closed or unreachable.</summary>
+    public static OnlineSubtitleDownload Download(string apiBaseUrl, OnlineSubtitleHit hit)
+    {
+        if (!OnlineSubtitle.TryFileId(hit.FileId, out var fileId))
+        {
+            return new OnlineSubtitleDownload { Message = "没有找到字幕" };
+        }
+        if (OnlineSubtitle.FormatOf(hit.FileName) is null)
+        {
+            return new OnlineSubtitleDownload { Message = "这个字幕格式不支持" };
+        }
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, AccountClient.Root(apiBaseUrl) + "/api/subtitles/file/" + Uri.EscapeDataString(hit.FileId));
+            using var response = Http.Send(request);
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                var message = "网络不好，稍后再试";
+                if (OnlineSubtitle.TryParseCatalog(body, out var serverMessage, out _) && serverMessage.Length > 0)
+                {
+                    message = serverMessage;
+                }
+                else if (response.StatusCode == HttpStatusCode.UnsupportedMediaType)
+                {
+                    message = "这个字幕格式不支持";
+                }
+                if (message == "暂时找不到在线字幕，稍后再试" || response.StatusCode == HttpStatusCode.ServiceUnavailable)
+                {
+                    return DownloadPublic(hit);
+                }
+                return new OnlineSubtitleDownload
+                {
+                    Message = message == "暂时找不到在线字幕，稍后再试"
+                        ? "这条字幕没下下来，换一条试试。"
+                        : message
+                };
+            }
+            var bytes = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+            if (bytes.Length == 0 || bytes.Length > 2_000_000)
+            {
+                return new OnlineSubtitleDownload { Message = "网络不好，稍后再试" };
+            }
+            var name = response.Content.Headers.ContentDisposition?.FileNameStar
+                       ?? response.Content.Headers.ContentDisposition?.FileName
+                       ?? hit.FileName;
+            name = name.Trim().Trim('"');
+            if (OnlineSubtitle.FormatOf(name) is null) name = hit.FileName;
+            if (OnlineSubtitle.FormatOf(name) is null)
+            {
+                return new OnlineSubtitleDownload { Message = "这个字幕格式不支持" };
+            }
+            var folder = CacheDirectory();
+            Directory.CreateDirectory(folder);
+            var file = Path.Combine(folder, OnlineSubtitle.CacheFileName(hit.FileId, name));
+            File.WriteAllBytes(file, bytes);
+            return new OnlineSubtitleDownload { Ok = true, Path = file };
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException)
+        {
+            return DownloadPublic(hit);
+        }
+    }
+
+    /// <summary>Public download: asks for a link, fetches it from an allowed host, and unpacks it into the cache.</summary>
+    private static OnlineSubtitleDownload DownloadPublic(OnlineSubtitleHit hit)
+    {
+        if (!OnlineSubtitle.TryFileId(hit.FileId, out var fileId))
+        {
+            return new OnlineSubtitleDownload { Message = "没有找到字幕" };
+        }
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.opensubtitles.com/api/v1/download");
+            AddPublicHeaders(request);
+            request.Content = new StringContent(
+                "{\"file_id\":" + fileId.ToString(CultureInfo.InvariantCulture) + "}",
+                Encoding.UTF8,
+                "application/json");
+            using var response = Http.Send(request);
+            var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                return new OnlineSubtitleDownload { Message = "这条字幕没下下来，换一条试试。" };
+            }
+            using var doc = JsonDocument.Parse(body);
+            var link = doc.RootElement.TryGetProperty("link", out var link0) ? link0.GetString() ?? "" : "";
+            var name = doc.RootElement.TryGetProperty("file_name", out var name0) ? name0.GetString() ?? "" : hit.FileName;
+            if (!Uri.TryCreate(link, UriKind.Absolute, out var linkUri) || !AllowedSubtitleHost(linkUri))
+            {
+                return new OnlineSubtitleDownload { Message = "这条字幕没下下来，换一条试试。" };
+            }
+            using var request3 = new HttpRequestMessage(HttpMethod.Get, linkUri);
+            request3.Headers.UserAgent.ParseAdd("VelnoZo/1.0");
+            using var response3 = Http.Send(request3);
+            if (response3.StatusCode != HttpStatusCode.OK)
+            {
+                return new OnlineSubtitleDownload { Message = "这条字幕没下下来，换一条试试。" };
+            }
+            var bytes = response3.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+            var unpacked = OnlineSubtitle.Unpack(bytes, name);
+            if (!unpacked.Ok)
+            {
+                return new OnlineSubtitleDownload
+                {
+                    Message = unpacked.TooLarge ? "网络不好，稍后再试" : "这个字幕格式不支持"
+                };
+            }
+            var folder = CacheDirectory();
+            Directory.CreateDirectory(folder);
+            var file = Path.Combine(folder, OnlineSubtitle.CacheFileName(hit.FileId, unpacked.FileName));
+            File.WriteAllBytes(file, unpacked.Bytes);
+            return new OnlineSubtitleDownload { Ok = true, Path = file };
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException or JsonException)
+        {
+            return new OnlineSubtitleDownload { Message = "这条字幕没下下来，换一条试试。" };
+        }
+    }
+
+    private static bool HasPublicKey()
+    {
+        var key = (Environment.GetEnvironmentVariable("OPENSUBTITLES_API_KEY") ?? "").Trim();
+        return key.Length > 0;
+    }
+
+    /// <summary>Public fallback headers: official Api-Key only from environment, never bundled.</summary>
+    private static void AddPublicHeaders(HttpRequestMessage request)
+    {
+        request.Headers.UserAgent.ParseAdd("VelnoZo/1.0");
+        request.Headers.TryAddWithoutValidation("Accept", "application/json");
+        var key = (Environment.GetEnvironmentVariable("OPENSUBTITLES_API_KEY") ?? "").Trim();
+        request.Headers.TryAddWithoutValidation("Api-Key", key);
+    }
+
+    /// <summary>HTTPS OpenSubtitles hosts only, without user info.</summary>
+    private static bool AllowedSubtitleHost(Uri uri)
+    {
+        if (!uri.IsAbsoluteUri || !string.Equals(uri.Scheme, "https", StringComparison.OrdinalIgnoreCase)) return false;
+        if (!string.IsNullOrEmpty(uri.UserInfo)) return false;
+        var host = uri.IdnHost.Trim().TrimEnd('.').ToLowerInvariant();
+        return host == "opensubtitles.com" || host.EndsWith(".opensubtitles.com", StringComparison.Ordinal)
+               || host == "opensubtitles.org" || host.EndsWith(".opensubtitles.org", StringComparison.Ordinal);
+    }
+}
+
+public sealed class SafetyCall
+{
+    public bool Ok { get; init; }
+    public int Status { get; init; }
+    public bool Missing { get; init; }
+    public string Message { get; init; } = "";
+    public string Id { get; init; } = "";
+}
+
+public sealed class BlockRow
+{
+    public string UserId { get; init; } = "";
+    public string Account { get; init; } = "";
+}

@@ -1,0 +1,65 @@
+using System.Windows;
+using VelnoZo.Data;
+using VelnoZo.Services;
+
+namespace VelnoZo.Views;
+
+public sealed partial class PersonWindow : DarkDialogWindow
+{
+    private readonly string _token;
+    private readonly string _apiBaseUrl;
+    private readonly string _userId;
+    private readonly Action? _refresh;
+    private bool _busy;
+
+    public PersonWindow(string token, string apiBaseUrl, string userId, string account, Action? refresh)
+    {
+        _token = token ?? "";
+        _apiBaseUrl = apiBaseUrl;
+        _userId = userId ?? "";
+        _refresh = refresh;
+        InitializeComponent();
+        AccountText.Text = string.IsNullOrWhiteSpace(account) ? "资料" : account;
+        PaintBlock();
+    }
+
+    private void PaintBlock()
+    {
+        var blocked = BlockListStore.Contains(_userId);
+        BlockButton.Content = blocked ? "解除拉黑" : "拉黑";
+        StatusText.Text = blocked ? "已拉黑" : "也可以写信到 privacy@player.example";
+    }
+
+    private void Close_Click(object sender, RoutedEventArgs e) => DialogResult = false;
+
+    private void Report_Click(object sender, RoutedEventArgs e) =>
+        new ReportWindow(_token, _apiBaseUrl, "friend", _userId) { Owner = this }.ShowDialog();
+
+    private async void Block_Click(object sender, RoutedEventArgs e)
+    {
+        if (_busy || string.IsNullOrWhiteSpace(_userId))
+        {
+            return;
+        }
+        _busy = true;
+        try
+        {
+            var blocked = BlockListStore.Contains(_userId);
+            var r = blocked
+                ? await SafetyClient.UnblockAsync(_token, _apiBaseUrl, _userId)
+                : await SafetyClient.BlockAsync(_token, _apiBaseUrl, _userId);
+            if (r.Ok || r.Missing)
+            {
+                StatusText.Text = blocked ? "已解除拉黑" : r.Missing ? "已在这台设备拉黑" : "已拉黑";
+                PaintBlock();
+                _refresh?.Invoke();
+                return;
+            }
+            StatusText.Text = string.IsNullOrWhiteSpace(r.Message) ? "没有完成" : r.Message;
+        }
+        finally
+        {
+            _busy = false;
+        }
+    }
+}
