@@ -2,7 +2,7 @@ using System;
 
 namespace VelnoZo.Core;
 
-public readonly record struct OnlineSubtitleQuery(string? Text, int? Season, int? Episode);
+public readonly record struct OnlineSubtitleQuery(string? Text, int? Season = null, int? Episode = null);
 
 public readonly struct SubtitleSearchPass
 {
@@ -39,6 +39,6 @@ public readonly struct UnpackedSubtitle
     public static UnpackedSubtitle Success(byte[] bytes, string fileName) =>
         new() { Ok = true, Bytes = bytes, FileName = fileName };
 
-    public static UnpackedSubtitle Fail(bool tooLarge) =>
+    public static UnpackedSubtitle Fail(bool tooLarge = false) =>
         new() { TooLarge = tooLarge, Bytes = Array.Empty<byte>(), FileName = "" };
 }

@@ -13,7 +13,7 @@ public sealed class LanPlayEndpoint
     public string Tag { get; init; } = "";
 }
 
-public readonly struct LanAnnounce
+public sealed class LanAnnounce
 {
     public int Port { get; init; }
     public string Fingerprint { get; init; }

@@ -102,8 +102,8 @@ public static class FriendShare
                 SourceKey = MagnetKey(parsed.Item.Source)
             };
         }
-        if (parsed.Item.Kind != PlaybackSourceKind.HttpFile
-            && parsed.Item.Kind != PlaybackSourceKind.Hls)
+        if (parsed.Item.Kind != PlaybackSourceKind.HttpUrl
+            && parsed.Item.Kind != PlaybackSourceKind.HlsUrl)
         {
             return ShareCheck.Fail(NotShareable);
         }
@@ -211,7 +211,7 @@ public static class FriendShare
 
     // 主机名在这里不查 DNS。IP 字面量按专用地址判；本地/LAN 后缀和
     // 单标签短名（局域网服务器短名）算局域网；其它带点的域名不算。
-    private static bool IsLanHost(string host)
+    internal static bool IsLanHost(string host)
     {
         var value = (host ?? "").Trim().TrimEnd('.').ToLowerInvariant();
         if (value.Length == 0)

@@ -47,7 +47,7 @@ public static class LanTransfer
         }
         finally{if(File.Exists(temp))try{File.Delete(temp);}catch(IOException){}}
     }
-    public static async Task<IReadOnlyList<LanPeer>> DiscoverAsync(int discoveryPort,int ownStreamPort,TimeSpan wait,CancellationToken cancellation)
+    public static async Task<IReadOnlyList<LanPeer>> DiscoverAsync(int discoveryPort,int ownStreamPort,TimeSpan wait,CancellationToken cancellation=default)
         =>(await DiscoverSightAsync(discoveryPort,ownStreamPort,wait,cancellation)).Peers;
     public static async Task<LanSight> DiscoverSightAsync(int discoveryPort,int ownStreamPort,TimeSpan wait,CancellationToken cancellation)
     {
@@ -58,21 +58,21 @@ public static class LanTransfer
         catch(OperationCanceledException){}catch(System.Net.Sockets.SocketException){return new LanSight{Blocked=true,Peers=peers.Values.ToList()};}}
         return new LanSight{Peers=peers.Values.ToList()};
     }
-    public static async Task<LanPairResult> PairAsync(IPAddress address,int port,string code,CancellationToken cancellation)
+    public static async Task<LanPairResult> PairAsync(IPAddress address,int port,string code,CancellationToken cancellation=default)
     {
         string protocolCode=LanProtocol.NormalizeCode(code);if(protocolCode.Length==0)return new LanPairResult{Message="配对码是 6 位数字"};string root="http://"+Bracket(address)+":"+port.ToString(System.Globalization.CultureInfo.InvariantCulture);using HttpClient http=new(){Timeout=TimeSpan.FromSeconds(8)};
         try{using HttpResponseMessage challenge=await http.PostAsync(root+"/v1/pair/challenge",new StringContent(""),cancellation);string challengeJson=await challenge.Content.ReadAsStringAsync(cancellation);if(!challenge.IsSuccessStatusCode||!TryNonce(challengeJson,out string serverNonce))return new LanPairResult{Message="配对没有通过"};string clientNonce=Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();string padded=LanProtocol.Proof(protocolCode,serverNonce,clientNonce);
         using HttpRequestMessage request=new(HttpMethod.Post,root+"/v1/pair");request.Headers.TryAddWithoutValidation("X-Lan-Challenge",serverNonce);request.Headers.TryAddWithoutValidation("X-Lan-Client",clientNonce);request.Headers.TryAddWithoutValidation("X-Lan-Proof",padded);using HttpResponseMessage response=await http.SendAsync(request,cancellation);string text=(await response.Content.ReadAsStringAsync(cancellation)).Trim();if(!response.IsSuccessStatusCode)return new LanPairResult{Message=text.Length>0&&text.Length<=40?text:"配对没有通过"};if(!response.Headers.TryGetValues("X-Lan-Token",out IEnumerable<string>? tokens)||!response.Headers.TryGetValues("X-Lan-Mac",out IEnumerable<string>? macs))return new LanPairResult{Message="配对没有通过"};string token=tokens.FirstOrDefault()??"",mac=macs.FirstOrDefault()??"";if(!LanProtocol.IsShareToken(token)||!LanProtocol.MacMatches(LanProtocol.HostMac(protocolCode,serverNonce,clientNonce,token),mac))return new LanPairResult{Message="配对没有通过"};return new LanPairResult{Ok=true,Token=token,Message="已配对"};}
         catch(Exception ex)when(ex is HttpRequestException or IOException or System.Net.Sockets.SocketException or TaskCanceledException){return new LanPairResult{Message="配对没有通过"};}
     }
-    public static async Task<LanPairResult> PairAccountAsync(IPAddress address,int port,string userId,string lanKey,CancellationToken cancellation)
+    public static async Task<LanPairResult> PairAccountAsync(IPAddress address,int port,string userId,string lanKey,CancellationToken cancellation=default)
     {
         if(!LanProtocol.IsUserId(userId)||!LanProtocol.IsLanKey(lanKey))return new LanPairResult{Message="配对没有通过"};string root="http://"+Bracket(address)+":"+port.ToString(System.Globalization.CultureInfo.InvariantCulture);using HttpClient http=new(){Timeout=TimeSpan.FromSeconds(8)};
         try{using HttpResponseMessage challenge=await http.PostAsync(root+"/v1/pair/challenge",new StringContent(""),cancellation);string challengeJson=await challenge.Content.ReadAsStringAsync(cancellation);if(!challenge.IsSuccessStatusCode||!TryNonce(challengeJson,out string serverNonce))return new LanPairResult{Message="配对没有通过"};string clientNonce=Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();string proof=LanProtocol.AccountProof(lanKey,serverNonce,clientNonce);
         using HttpRequestMessage request=new(HttpMethod.Post,root+"/v1/pair");request.Headers.TryAddWithoutValidation("X-Lan-Challenge",serverNonce);request.Headers.TryAddWithoutValidation("X-Lan-Client",clientNonce);request.Headers.TryAddWithoutValidation("X-Lan-Account",LanProtocol.Fingerprint(userId));request.Headers.TryAddWithoutValidation("X-Lan-Proof",proof);using HttpResponseMessage response=await http.SendAsync(request,cancellation);if(!response.IsSuccessStatusCode)return new LanPairResult{Message="配对没有通过"};if(!response.Headers.TryGetValues("X-Lan-Token",out IEnumerable<string>? tokens)||!response.Headers.TryGetValues("X-Lan-Mac",out IEnumerable<string>? macs))return new LanPairResult{Message="配对没有通过"};string token=tokens.FirstOrDefault()??"",mac=macs.FirstOrDefault()??"";if(!LanProtocol.IsShareToken(token)||!LanProtocol.MacMatches(LanProtocol.AccountHostMac(lanKey,serverNonce,clientNonce,token),mac))return new LanPairResult{Message="配对没有通过"};return new LanPairResult{Ok=true,Token=token,Message="已配对"};}
         catch(Exception ex)when(ex is HttpRequestException or IOException or System.Net.Sockets.SocketException or TaskCanceledException){return new LanPairResult{Message="配对没有通过"};}
     }
-    public static async Task<LanPairResult> PairFriendAsync(IPAddress address,int port,string pass,CancellationToken cancellation)
+    public static async Task<LanPairResult> PairFriendAsync(IPAddress address,int port,string pass,CancellationToken cancellation=default)
     {
         if(!LanProtocol.IsLanKey(pass))return new LanPairResult{Message="配对没有通过"};string root="http://"+Bracket(address)+":"+port.ToString(System.Globalization.CultureInfo.InvariantCulture);using HttpClient http=new(){Timeout=TimeSpan.FromSeconds(8)};
         try{using HttpResponseMessage challenge=await http.PostAsync(root+"/v1/pair/challenge",new StringContent(""),cancellation);string challengeJson=await challenge.Content.ReadAsStringAsync(cancellation);if(!challenge.IsSuccessStatusCode||!TryNonce(challengeJson,out string serverNonce))return new LanPairResult{Message="配对没有通过"};string clientNonce=Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
@@ -81,7 +81,7 @@ public static class LanTransfer
     }
     public static Task<LanSendResult> SendAsync(IPAddress address,int port,string token,string filePath,CancellationToken cancellation)
         =>SendAsync(address,port,token,filePath,null,cancellation);
-    public static async Task<LanSendResult> SendAsync(IPAddress address,int port,string token,string filePath,string? fromName,CancellationToken cancellation)
+    public static async Task<LanSendResult> SendAsync(IPAddress address,int port,string token,string filePath,string? fromName,CancellationToken cancellation=default)
     {
         if(!LanProtocol.IsShareToken(token))return new LanSendResult{Message="要先配对"};if(!File.Exists(filePath))return new LanSendResult{Message="没有这个文件"};string fileName=Path.GetFileName(filePath);if(ClassifyName(fileName,out _)!=LanNameProblem.Ok)return new LanSendResult{Message=ClassifyName(fileName,out _)==LanNameProblem.Extension?"只发送视频、音频和字幕":"这个文件名不能发送。"};
         long length=new FileInfo(filePath).Length;if(length<=0)return new LanSendResult{Message="读不到文件大小，没有发送"};if(length>MaxBytes)return new LanSendResult{Message="文件太大"};

@@ -81,7 +81,7 @@ public static class OnlineSubtitle
 
     // 搜索词与系列集数：搜索用搜索词、API 过滤用集数，维度不同所以并列。
     // displayName 优先；退化时再拆源地址最后一节。
-    public static OnlineSubtitleQuery ParseQuery(string? displayName, string? source)
+    public static OnlineSubtitleQuery ParseQuery(string? displayName, string? source = null)
     {
         var label = ParseLabel(displayName);
         if (label.Text.Length > 0 && !GenericNames.Contains(label.Text))

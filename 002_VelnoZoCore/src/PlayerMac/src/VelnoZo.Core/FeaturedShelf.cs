@@ -22,3 +22,11 @@ public sealed class FeaturedItem
     public string EmbedUrl => FeaturedShelf.EmbedUrl(Vid);
     public string ThumbnailUrl => FeaturedShelf.ThumbnailUrl(Vid);
 }
+
+/// <summary>Addresses of a curated video by its 11-character id.</summary>
+public static class FeaturedShelf
+{
+    public static string WatchUrl(string vid) => "https://www.youtube.com/watch?v=" + Uri.EscapeDataString(vid ?? "");
+    public static string EmbedUrl(string vid) => "https://www.youtube-nocookie.com/embed/" + Uri.EscapeDataString(vid ?? "");
+    public static string ThumbnailUrl(string vid) => "https://i.ytimg.com/vi/" + Uri.EscapeDataString(vid ?? "") + "/hqdefault.jpg";
+}

@@ -210,7 +210,7 @@ public static class WebDavLocation
         var label = CleanDisplayName(displayName, fileName.Length == 0 ? "WebDAV" : fileName);
         return new MediaItem
         {
-            Kind = PlaybackSourceKind.HttpFile,
+            Kind = PlaybackSourceKind.HttpUrl,
             Source = playlistSource,
             DisplayName = label,
             AllowsStreamRecord = IsVideoFile(fileName),
