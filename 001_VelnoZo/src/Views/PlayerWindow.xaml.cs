@@ -579,6 +579,11 @@ public partial class PlayerWindow : Window, IDropTarget
         var nextIndex = _currentIndex + 1;
         if (nextIndex >= _playlist.Count)
             nextIndex = 0;
+        if (_shuffle && _playlist.Count > 1)
+        {
+            nextIndex = Random.Shared.Next(_playlist.Count - 1);
+            if (nextIndex >= _currentIndex) nextIndex++;
+        }
         _playerService.ClearABLoop();
         PlayFileAtIndex(nextIndex);
     }

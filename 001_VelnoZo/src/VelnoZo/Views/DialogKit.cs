@@ -13,7 +13,7 @@ internal static class DialogKit
     public static readonly SolidColorBrush Muted = Freeze(170, 170, 170);
     public static readonly SolidColorBrush Warn = Freeze(230, 150, 110);
 
-    public static void Prepare(DarkDialogWindow window, string title, double width, double height, bool resize)
+    public static void Prepare(DarkDialogWindow window, string title, double width, double height = 0, bool resize = false)
     {
         window.Title = title;
         window.Width = width;
@@ -102,14 +102,14 @@ internal static class DialogKit
         return mark;
     }
 
-    public static Button Button(Window window, string text, bool primary)
+    public static Button Button(Window window, string text, bool primary = false, bool accent = false)
     {
         return new Button
         {
             Content = text,
-            Style = (Style)window.FindResource(primary ? "PrimaryButton" : "GhostButton"),
+            Style = (Style)window.FindResource(primary || accent ? "PrimaryButton" : "GhostButton"),
             Height = 36,
-            MinWidth = primary ? 88 : 72
+            MinWidth = primary || accent ? 88 : 72
         };
     }
 
@@ -158,7 +158,7 @@ internal static class DialogKit
         return new LabeledSecret(host, box, mark);
     }
 
-    public static void Status(TextBlock block, string message, bool error)
+    public static void Status(TextBlock block, string message, bool error = false)
     {
         block.Foreground = error ? Warn : Muted;
         block.Text = message;

@@ -143,7 +143,7 @@ public partial class PlayerWindow
 		{
 			if (!string.IsNullOrEmpty(Environment.ProcessPath))
 			{
-				var file = Icon.ExtractAssociatedIcon(Environment.ProcessPath);
+				var file = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath);
 				if (file != null) return (Icon)file.Clone();
 			}
 		}
@@ -157,7 +157,7 @@ public partial class PlayerWindow
 		var handle = bitmap.GetHicon();
 		try
 		{
-			using var icon = Icon.FromHandle(handle);
+			using var icon = System.Drawing.Icon.FromHandle(handle);
 			return (Icon)icon.Clone();
 		}
 		finally { DestroyIcon(handle); }

@@ -85,7 +85,7 @@ public sealed partial class FriendShareWindow : DarkDialogWindow
     private long _imeGuardUntil;
     // 静音缓存：最后一次完整拉取的朋友资料算出的静音集合，按当前登录用户替换。
     private static readonly object MuteGate = new();
-    private static HashSet<string> KnownMutes;
+    private static HashSet<string> KnownMutes = new(StringComparer.Ordinal);
     private static bool MutesKnown;
 
     public FriendShareWindow(string token, string apiBaseUrl, IReadOnlyList<MediaItem> preset, Func<MediaItem, bool> add, Func<MediaItem, string> play, Func<MediaItem, string> playOwn, Action<IReadOnlyDictionary<string, string>> applyStates, string openFriendId, bool holdSend = false, Func<string, IReadOnlyList<MediaItem>, Task<string>> sendLocal = null, bool openInvite = false)

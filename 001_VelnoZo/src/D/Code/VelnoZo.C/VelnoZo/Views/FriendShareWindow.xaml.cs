@@ -182,8 +182,6 @@ public sealed partial class FriendShareWindow
     private static readonly Brush OnlineDotBrush = Freeze(Color.FromRgb(111, 207, 151));
     private static readonly Brush OfflineDotBrush = Freeze(Color.FromRgb(90, 90, 90));
 
-    private static readonly object MuteGate = new();
-    private static HashSet<string> KnownMutes = new(StringComparer.Ordinal);
 
     private sealed class ThreadRow
     {
