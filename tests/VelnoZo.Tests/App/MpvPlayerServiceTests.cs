@@ -1,0 +1,83 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using VelnoZo.Infrastructure;
+
+namespace VelnoZo.Tests.App;
+
+// The play job through the real engine: Debian's libmpv stands for libmpv-2.dll, ALSA plays into a null device.
+public sealed class MpvPlayerServiceTests : IDisposable
+{
+    private static readonly string Folder = Directory.CreateTempSubdirectory("velnozo-mpv-").FullName;
+
+    static MpvPlayerServiceTests()
+    {
+        var alsa = Path.Combine(Folder, "asound.conf");
+        File.WriteAllText(alsa, "pcm.!default { type null }\n");
+        setenv("ALSA_CONFIG_PATH", alsa, 1);
+        NativeLibrary.SetDllImportResolver(typeof(MpvPlayerService).Assembly, (name, assembly, path) =>
+            name == "libmpv-2" ? NativeLibrary.Load("libmpv.so.2") : IntPtr.Zero);
+    }
+
+    private readonly MpvPlayerService _player = new(hardwareDecoding: false);
+
+    public void Dispose() => _player.Dispose();
+
+    [Fact]
+    public void PlaysSeeksPausesAndResumesAWavFile()
+    {
+        var wav = Path.Combine(Folder, "tone.wav");
+        WriteTone(wav, seconds: 3);
+
+        _player.Play(wav, startPaused: true);
+        Assert.True(WaitFor(() => _player.GetDuration() > 0), "no duration");
+        Assert.InRange(_player.GetDuration(), 2.9, 3.1);
+        Assert.False(_player.IsPlaying());
+
+        _player.Seek(1.5);
+        Assert.True(WaitFor(() => Math.Abs(_player.GetPosition() - 1.5) < 0.05), "position " + _player.GetPosition());
+
+        _player.Resume();
+        Assert.True(WaitFor(() => _player.IsPlaying()), "did not resume");
+        _player.Pause();
+        Assert.False(_player.IsPlaying());
+        var paused = _player.GetPosition();
+        Thread.Sleep(300);
+        Assert.Equal(paused, _player.GetPosition(), 3);
+    }
+
+    private static bool WaitFor(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (DateTime.UtcNow < until)
+        {
+            if (done()) return true;
+            Thread.Sleep(50);
+        }
+        return done();
+    }
+
+    private static void WriteTone(string path, int seconds)
+    {
+        const int rate = 8000;
+        var samples = rate * seconds;
+        using var writer = new BinaryWriter(File.Create(path), Encoding.ASCII);
+        writer.Write("RIFF"u8);
+        writer.Write(36 + samples * 2);
+        writer.Write("WAVEfmt "u8);
+        writer.Write(16);
+        writer.Write((short)1);
+        writer.Write((short)1);
+        writer.Write(rate);
+        writer.Write(rate * 2);
+        writer.Write((short)2);
+        writer.Write((short)16);
+        writer.Write("data"u8);
+        writer.Write(samples * 2);
+        for (var i = 0; i < samples; i++)
+            writer.Write((short)(Math.Sin(2 * Math.PI * 440 * i / rate) * 8000));
+    }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+}
