@@ -86,7 +86,7 @@ public partial class PlayerWindow : Window, IDropTarget
 
         if (!_hostReady)
         {
-            if (item.Kind == PlaybackSourceKind.MagnetOrP2P)
+            if (item.Kind == PlaybackSourceKind.Magnet)
             {
                 _pendingControlPlay = fromControl;
                 _pendingNetworkSource = item.Source;
@@ -112,7 +112,7 @@ public partial class PlayerWindow : Window, IDropTarget
             _resumeSeekPending = false;
         }
 
-        if (item.Kind == PlaybackSourceKind.MagnetOrP2P && MagnetSessionBusy(item.Source))
+        if (item.Kind == PlaybackSourceKind.Magnet && MagnetSessionBusy(item.Source))
         {
             if (!startupResume)
                 RevealPlaylistRow(index);
@@ -125,7 +125,7 @@ public partial class PlayerWindow : Window, IDropTarget
             return;
         }
 
-        if (item.Kind != PlaybackSourceKind.MagnetOrP2P
+        if (item.Kind != PlaybackSourceKind.Magnet
             && (_magnetPreparing || (_torrentPlayback?.HasLiveSession() == true)))
             CancelMagnetUi();
 
@@ -172,7 +172,7 @@ public partial class PlayerWindow : Window, IDropTarget
             return;
         }
 
-        if (item.Kind == PlaybackSourceKind.MagnetOrP2P)
+        if (item.Kind == PlaybackSourceKind.Magnet)
         {
             if (startupResume)
             {
@@ -189,7 +189,7 @@ public partial class PlayerWindow : Window, IDropTarget
             return;
         }
 
-        if (item.Kind == PlaybackSourceKind.AudioStreamOrCode)
+        if (item.Kind == PlaybackSourceKind.Empty)
         {
             AppLog.Info("片单保留这条，当前窗口不播 " + item.Kind.ToString());
             if (fromControl)
@@ -204,7 +204,7 @@ public partial class PlayerWindow : Window, IDropTarget
             return;
         }
 
-        if (item.Kind == PlaybackSourceKind.LocalFileOrFolder && SmbLocation.IsUnc(item.Source))
+        if (item.Kind == PlaybackSourceKind.LocalFile && SmbLocation.IsUnc(item.Source))
         {
             // 共享先恢复一次连线，再看文件在不在
             WindowsSmbSession.TryRestoreIfUnc(item.Source,
@@ -216,7 +216,7 @@ public partial class PlayerWindow : Window, IDropTarget
                 return;
             }
         }
-        else if (item.Kind == PlaybackSourceKind.LocalFileOrFolder && !File.Exists(item.Source))
+        else if (item.Kind == PlaybackSourceKind.LocalFile && !File.Exists(item.Source))
         {
             if (fromControl)
             {
@@ -335,7 +335,7 @@ public partial class PlayerWindow : Window, IDropTarget
             var toast = item.DisplayName;
             if (string.IsNullOrWhiteSpace(toast))
             {
-                toast = item.Kind == PlaybackSourceKind.LocalFileOrFolder
+                toast = item.Kind == PlaybackSourceKind.LocalFile
                     ? Path.GetFileName(item.Source)
                     : string.Equals(mpvPath, item.Source, StringComparison.Ordinal)
                         ? item.Source
@@ -408,7 +408,7 @@ public partial class PlayerWindow : Window, IDropTarget
         try
         { 
             _playerService.ResetSubtitleScale();
-            if (item.Kind == PlaybackSourceKind.LocalFileOrFolder)
+            if (item.Kind == PlaybackSourceKind.LocalFile)
             {
                 _playerService.TryLoadSubtitleAutomatically(item.Source);
             }
@@ -508,7 +508,7 @@ public partial class PlayerWindow : Window, IDropTarget
         {
             PlayAddedItem(new MediaItem
             {
-                Kind = PlaybackSourceKind.LocalFileOrFolder,
+                Kind = PlaybackSourceKind.LocalFile,
                 Source = win.SelectedUnc,
                 DisplayName = string.IsNullOrWhiteSpace(win.SelectedName)
                     ? Path.GetFileName(win.SelectedUnc)
@@ -671,7 +671,7 @@ public partial class PlayerWindow : Window, IDropTarget
             try { _playerService?.Stop(); } catch { }
             _progressTimer.Stop();
             _currentIndex = -1;
-            SetPlayGlyph(isPlaying: false);
+            SetPlayGlyph(playing: false);
             SetWindowTitle(null);
             RefreshPlayingMarks();
             ProgressSlider.Value = 0;
@@ -705,7 +705,7 @@ public partial class PlayerWindow : Window, IDropTarget
         _currentIndex = -1;
         try { _playerService?.Stop(); } catch { }
         _progressTimer.Stop();
-        SetPlayGlyph(isPlaying: false);
+        SetPlayGlyph(playing: false);
         SetWindowTitle(null);
         ShowPlaybackEmpty();
         RefreshPlayingMarks();
@@ -815,7 +815,7 @@ public partial class PlayerWindow : Window, IDropTarget
     {
         var item = PlaylistRestore.Adopt(filePath);
         if (item == null
-            || item.Kind != PlaybackSourceKind.LocalFileOrFolder
+            || item.Kind != PlaybackSourceKind.LocalFile
             || !File.Exists(item.Source))
             return;
         // 同一路径是续播，别清掉进度

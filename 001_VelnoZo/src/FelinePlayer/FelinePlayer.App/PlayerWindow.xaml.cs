@@ -95,7 +95,7 @@ public partial class PlayerWindow
 
         _controlFailed = false;
         var streamReady = MagnetVideos.IsLoopbackPlayUrl(result.PlayUrl);
-        CommitPlayback(index, media, result.PlayUrl, null, null, false, streamReady, autoPlay: true);
+        CommitPlayback(index, media, result.PlayUrl, null, null, false, streamReady, fromControl: true);
         if (_controlFailed)
         {
             RefreshMagnetVisual();
@@ -587,7 +587,7 @@ public partial class PlayerWindow
         var items = new List<LanShareItem>();
         foreach (var media in _playlist)
         {
-            if (media is null || media.Kind != PlaybackSourceKind.Local)
+            if (media is null || media.Kind != PlaybackSourceKind.LocalFile)
                 continue;
             var lanId = LanFileKeys.NormalizeId(media.Id);
             if (lanId.Length == 0 || string.IsNullOrWhiteSpace(media.Source))

@@ -75,6 +75,17 @@ public class AppSettings
     /// <summary>最近打开的媒体文件路径列表（最多 20 条，按时间从新到旧排序）。</summary>
     public List<string> RecentFiles { get; set; } = new();
 
+    /// <summary>记一条最近打开：挪到最前，同一条只留一份，最多 20 条。</summary>
+    public void AddRecentFile(string path)
+    {
+        var value = (path ?? "").Trim();
+        if (value.Length == 0) return;
+        RecentFiles ??= new List<string>();
+        RecentFiles.RemoveAll(item => string.Equals(item, value, StringComparison.OrdinalIgnoreCase));
+        RecentFiles.Insert(0, value);
+        if (RecentFiles.Count > 20) RecentFiles.RemoveRange(20, RecentFiles.Count - 20);
+    }
+
     // ── 更新服务器 ──
 
     /// <summary>更新服务器根 URL。</summary>

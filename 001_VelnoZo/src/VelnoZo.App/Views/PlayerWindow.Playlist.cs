@@ -565,7 +565,7 @@ public partial class PlayerWindow : Window, GongSolutions.Wpf.DragDrop.IDropTarg
         int row = AddMedia(item);
         if (row < 0) return;
         SaveSettings();
-        if (item.Kind == Core.PlaybackSourceKind.Ftp && !Core.FtpLocation.IsPlayUri(item.Source))
+        if (item.Kind == Core.PlaybackSourceKind.RemoteFile && !Core.FtpLocation.IsPlayUri(item.Source))
         {
             DarkNoticeWindow.Show(this, "粘贴链接或磁力", "这条地址还不能在窗口里播。", "知道了");
             return;

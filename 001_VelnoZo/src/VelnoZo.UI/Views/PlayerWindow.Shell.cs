@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Velopack;
 using Velopack.Sources;
+using VelnoZo.Data;
 using VelnoZo.Infrastructure;
 
 namespace VelnoZo.Views;
@@ -15,6 +16,7 @@ public partial class PlayerWindow
     // 托盘图标闪烁的间隔；播放列表的上限与它同值（云端同步一次最多 500 条）。
     private const int TrayFlashMs = 500;
 
+    private AppSettings? _settings;
     private bool _closing;
     private bool _exitRequested;
     private bool _hidingToTray;
@@ -34,6 +36,9 @@ public partial class PlayerWindow
     private WindowState _lastWindowState = WindowState.Normal;
     private bool _loopCurrent;
     private bool _shuffle;
+    private int _pauseReassertTicks;
+    private double _emptyKeptPosition;
+    private bool _emptyMarkQueued;
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -158,9 +163,16 @@ public partial class PlayerWindow
         ShowStageHint(_shuffle ? "随机播放" : "顺序播放");
     }
 
+    // 真正关窗（托盘里点了退出）：记下播放位置，停掉同步，放开 mpv 和常亮。
     protected override void OnClosed(EventArgs e)
     {
         _closing = true;
+        SaveCurrentPosition();
+        StopSyncLoop();
+        SaveSettings();
+        _playbackWake.SetPlaying(false);
+        _playerService?.Dispose();
+        _playerService = null;
         base.OnClosed(e);
     }
 

@@ -278,6 +278,7 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
         orderMenu.Items.Add(DarkMenus.Item("下一个", (_, _) => BtnNext_Click(null, null)));
         var recent = DarkMenus.Item("最近播放");
         recent.SubmenuOpened += RecentMenu_SubmenuOpened;
+        recent.Items.Add(DarkMenus.Item("（无）"));
         orderMenu.Items.Add(recent);
         menu.Items.Add(orderMenu);
 

@@ -597,7 +597,7 @@ public partial class PlayerWindow : Window, IDropTarget
             return;
         }
         var item = _playlist[_currentIndex];
-        if (item is null || item.Kind != PlaybackSourceKind.MagnetTorrent)
+        if (item is null || item.Kind != PlaybackSourceKind.Magnet)
         {
             return;
         }

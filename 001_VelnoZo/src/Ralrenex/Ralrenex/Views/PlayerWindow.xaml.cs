@@ -354,7 +354,7 @@ public partial class PlayerWindow : Window, IDropTarget
             _pendingControlPlay = false;
             int idx = PlaylistRestore.IndexOf(_playlist, pending);
             if (idx >= 0)
-                PlayFileAtIndex(idx, pushHistory: false, autoPlay: autoPlay);
+                PlayFileAtIndex(idx, startupResume: false, fromControl: autoPlay);
             return;
         }
 
@@ -391,7 +391,7 @@ public partial class PlayerWindow : Window, IDropTarget
         _pendingSeekSeconds = start;
         _resumeSeekArmedUtc = DateTime.UtcNow;
 
-        PlayFileAtIndex(idx, pushHistory: true, autoPlay: false);
+        PlayFileAtIndex(idx, startupResume: true, fromControl: false);
     }
 
     private static bool CanResume(MediaItem item)
@@ -408,7 +408,7 @@ public partial class PlayerWindow : Window, IDropTarget
         if (FtpLocation.IsPlayUri(item.Source) || WebDavLocation.IsPlaylistSource(item.Source))
             return true;
 
-        return item.Kind is PlaybackSourceKind.Network or PlaybackSourceKind.TorrentVideo;
+        return item.Kind is PlaybackSourceKind.HttpUrl or PlaybackSourceKind.Magnet;
     }
 
     private void FinishStartupResumePause()
@@ -552,13 +552,13 @@ public partial class PlayerWindow : Window, IDropTarget
                 continue;
             }
 
-            int idx = AddMedia(local, alignOrder: true);
+            int idx = AddMedia(local, trackSync: true);
             if (firstIndex < 0) firstIndex = idx;
         }
 
         if (firstIndex >= 0)
         {
-            PlayFileAtIndex(firstIndex, pushHistory: false, autoPlay: false);
+            PlayFileAtIndex(firstIndex, startupResume: false, fromControl: false);
         }
         else
         {
@@ -643,7 +643,7 @@ public partial class PlayerWindow : Window, IDropTarget
         foreach (MediaItem item in incoming)
         {
             bool keepStats = item.Id is null || !survivingStatIds.Contains(item.Id);
-            AddMedia(item, alignOrder: keepStats);
+            AddMedia(item, trackSync: keepStats);
         }
 
         if (reorderMatters && _playlist.Count > 0)

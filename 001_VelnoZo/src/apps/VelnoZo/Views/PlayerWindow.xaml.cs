@@ -170,12 +170,12 @@ namespace VelnoZo.Views
                 var name = item.DisplayName;
                 if (string.IsNullOrWhiteSpace(name))
                 {
-                    name = item.Kind == PlaybackSourceKind.File
+                    name = item.Kind == PlaybackSourceKind.LocalFile
                         ? Path.GetFileName(item.Source)
                         : item.Source;
                 }
 
-                if (item.Kind == PlaybackSourceKind.File && !string.IsNullOrWhiteSpace(name))
+                if (item.Kind == PlaybackSourceKind.LocalFile && !string.IsNullOrWhiteSpace(name))
                 {
                     var stem = Path.GetFileNameWithoutExtension(name);
                     if (!string.IsNullOrWhiteSpace(stem))
@@ -194,7 +194,7 @@ namespace VelnoZo.Views
 
             private static string BuildKind(MediaItem item)
             {
-                if (item.Kind != PlaybackSourceKind.File)
+                if (item.Kind != PlaybackSourceKind.LocalFile)
                 {
                     return "link";
                 }
@@ -208,13 +208,13 @@ namespace VelnoZo.Views
             {
                 switch (item.Kind)
                 {
-                    case PlaybackSourceKind.Stream:
+                    case PlaybackSourceKind.HttpUrl:
                         return "链接";
-                    case PlaybackSourceKind.Hls:
+                    case PlaybackSourceKind.HlsUrl:
                         return "HLS";
                     case PlaybackSourceKind.Magnet:
                         return "磁力";
-                    case PlaybackSourceKind.Remote:
+                    case PlaybackSourceKind.RemoteFile:
                         return "远程";
                 }
 
