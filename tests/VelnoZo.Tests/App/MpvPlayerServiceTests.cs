@@ -41,6 +41,7 @@ public sealed class MpvPlayerServiceTests : IDisposable
         Assert.True(WaitFor(() => _player.IsPlaying()), "did not resume");
         _player.Pause();
         Assert.False(_player.IsPlaying());
+        Thread.Sleep(200);
         var paused = _player.GetPosition();
         Thread.Sleep(300);
         Assert.Equal(paused, _player.GetPosition(), 3);

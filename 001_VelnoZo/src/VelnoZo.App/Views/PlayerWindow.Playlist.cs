@@ -264,6 +264,7 @@ public partial class PlayerWindow : Window, GongSolutions.Wpf.DragDrop.IDropTarg
             ApplyAccountSlot();
             StopSyncLoop();
             StartSyncLoop();
+            RefreshBotGate();
         }
         return ok;
     }

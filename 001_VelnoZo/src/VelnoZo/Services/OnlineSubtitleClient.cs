@@ -297,6 +297,14 @@ public sealed class SafetyCall
     public bool Missing { get; init; }
     public string Message { get; init; } = "";
     public string Id { get; init; } = "";
+
+    // 成功时 Id 里放的是服务器回的正文（列表接口再从里面读）。
+    public static SafetyCall Success(string body) => new() { Ok = true, Status = 200, Id = body ?? "" };
+
+    // 旧版服务器还没有这个接口。
+    public static SafetyCall Unsupported() => new() { Status = 404, Missing = true, Message = "服务器还不支持这个功能。" };
+
+    public static SafetyCall Failure(string message) => new() { Message = message ?? "" };
 }
 
 public sealed class BlockRow

@@ -1,0 +1,68 @@
+using VelnoZo.Data;
+using VelnoZo.Services;
+
+namespace VelnoZo.Tests.App;
+
+// Account jobs through the client files, with the profile folder moved into a temp folder.
+[Collection("profile folder")]
+public sealed class AccountTests
+{
+    static AccountTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("velnozo-profile-").FullName);
+
+    [Fact]
+    public async Task SignInSavesTheSessionAndAWrongPasswordIsRefused()
+    {
+        using var service = new LoopbackService((request, body) => body.Contains("\"password\":\"right-password\"")
+            ? (200, "{\"token\":\"t-1\",\"account\":\"me@example.com\",\"accountId\":\"0123456789abcdef0123456789abcdef\",\"nickname\":\"小明\",\"expiresUtc\":\"2099-01-01T00:00:00Z\"}")
+            : (401, "{\"message\":\"账号或密码不对\"}"));
+
+        var wrong = await AccountClient.LoginAsync("me@example.com", "wrong-password", service.Root);
+        Assert.False(wrong.Ok);
+        Assert.Equal("账号或密码不对", wrong.Message);
+
+        var call = await AccountClient.LoginAsync("me@example.com", "right-password", service.Root, deviceId: "pc-1");
+        Assert.True(call.Ok, call.Message);
+        Assert.Contains("\"deviceId\":\"pc-1\"", service.Requests.Last());
+        new AccountSession { Token = call.Token, Account = call.Account, AccountId = call.AccountId, Nickname = call.Nickname }.Save();
+        var saved = AccountSession.TryLoad();
+        Assert.Equal(("t-1", "小明"), (saved!.Token, saved.Nickname));
+    }
+
+    [Fact]
+    public async Task SignOutClearsTheSessionEvenWhenTheServerIsGone()
+    {
+        new AccountSession { Token = "t-2", Account = "me@example.com" }.Save();
+        var warning = await AccountClient.LogoutAsync(AccountSession.TryLoad()!, "http://127.0.0.1:" + LoopbackService.FreePort());
+        Assert.NotNull(warning);
+        Assert.Null(AccountSession.TryLoad());
+    }
+
+    [Fact]
+    public async Task DevicesListKeepsNamedRowsAndSaysSignInOn401()
+    {
+        using var service = new LoopbackService((request, _) => request.Headers["Authorization"] == "Bearer good"
+            ? (200, "{\"devices\":[{\"name\":\"客厅电脑\",\"platform\":\"windows\",\"online\":true,\"addresses\":[\"192.168.1.5\",\"8.8.8.8\"],\"port\":47651},{\"name\":\"\",\"platform\":\"ios\"}]}")
+            : (401, ""));
+
+        var list = await AccountClient.DevicesAsync("good", service.Root);
+        var row = Assert.Single(list.Rows);
+        Assert.Equal(("客厅电脑", true, 47651), (row.Name, row.Online, row.Port));
+        Assert.Equal(["192.168.1.5"], row.Addresses);
+        Assert.Equal("请先登录", (await AccountClient.DevicesAsync("bad", service.Root)).Message);
+    }
+
+    [Fact]
+    public async Task BlockingAndUnblockingKeepTheLocalListInStep()
+    {
+        using var service = new LoopbackService((request, _) => (request.HttpMethod == "POST" ? 201 : 204, ""));
+
+        var blocked = await SafetyClient.BlockAsync("t", service.Root, "friend-1");
+        Assert.True(blocked.Ok);
+        Assert.True(BlockListStore.Contains("friend-1"));
+
+        var unblocked = await SafetyClient.UnblockAsync("t", service.Root, "friend-1");
+        Assert.True(unblocked.Ok);
+        Assert.False(BlockListStore.Contains("friend-1"));
+        Assert.Equal(["POST /api/blocks {\"userId\":\"friend-1\"}", "DELETE /api/blocks/friend-1 "], service.Requests);
+    }
+}
