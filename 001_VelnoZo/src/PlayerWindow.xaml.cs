@@ -22,7 +22,7 @@ public partial class PlayerWindow : Window, IDropTarget
         await RunNoticeActionAsync(row, false);
     }
 
-    private async System.Threading.Tasks.Task StartFriendLanReceiver(string meetId, string? token, string api, string? relay, string ticket)
+    private async System.Threading.Tasks.Task ReceiveOneMeetAsync(string? token, string? api, string meetId, string? relay, string ticket)
     {
         var proved = false;
         System.Threading.Tasks.Task<byte[]> Encrypt(string session, string text, CancellationToken cancel)
@@ -71,7 +71,7 @@ public partial class PlayerWindow : Window, IDropTarget
         if (saved != null && saved.Ok && !string.IsNullOrWhiteSpace(saved.Path)) AcceptLanFile(saved.Path!, saved.Message);
     }
 
-    private async System.Threading.Tasks.Task<string> SendFriendLanAsync(FriendMeetCall meet, string path, string? from, string? token, string api)
+    private async System.Threading.Tasks.Task<string> SendMeetFileAsync(string? token, string? api, FriendMeetCall meet, string path, string? from)
     {
         _sendPercent = -1;
         using (var udp = new System.Net.Sockets.UdpClient(0))

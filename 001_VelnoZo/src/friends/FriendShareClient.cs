@@ -194,6 +194,17 @@ public static class FriendShareClient
 		return seal.Length == 64 ? new FriendMeetCall { Ok = true, Seal = seal } : new FriendMeetCall { Message = "配对没有通过" };
 	}
 
+	// 收文件的一方：把证明交给账号，换回这次见面的 32 字节密钥（账号回的 seal）；没换到就是空的。
+	public static async Task<byte[]> EncryptCallSessionAsync(
+		string token, string apiBaseUrl, string meetId, string proof, CancellationToken cancellation)
+	{
+		cancellation.ThrowIfCancellationRequested();
+		var proved = await ProveMeetAsync(token, apiBaseUrl, meetId, proof);
+		return proved.Ok && proved.Seal.Length == 64 && proved.Seal.All(Uri.IsHexDigit)
+			? Convert.FromHexString(proved.Seal)
+			: [];
+	}
+
 	private static FriendMeetCall ReadMeetCall(string json)
 	{
 		try

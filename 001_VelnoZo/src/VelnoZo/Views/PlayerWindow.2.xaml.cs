@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Linq;
 using VelnoZo.Core;
+using VelnoZo.Data;
 using VelnoZo.Infrastructure;
 using VelnoZo.Services;
 
