@@ -287,7 +287,8 @@ public partial class PlayerWindow : Window, GongSolutions.Wpf.DragDrop.IDropTarg
         PaintAccountButton();
         ApplyPeopleChrome();
         SyncNotifyLoop();
-        if (Data.AccountSession.TryLoad() == null) return;
+        if (Data.AccountSession.TryLoad() == null) { StopLanShare(); return; }
+        StartLanShare();
         LoadPeople();
     }
 

@@ -169,6 +169,7 @@ public partial class PlayerWindow
         _closing = true;
         SaveCurrentPosition();
         StopSyncLoop();
+        StopLanShare();
         SaveSettings();
         _playbackWake.SetPlaying(false);
         _playerService?.Dispose();
