@@ -169,7 +169,7 @@ internal sealed class CastWindow : DarkDialogWindow
     // 本机文件起一个临时网页地址，电视才拉得到；链接则直接用。
     string? MediaUrl()
     {
-        if (_offer.Kind == CastOfferKind.Link) return _offer.Url;
+        if (_offer.Kind == CastOfferKind.DirectUrl) return _offer.Url;
         _host ??= LanFileHost.TryStart(_offer.LocalPath);
         if (_host is null) { SetLine("这个文件已经不在。", true); return null; }
         var url = _host.PublicUrl;
