@@ -19,7 +19,6 @@ using System.Windows.Forms;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using MonoTorrent;
-using MonoTorrent.PiecePicking;
 using VelnoZo.Core;
 using VelnoZo.Data;
 using VelnoZo.Infrastructure;

@@ -170,6 +170,7 @@ public partial class PlayerWindow
         SaveCurrentPosition();
         StopSyncLoop();
         StopLanShare();
+        _torrentPlayback?.Dispose();
         SaveSettings();
         _playbackWake.SetPlaying(false);
         _playerService?.Dispose();
