@@ -151,7 +151,7 @@ internal sealed class WebDavLocationWindow : DarkDialogWindow
         }
         string? problem = null;
         if (!WebDavLocation.TrySecret(username, password,
-                ref username, ref password, ref problem))
+                out username, out password, out problem))
         {
             DialogKit.Status(_status, problem!, true);
             return;

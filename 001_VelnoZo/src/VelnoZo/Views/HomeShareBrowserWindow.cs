@@ -27,7 +27,7 @@ namespace VelnoZo.Views
 
             public static PlaceRow From(SmbShareRecord record) => new()
             {
-                Kind = HomeShareKind.Network,
+                Kind = HomeShareKind.Smb,
                 Id = record.Id,
                 Address = HomeShareLocation.Format(record),
                 DisplayName = record.DisplayName,
@@ -157,7 +157,7 @@ namespace VelnoZo.Views
                     "不再记住这个位置？已经保存的密码会从这台电脑删掉。", "删除", "取消")) return;
             try
             {
-                if (row.Kind == HomeShareKind.Network)
+                if (row.Kind == HomeShareKind.Smb)
                 {
                     SmbStores.OpenCatalog().Remove(row.Id);
                     SmbStores.OpenCredentials().Delete(row.Id);
@@ -205,7 +205,7 @@ namespace VelnoZo.Views
                 foreach (var record in SmbStores.OpenCatalog().Shares)
                 {
                     int index = _shell.Places.Items.Add(PlaceRow.From(record));
-                    if (selectKind == HomeShareKind.Network && record.Id == selectId) selectIndex = index;
+                    if (selectKind == HomeShareKind.Smb && record.Id == selectId) selectIndex = index;
                 }
                 foreach (var record in WebDavStores.OpenCatalog().Locations)
                 {
@@ -245,7 +245,7 @@ namespace VelnoZo.Views
             var row = SelectedPlace();
             if (row == null) return;
             _currentPlace = row;
-            if (row.Kind == HomeShareKind.Network)
+            if (row.Kind == HomeShareKind.Smb)
             {
                 if (!row.Smb!.TryTarget(out var root, out string? rootError))
                 {
@@ -273,7 +273,7 @@ namespace VelnoZo.Views
         void GoUp()
         {
             if (_currentPlace == null) return;
-            if (_currentPlace.Kind == HomeShareKind.Network
+            if (_currentPlace.Kind == HomeShareKind.Smb
                 && _smbPath != null && SmbLocation.TryParent(_smbPath, out var folder))
             {
                 ListSmb(folder);
@@ -413,7 +413,7 @@ namespace VelnoZo.Views
             if (_shell.Files.SelectedItem is not FileRow row || _currentPlace == null) return;
             if (row.Directory)
             {
-                if (_currentPlace.Kind == HomeShareKind.Network)
+                if (_currentPlace.Kind == HomeShareKind.Smb)
                 {
                     if (!SmbLocation.TryChild(_smbPath, row.Name, out var child, out string? childError))
                     {
@@ -446,7 +446,7 @@ namespace VelnoZo.Views
         {
             if (_busy || _shell.Files.SelectedItem is not FileRow row
                 || row.Directory || _currentPlace == null) return;
-            if (_currentPlace.Kind == HomeShareKind.Network)
+            if (_currentPlace.Kind == HomeShareKind.Smb)
             {
                 if (!SmbLocation.TryChild(_smbPath, row.Name, out var file, out string? fileError))
                 {
@@ -514,7 +514,7 @@ namespace VelnoZo.Views
             if (_session.TryGetValue(key, out var cached)) return cached;
             try
             {
-                if (row.Kind == HomeShareKind.Network &&
+                if (row.Kind == HomeShareKind.Smb &&
                     SmbStores.OpenCredentials().TryLoad(row.Id, out var stored))
                     return new HomeShareSecret { Username = stored.Username, Password = stored.Password };
                 if (row.Kind == HomeShareKind.WebDav)
@@ -572,7 +572,7 @@ namespace VelnoZo.Views
         bool CanGoUp()
         {
             if (_currentPlace == null) return false;
-            if (_currentPlace.Kind == HomeShareKind.Network)
+            if (_currentPlace.Kind == HomeShareKind.Smb)
                 return _smbPath != null && SmbLocation.TryParent(_smbPath, out _);
             return _currentPlace.Kind == HomeShareKind.WebDav
                 ? WebDavLocation.TryParent(_webDavRelative, out _)
