@@ -23,6 +23,9 @@ public sealed class LoopbackService : IDisposable
 
     public List<string> Requests { get; } = new();
 
+    /// <summary>Paths answered with these bytes as a file instead of the answer function.</summary>
+    public Dictionary<string, byte[]> Files { get; } = new();
+
     public static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -44,10 +47,11 @@ public sealed class LoopbackService : IDisposable
             using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
             var body = await reader.ReadToEndAsync();
             lock (Requests) Requests.Add(context.Request.HttpMethod + " " + context.Request.Url!.PathAndQuery + " " + body);
-            var (status, text) = _answer(context.Request, body);
-            var bytes = Encoding.UTF8.GetBytes(text);
+            var file = Files.GetValueOrDefault(context.Request.Url.AbsolutePath);
+            var (status, text) = file is null ? _answer(context.Request, body) : (200, "");
+            var bytes = file ?? Encoding.UTF8.GetBytes(text);
             context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json; charset=utf-8";
+            context.Response.ContentType = file is null ? "application/json; charset=utf-8" : "application/octet-stream";
             context.Response.ContentLength64 = bytes.Length;
             await context.Response.OutputStream.WriteAsync(bytes);
             context.Response.Close();

@@ -25,6 +25,24 @@ public sealed class SourceParsingTests
     }
 
     [Fact]
+    public void YouTubeLinksAreRecognisedWithTheirVideoId()
+    {
+        foreach (var link in new[]
+                 {
+                     "https://www.youtube.com/watch?v=aqz-KE-bpKQ&t=30",
+                     "https://youtu.be/aqz-KE-bpKQ",
+                     "https://www.youtube-nocookie.com/embed/aqz-KE-bpKQ"
+                 })
+        {
+            Assert.True(YouTubeVideo.IsPage(link));
+            Assert.True(YouTubeVideo.TryGetId(link, out var id), link);
+            Assert.Equal("aqz-KE-bpKQ", id);
+        }
+        Assert.False(YouTubeVideo.IsPage("https://example.com/watch?v=aqz-KE-bpKQ"));
+        Assert.False(YouTubeVideo.TryGetId("https://www.youtube.com/@blender", out _));
+    }
+
+    [Fact]
     public void HomeShareLocationReadsSmbAddresses()
     {
         Assert.True(HomeShareLocation.TryParse(@"\\pc\share\dir", "", "", out var unc, out var error), error);

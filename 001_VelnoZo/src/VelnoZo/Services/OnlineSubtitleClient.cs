@@ -196,10 +196,15 @@ public static class OnlineSubtitleClient
             {
                 return new OnlineSubtitleDownload { Message = "这个字幕格式不支持" };
             }
+            var unpacked = OnlineSubtitle.Unpack(bytes, name);
+            if (!unpacked.Ok)
+            {
+                return new OnlineSubtitleDownload { Message = "这个字幕格式不支持" };
+            }
             var folder = CacheDirectory();
             Directory.CreateDirectory(folder);
-            var file = Path.Combine(folder, OnlineSubtitle.CacheFileName(hit.FileId, name));
-            File.WriteAllBytes(file, bytes);
+            var file = Path.Combine(folder, OnlineSubtitle.CacheFileName(hit.FileId, unpacked.FileName));
+            File.WriteAllBytes(file, unpacked.Bytes);
             return new OnlineSubtitleDownload { Ok = true, Path = file };
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException)
