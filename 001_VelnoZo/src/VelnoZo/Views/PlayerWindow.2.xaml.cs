@@ -76,6 +76,7 @@ public partial class PlayerWindow
             && PauseGlyph != null && PauseGlyph.Visibility == Visibility.Visible && !_userPaused)
             try { if (!ds.IsPlaying()) ds.Resume(); } catch { }
         _cacheStalled = streamingWait;
+        _torrentPlayback?.NoteBuffering(CurrentMagnetSource(), streamingWait);
         var peers = 0;
         if (_torrentPlayback is { } pl && FindTask(pl.Tasks, _magnetFocusHash) is { } row) peers = row.Activity.Peers;
         var starting = peers <= 0 && MagnetProgressCopy.PercentValue(percent) <= 0;
