@@ -80,12 +80,12 @@ public sealed class FriendsTests
         Assert.NotNull(reason);
         Assert.False(FriendChatImage.TryInspect(png, "image/jpeg", out _, out _));
 
-        var wav = Wav(seconds: 2);
+        var wav = MpvPlayerServiceTests.Tone(2);
         Assert.Equal(2.0, FriendChatVoice.DurationOf(wav, "audio/wav"), 3);
         Assert.True(FriendChatVoice.TryInspect(wav, null, 9, out var voiceMime, out var duration, out _));
         Assert.Equal(("audio/wav", 2), (voiceMime, duration));
         Assert.False(FriendChatVoice.TryInspect(png, "audio/wav", 2, out _, out _, out _));
-        Assert.False(FriendChatVoice.TryInspect(Wav(seconds: 61), null, 61, out _, out _, out var tooLong));
+        Assert.False(FriendChatVoice.TryInspect(MpvPlayerServiceTests.Tone(61), null, 61, out _, out _, out var tooLong));
         Assert.Equal("语音最长 60 秒。", tooLong);
     }
 
@@ -118,27 +118,5 @@ public sealed class FriendsTests
         Assert.Equal("客厅", saved.Message);
         Assert.Equal(bytes, await File.ReadAllBytesAsync(saved.Path!));
         Assert.Equal("假期.mp4", Path.GetFileName(saved.Path));
-    }
-
-    private static byte[] Wav(int seconds)
-    {
-        const int rate = 8000;
-        var data = rate * 2 * seconds;
-        using var stream = new MemoryStream();
-        using var writer = new BinaryWriter(stream);
-        writer.Write("RIFF"u8);
-        writer.Write(36 + data);
-        writer.Write("WAVEfmt "u8);
-        writer.Write(16);
-        writer.Write((short)1);
-        writer.Write((short)1);
-        writer.Write(rate);
-        writer.Write(rate * 2);
-        writer.Write((short)2);
-        writer.Write((short)16);
-        writer.Write("data"u8);
-        writer.Write(data);
-        writer.Write(new byte[data]);
-        return stream.ToArray();
     }
 }

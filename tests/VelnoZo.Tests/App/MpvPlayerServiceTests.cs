@@ -58,11 +58,15 @@ public sealed class MpvPlayerServiceTests : IDisposable
         return done();
     }
 
-    private static void WriteTone(string path, int seconds)
+    private static void WriteTone(string path, int seconds) => File.WriteAllBytes(path, Tone(seconds));
+
+    /// <summary>A 440 Hz mono 16-bit WAV of the given length.</summary>
+    internal static byte[] Tone(int seconds)
     {
         const int rate = 8000;
         var samples = rate * seconds;
-        using var writer = new BinaryWriter(File.Create(path), Encoding.ASCII);
+        using var stream = new MemoryStream();
+        using var writer = new BinaryWriter(stream, Encoding.ASCII);
         writer.Write("RIFF"u8);
         writer.Write(36 + samples * 2);
         writer.Write("WAVEfmt "u8);
@@ -77,6 +81,8 @@ public sealed class MpvPlayerServiceTests : IDisposable
         writer.Write(samples * 2);
         for (var i = 0; i < samples; i++)
             writer.Write((short)(Math.Sin(2 * Math.PI * 440 * i / rate) * 8000));
+        writer.Flush();
+        return stream.ToArray();
     }
 
     [DllImport("libc")]
