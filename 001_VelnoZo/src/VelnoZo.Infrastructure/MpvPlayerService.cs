@@ -36,6 +36,8 @@ public sealed class MpvPlayerService : IDisposable
         Option("input-cursor", "no");
         Option("osd-level", "1");
         Option("screenshot-format", "png");
+        // 同名字幕由 TryLoadSubtitleAutomatically 挂，mpv 自己不再挂一遍。
+        Option("sub-auto", "no");
         var status = mpv_initialize(_handle);
         if (status < 0)
         {
@@ -100,6 +102,9 @@ public sealed class MpvPlayerService : IDisposable
         var folder = Path.GetDirectoryName(Path.GetFullPath(mediaPath));
         if (folder is null) return;
         var stem = Path.GetFileNameWithoutExtension(mediaPath);
+        // 刚 loadfile 时 mpv 还在换文件，这时 sub-add 会失败；等新文件开始打开。
+        var until = DateTime.UtcNow.AddSeconds(3);
+        while (Flag("playback-abort") && DateTime.UtcNow < until) Thread.Sleep(10);
         foreach (var file in Directory.EnumerateFiles(folder, stem + "*"))
         {
             if (SubtitleExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
@@ -145,7 +150,7 @@ public sealed class MpvPlayerService : IDisposable
     // fit 适应窗口，16:9 强制比例，fill 裁边铺满，original 原始像素。
     public void SetVideoFit(string fit)
     {
-        Set("video-aspect-override", fit == "16:9" ? "16:9" : "no");
+        Set("video-aspect-override", fit == "16:9" ? "16:9" : "-1");
         SetNumber("panscan", fit == "fill" ? 1.0 : 0.0);
         Set("video-unscaled", fit == "original" ? "yes" : "no");
     }

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -45,6 +46,31 @@ public sealed class MpvPlayerServiceTests : IDisposable
         var paused = _player.GetPosition();
         Thread.Sleep(300);
         Assert.Equal(paused, _player.GetPosition(), 3);
+    }
+
+    [Fact]
+    public void FitKeepsTheFileAspectAndSameNameSubtitlesAreListedOnce()
+    {
+        // 64x48 with 4:3 pixels: a 16:9 picture, 85 px wide on screen.
+        var clip = Path.Combine(Folder, "clip.y4m");
+        var frame = new byte[64 * 48 * 3 / 2];
+        File.WriteAllBytes(clip, [.. "YUV4MPEG2 W64 H48 F25:1 Ip A4:3 C420jpeg\n"u8,
+            .. Enumerable.Repeat<byte[]>([.. "FRAME\n"u8, .. frame], 25).SelectMany(f => f)]);
+        foreach (var name in new[] { "clip.srt", "clip_cn.srt" })
+            File.WriteAllText(Path.Combine(Folder, name), "1\n00:00:00,000 --> 00:00:01,000\n你好\n");
+
+        for (var run = 0; run < 4; run++)
+        {
+            _player.Play(clip, startPaused: true);
+            _player.SetVideoFit("fit");
+            _player.TryLoadSubtitleAutomatically(clip);
+            Assert.True(WaitFor(() => _player.GetSubtitleTracks().Count >= 2), "subtitles missing in run " + run);
+            Thread.Sleep(300);
+            Assert.Equal(2, _player.GetSubtitleTracks().Count);
+        }
+        var shot = Path.Combine(Folder, "fit.png");
+        Assert.True(WaitFor(() => _player.TakeScreenshot(shot)), "no picture");
+        Assert.Equal(85, BinaryPrimitives.ReadInt32BigEndian(File.ReadAllBytes(shot).AsSpan(16, 4)));
     }
 
     private static bool WaitFor(Func<bool> done)

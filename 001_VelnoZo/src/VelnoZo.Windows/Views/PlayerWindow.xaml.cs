@@ -284,6 +284,7 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
 
         var audio = DarkMenus.Item("音轨");
         audio.SubmenuOpened += AudioTrackMenu_SubmenuOpened;
+        audio.Items.Add(DarkMenus.Item("（无）"));
         menu.Items.Add(audio);
 
         menu.Items.Add(DarkMenus.Item("截图", (_, _) => TakeScreenshot()));
@@ -367,6 +368,7 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
             (_, _) => ShowOnlineSubtitle()));
         var trackMenu = DarkMenus.Item("字幕轨道");
         trackMenu.SubmenuOpened += SubtitleTrackMenu_SubmenuOpened;
+        trackMenu.Items.Add(DarkMenus.Item("（无）"));
         subMenu.Items.Add(trackMenu);
 
         MenuItem delayMenu = DarkMenus.Item("字幕延迟");

@@ -408,7 +408,7 @@ public partial class PlayerWindow : Window, IDropTarget
         if (FtpLocation.IsPlayUri(item.Source) || WebDavLocation.IsPlaylistSource(item.Source))
             return true;
 
-        return item.Kind is PlaybackSourceKind.HttpUrl or PlaybackSourceKind.Magnet;
+        return item.Kind is PlaybackSourceKind.HttpUrl or PlaybackSourceKind.HlsUrl or PlaybackSourceKind.Magnet;
     }
 
     private void FinishStartupResumePause()
