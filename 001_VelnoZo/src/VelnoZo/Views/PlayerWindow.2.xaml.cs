@@ -68,6 +68,7 @@ public partial class PlayerWindow
             }
             else _bufferStuckTicks = 0;
         }
+        _torrentPlayback?.NoteBuffering(CurrentMagnetSource(), streamingWait);
         if (activeCache) streamingWait = true;
         if (!streamingWait) _bufferStuckTicks = 0;
         // 缓完了续一次过（管线要一拍把排好的帧推出来）。
@@ -76,7 +77,6 @@ public partial class PlayerWindow
             && PauseGlyph != null && PauseGlyph.Visibility == Visibility.Visible && !_userPaused)
             try { if (!ds.IsPlaying()) ds.Resume(); } catch { }
         _cacheStalled = streamingWait;
-        _torrentPlayback?.NoteBuffering(CurrentMagnetSource(), streamingWait);
         var peers = 0;
         if (_torrentPlayback is { } pl && FindTask(pl.Tasks, _magnetFocusHash) is { } row) peers = row.Activity.Peers;
         var starting = peers <= 0 && MagnetProgressCopy.PercentValue(percent) <= 0;
