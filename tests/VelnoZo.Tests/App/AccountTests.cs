@@ -65,4 +65,20 @@ public sealed class AccountTests
         Assert.False(BlockListStore.Contains("friend-1"));
         Assert.Equal(["POST /api/blocks {\"userId\":\"friend-1\"}", "DELETE /api/blocks/friend-1 "], service.Requests);
     }
+
+    [Fact]
+    public async Task ARefusedCallCarriesItsStatusAndOfflineTheLocalBlockListServes()
+    {
+        using var service = new LoopbackService((_, _) => (400, "{\"message\":\"说明太长\"}"));
+        var refused = await SafetyClient.ReportAsync("t", service.Root, "user", "friend-2", "骚扰", "很长的说明");
+        Assert.Equal((false, 400), (refused.Ok, refused.Status));
+        Assert.EndsWith("说明太长", refused.Message);
+
+        BlockListStore.Add("friend-3");
+        var offline = "http://127.0.0.1:" + LoopbackService.FreePort();
+        var unblock = await SafetyClient.UnblockAsync("t", offline, "friend-3");
+        Assert.Equal((false, false, 0), (unblock.Ok, unblock.Missing, unblock.Status));
+        Assert.Contains(await SafetyClient.BlocksAsync("t", offline), row => row.UserId == "friend-3");
+        BlockListStore.Remove("friend-3");
+    }
 }

@@ -309,7 +309,8 @@ public sealed class SafetyCall
     // 旧版服务器还没有这个接口。
     public static SafetyCall Unsupported() => new() { Status = 404, Missing = true, Message = "服务器还不支持这个功能。" };
 
-    public static SafetyCall Failure(string message) => new() { Message = message ?? "" };
+    // status：服务器拒绝时的状态码；0 是没送到服务器。
+    public static SafetyCall Failure(string message, int status) => new() { Status = status, Message = message ?? "" };
 }
 
 public sealed class BlockRow

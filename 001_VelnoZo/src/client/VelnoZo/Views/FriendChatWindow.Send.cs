@@ -83,6 +83,44 @@ internal sealed class ChatEditPrompt : DarkDialogWindow
     private readonly TextBox _box;
     public string Text { get; private set; } = "";
 
+    public ChatEditPrompt(string text)
+    {
+        DialogKit.Prepare(this, FriendChatSend.EditAction, 420, 220);
+
+        _box = new TextBox { Text = text ?? "", TextWrapping = TextWrapping.Wrap, MinHeight = 36 };
+
+        var ok = DialogKit.Button(this, FriendChatSend.EditDone, true);
+        ok.IsDefault = true;
+        ok.Click += Ok;
+
+        var cancel = DialogKit.Button(this, "取消", false);
+        cancel.IsCancel = true;
+        cancel.Click += Cancel;
+
+        var actions = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 16, 0, 0)
+        };
+        cancel.Margin = new Thickness(0, 0, 8, 0);
+        actions.Children.Add(cancel);
+        actions.Children.Add(ok);
+
+        var body = new StackPanel { Margin = new Thickness(20) };
+        body.Children.Add(_box);
+        body.Children.Add(actions);
+
+        var layout = new Grid();
+        layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(32) });
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        layout.Children.Add(DialogKit.TitleBar(this, FriendChatSend.EditAction));
+        Grid.SetRow(body, 1);
+        layout.Children.Add(body);
+        Content = layout;
+        Loaded += Shown;
+    }
+
     private void Accept()
     {
         var value = (_box.Text ?? "").Trim();

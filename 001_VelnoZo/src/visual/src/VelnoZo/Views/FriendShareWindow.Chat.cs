@@ -258,6 +258,7 @@ public sealed partial class FriendShareWindow
         var preview = message.LinkPreview;
         var hasPreview = preview != null && !string.IsNullOrWhiteSpace(preview.Url) && !message.Recalled;
         var host = hasPreview && Uri.TryCreate(preview!.Url, UriKind.Absolute, out var uri) ? uri.Host : "";
+        var previewPicture = hasPreview && !string.IsNullOrWhiteSpace(preview!.Image) ? PreviewPictureOf(message) : null;
         var sender = group && !mine ? SearchSender(message) : "";
         return new BubbleRow
         {
@@ -288,6 +289,8 @@ public sealed partial class FriendShareWindow
             PreviewHost = host,
             PreviewHostVisibility = host.Length > 0 ? Visibility.Visible : Visibility.Collapsed,
             PreviewVisibility = hasPreview ? Visibility.Visible : Visibility.Collapsed,
+            PreviewPicture = previewPicture,
+            PreviewPictureVisibility = previewPicture != null ? Visibility.Visible : Visibility.Collapsed,
             BubbleBrush = message.Id == _highlightId ? HighlightBrush : mine ? _mineBrush : _theirBrush,
             BubblePadding = sticker ? new Thickness(0) : BubblePad,
         };
@@ -322,7 +325,7 @@ public sealed partial class FriendShareWindow
             element.BringIntoView();
     }
 
-    // 右键一条气泡：复制、撤回，或者撤回/移出一条分享。
+    // 右键一条气泡：复制、撤回、编辑，或者撤回/移出一条分享。
     private void Bubble_Menu(object sender, MouseButtonEventArgs e)
     {
         if (sender is not Button { DataContext: BubbleRow row }) return;
@@ -332,6 +335,8 @@ public sealed partial class FriendShareWindow
             menu.Items.Add(DarkMenus.Item("复制", (_, _) => Clipboard.SetText(row.Text)));
         if (row.Mine && row.CanRecall)
             menu.Items.Add(DarkMenus.Item("撤回", (_, _) => RunAsync(() => RecallAsync(row))));
+        if (row.Mine && row.CanEdit)
+            menu.Items.Add(DarkMenus.Item(FriendChatSend.EditAction, (_, _) => RunAsync(() => EditAsync(row))));
         if (row.Grant != null && row.Mine)
             menu.Items.Add(DarkMenus.Item("撤回分享", (_, _) => RunAsync(() => RevokeAsync(row))));
         if (row.Grant != null && !row.Mine)
@@ -348,6 +353,22 @@ public sealed partial class FriendShareWindow
         if (!result.Ok) { SetStatus(SidebarCopy.FriendFailure(result.Message), true); return; }
         var found = _messages.FirstOrDefault(message => message.Id == row.MessageId);
         if (found != null) FriendChatStore.TryUpsert(ChatOwner(), _peerId, new[] { FriendChatSend.MarkRecalled(found) });
+        _messages = LocalMessages(_peerId).ToList();
+        FillBubbles();
+    }
+
+    // 改自己两分钟内发的字：服务器收下后，本机这条换上新字、打上「已编辑」。
+    private async Task EditAsync(BubbleRow row)
+    {
+        var found = _messages.FirstOrDefault(message => message.Id == row.MessageId);
+        if (found == null) return;
+        var prompt = new ChatEditPrompt(found.Body) { Owner = this };
+        if (prompt.ShowDialog() != true || prompt.Text == found.Body) return;
+        if (!FriendChatSend.CanEdit(found, MeId(), DateTimeOffset.UtcNow)) { SetStatus(FriendChatSend.EditTooLate, true); return; }
+        var result = await FriendShareClient.EditMessageAsync(_token, _apiBaseUrl, found.Id, prompt.Text);
+        if (_closed) return;
+        if (!result.Ok) { SetStatus(SidebarCopy.FriendFailure(result.Message), true); return; }
+        FriendChatStore.TryUpsert(ChatOwner(), _peerId, new[] { FriendChatSend.MarkEdited(found, prompt.Text) });
         _messages = LocalMessages(_peerId).ToList();
         FillBubbles();
     }
@@ -652,6 +673,7 @@ public sealed partial class FriendShareWindow
         var local = LoadBitmap(ReadLocal(message.LocalPath));
         if (local != null) { _pictures[message.Id] = local; return local; }
         if (FriendChatSend.IsLocalId(message.Id) || !_pictureTried.Add(message.Id)) return null;
+        var peer = _peerId;
         RunAsync(async () =>
         {
             var got = await FriendShareClient.ReadImageAsync(_token, _apiBaseUrl, message.Id);
@@ -663,8 +685,23 @@ public sealed partial class FriendShareWindow
             if (path.Length > 0)
             {
                 message.LocalPath = path;
-                FriendChatStore.TryUpsert(ChatOwner(), ThreadOf(message) is { Length: > 0 } thread ? thread : _peerId, new[] { message });
+                FriendChatStore.TryUpsert(ChatOwner(), peer, new[] { message });
             }
+            FillBubbles();
+        });
+        return null;
+    }
+
+    // 链接卡片的图：每条只去服务器取一次，取到就画上。
+    private ImageSource? PreviewPictureOf(FriendMessageView message)
+    {
+        if (_previewPictures.TryGetValue(message.Id, out var cached)) return cached;
+        if (FriendChatSend.IsLocalId(message.Id) || !_previewTried.Add(message.Id)) return null;
+        RunAsync(async () =>
+        {
+            var got = await FriendShareClient.ReadLinkPreviewImageAsync(_token, _apiBaseUrl, message.Id);
+            if (_closed || !got.Ok || LoadBitmap(got.Bytes) is not { } picture) return;
+            _previewPictures[message.Id] = picture;
             FillBubbles();
         });
         return null;

@@ -153,7 +153,18 @@ public static partial class SafetyClient
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
         }
 
-        using var response = await Http.SendAsync(request).ConfigureAwait(false);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await Http.SendAsync(request).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            // 没连上服务器：Status 为 0，调用方按「没送到」处理（黑名单退回本机列表）。
+            return SafetyCall.Failure("网络不好，再试一次", 0);
+        }
+
+        using var response = sent;
         var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         if (response.IsSuccessStatusCode)
         {
@@ -169,6 +180,6 @@ public static partial class SafetyClient
         var message = string.IsNullOrWhiteSpace(detail)
             ? $"请求失败（{(int)response.StatusCode}）"
             : $"请求失败（{(int)response.StatusCode}）：{detail}";
-        return SafetyCall.Failure(message);
+        return SafetyCall.Failure(message, (int)response.StatusCode);
     }
 }
