@@ -598,7 +598,8 @@ public static class FtpLocation
         error = "";
         if (userInfo.Length == 0)
         {
-            return TrySecret(protocol, "", "", out username, out password, out error);
+            // 地址里没写用户：用户名由输入框给，和地址合起来以后再查。
+            return true;
         }
         var text = Unescape(userInfo);
         var colon = text.IndexOf(':');

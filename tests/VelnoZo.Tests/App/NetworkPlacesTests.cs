@@ -60,6 +60,21 @@ public sealed class NetworkPlacesTests
     }
 
     [Fact]
+    public void AnSftpPlaceTakesItsUserFromTheBoxOrTheAddress()
+    {
+        // Editing a saved place fills the boxes from the record; the user name comes from its box.
+        var saved = HomeShareLocation.Describe(new FtpSiteRecord { Protocol = "sftp", Host = "127.0.0.1", Port = 2222, StartPath = "/films" });
+        Assert.True(HomeShareLocation.TryParseFields(saved.Protocol, saved.HostPath, saved.Port, "me", "pw", false, out var edited, out var error), error);
+        Assert.Equal(("me", "pw", FtpProtocol.Sftp, 2222, "/films"), (edited.Username, edited.Password, edited.Ftp!.Protocol, edited.Ftp.Port, edited.Ftp.StartPath));
+
+        Assert.True(HomeShareLocation.TryParseFields(HomeShareProtocol.Ftp, "sftp://me@127.0.0.1:2222/films", "", "", "pw", false, out var pasted, out error), error);
+        Assert.Equal(("me", "pw", FtpProtocol.Sftp), (pasted.Username, pasted.Password, pasted.Ftp!.Protocol));
+
+        Assert.False(HomeShareLocation.TryParseFields(HomeShareProtocol.Sftp, "127.0.0.1/films", "2222", " ", "pw", false, out _, out error));
+        Assert.Equal("请填写用户名。", error);
+    }
+
+    [Fact]
     public void WebDavListsAFolderThroughPropfindAndReportsARefusedLogin()
     {
         const string listing = """
