@@ -124,7 +124,7 @@ public static class FriendChatVoice
         long byteRate = 0;
         long data = -1;
         var at = 12;
-        while (at + 8 <= bytes.Length)
+        while (at <= bytes.Length - 8)
         {
             var size = BitConverter.ToUInt32(bytes, at + 4);
             if (bytes.AsSpan(at, 4).SequenceEqual("fmt "u8) && at + 20 <= bytes.Length)

@@ -473,7 +473,7 @@ public static class FriendChatSend
             editedUtc = First(incoming.EditedUtc, current.EditedUtc);
             read = incoming.Read;
         }
-        else if (editedFromCurrent && !editedFromIncoming)
+        else if (editedFromCurrent)
         {
             body = First(current.Body, incoming.Body);
             editedUtc = current.EditedUtc ?? "";

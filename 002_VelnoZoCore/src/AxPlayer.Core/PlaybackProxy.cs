@@ -50,7 +50,7 @@ public static class PlaybackProxy
             return false;
         }
 
-        var host = uri.HostNameType == UriHostNameType.IPv6 ? "[" + uri.Host + "]" : uri.Host;
+        var host = uri.HostNameType == UriHostNameType.IPv6 ? "[" + uri.IdnHost + "]" : uri.Host;
         var user = string.IsNullOrEmpty(uri.UserInfo) ? "" : uri.UserInfo + "@";
         proxy = uri.Scheme.ToLowerInvariant() + "://" + user + host + ":" + port;
         return true;
@@ -79,7 +79,7 @@ public static class PlaybackProxy
     private static bool TryExplicitPort(Uri uri, out int port)
     {
         port = 0;
-        var authority = uri.Authority;
+        var authority = uri.OriginalString[(uri.OriginalString.IndexOf("://", StringComparison.Ordinal) + 3)..].Split('/', '?', '#')[0];
         var at = authority.LastIndexOf('@');
         var hostPort = at < 0 ? authority : authority[(at + 1)..];
         string text;

@@ -254,7 +254,7 @@ public sealed class LanFileHost : IDisposable
     {
         byte[] body = Encoding.UTF8.GetBytes(text);
         string resp = "HTTP/1.1 " + status.ToString(CultureInfo.InvariantCulture) +
-                      "\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " +
+                      " \r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " +
                       body.Length.ToString(CultureInfo.InvariantCulture) + "\r\nConnection: close\r\n\r\n";
         stream.Write(Encoding.ASCII.GetBytes(resp));
         stream.Write(body);

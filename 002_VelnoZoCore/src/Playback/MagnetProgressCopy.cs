@@ -443,7 +443,7 @@ public readonly struct MagnetPanelPlace
     public double Height { get; }
     public double Left { get; }
     public double Top { get; }
-    /// <summary>How far the card list can scroll (0 when everything fits).</summary>
+    /// <summary>Visible height of the card list (its scroll viewer's MaxHeight); 0 when collapsed.</summary>
     public double ScrollMax { get; }
     /// <summary>True only when the card is height-capped and the list needs its scrollbar.</summary>
     public bool Scrolls { get; }

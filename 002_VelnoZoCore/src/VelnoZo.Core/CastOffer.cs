@@ -113,9 +113,9 @@ public sealed class CastOffer
     private static bool TryScheme(string? source, out string scheme)
     {
         scheme = "";
-        var i = source!.IndexOf("://", StringComparison.Ordinal);
+        var i = source?.IndexOf("://", StringComparison.Ordinal) ?? -1;
         if (i <= 0 || i > 16) return false;
-        scheme = source[..i].ToLowerInvariant();
+        scheme = source![..i].ToLowerInvariant();
         return true;
     }
 

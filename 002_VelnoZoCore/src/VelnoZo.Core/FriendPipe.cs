@@ -252,7 +252,7 @@ public static class FriendPipe
                 }
             }
         }
-        catch (Exception ex) when (ex is SocketException or IOException or OperationCanceledException)
+        catch (Exception ex) when (ex is SocketException or IOException || (ex is OperationCanceledException && !cancellation.IsCancellationRequested))
         {
         }
 
@@ -990,8 +990,9 @@ public static class FriendPipe
                     continue;
                 }
 
+                // 确认包可能丢：再等一会儿，对方重发的 0x07 照样回，不再来了才收尾。
                 await client.SendAsync(Packet(0x08, Array.Empty<byte>()), remote, cancellation);
-                break;
+                idle = DateTimeOffset.UtcNow.AddSeconds(1);
             }
         }
 

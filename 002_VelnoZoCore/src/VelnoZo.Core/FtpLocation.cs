@@ -620,15 +620,15 @@ public static class FtpLocation
         var text = original.Trim();
         var scheme = text.IndexOf("://", System.StringComparison.Ordinal);
         var rest = scheme >= 0 ? text.Substring(scheme + 3) : text;
-        var at = rest.LastIndexOf('@');
-        if (at >= 0)
-        {
-            rest = rest.Substring(at + 1);
-        }
         var slash = rest.IndexOf('/');
         if (slash >= 0)
         {
             rest = rest.Substring(0, slash);
+        }
+        var at = rest.LastIndexOf('@');
+        if (at >= 0)
+        {
+            rest = rest.Substring(at + 1);
         }
         if (!rest.StartsWith('['))
         {

@@ -651,8 +651,7 @@ public static class HomeShareLocation
         if (!IsVideoSegment(relative, out string pathBeforeFile, out fileName))
             return false;
         string authority = uri.GetLeftPart(UriPartial.Authority);
-        string joined = pathBeforeFile.Length == 0 ? authority : authority + "/" + pathBeforeFile;
-        if (!WebDavLocation.TryCanonical(joined, "", out string next, out _))
+        if (!WebDavLocation.TryCanonical(authority, pathBeforeFile, out string next, out _))
             return false;
         parent = next;
         return true;

@@ -136,8 +136,8 @@ public static class SyncMerge
             if (chosen.ContainsKey(id)) continue;
             var hasTombstone = false;
             var tombUtc = DateTimeOffset.MinValue;
-            if (remoteTombs.TryGetValue(id, out var remoteTomb)) { hasTombstone = true; tombUtc = remoteTomb.DeletedUtc; }
-            if (localTombs.TryGetValue(id, out var localTomb) && (!hasTombstone || SyncClock.Newer(localTomb.DeletedUtc, tombUtc))) { hasTombstone = true; tombUtc = localTomb.DeletedUtc; }
+            if (CoveringTombstone(localRow, remoteTombs) is { } remoteTomb) { hasTombstone = true; tombUtc = remoteTomb.DeletedUtc; }
+            if (CoveringTombstone(localRow, localTombs) is { } localTomb && (!hasTombstone || SyncClock.Newer(localTomb.DeletedUtc, tombUtc))) { hasTombstone = true; tombUtc = localTomb.DeletedUtc; }
             if (hasTombstone && tombUtc.ToUniversalTime() >= localRow.ClientUpdatedUtc.ToUniversalTime())
                 continue;
             chosen[id] = (Clone(localRow), true);

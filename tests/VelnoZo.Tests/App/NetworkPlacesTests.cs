@@ -72,6 +72,30 @@ public sealed class NetworkPlacesTests
 
         Assert.False(HomeShareLocation.TryParseFields(HomeShareProtocol.Sftp, "127.0.0.1/films", "2222", " ", "pw", false, out _, out error));
         Assert.Equal("请填写用户名。", error);
+
+        // An @ in a folder name is not a user.
+        Assert.True(FtpLocation.TryParseUrl("ftp://127.0.0.1/films/me@home", out var folder, out error), error);
+        Assert.Equal(("127.0.0.1", "/films/me@home"), (folder.Endpoint.Host, folder.Endpoint.StartPath));
+    }
+
+    [Fact]
+    public void WebDavAddressesKeepOddFolderNamesAndIPv6Hosts()
+    {
+        Assert.True(WebDavLocation.TryCanonical("http://[fd00::1]:8080/dav", "", out var lan, out var error), error);
+        Assert.Equal("http://[fd00::1]:8080/dav", lan);
+
+        // A folder literally named "100%41" and one named "影片 #1" survive saving and reading back.
+        Assert.True(WebDavLocation.TryCanonical("https://nas.example/dav/100%2541", "影片 #1", out var odd, out error), error);
+        Assert.Equal("https://nas.example/dav/100%2541/影片 %231", odd);
+        Assert.True(WebDavLocation.TryCanonical(odd!, "", out var again, out error), error);
+        Assert.Equal(odd, again);
+
+        const string listing = "<d:multistatus xmlns:d=\"DAV:\"><d:response><d:href>/dav/a%2541.mkv</d:href></d:response></d:multistatus>";
+        Assert.True(WebDavLocation.TryReadPropfind(listing, "https://nas.example/dav", "", out var entries, out _, out error), error);
+        Assert.Equal("a%41.mkv", Assert.Single(entries).RelativePath);
+        Assert.True(WebDavLocation.TryPlaylistSource(WebDavIds.New(), "a%41.mkv", out var source, out _));
+        Assert.True(WebDavLocation.TryParsePlaylist(source, out _, out var relative));
+        Assert.Equal("a%41.mkv", relative);
     }
 
     [Fact]

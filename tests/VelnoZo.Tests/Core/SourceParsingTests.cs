@@ -70,10 +70,11 @@ public sealed class SourceParsingTests
         };
         var local = new SyncCatalog
         {
-            Items = [Row("a", t0.AddMinutes(5), 42), Row("c", t0)],
+            Items = [Row("a", t0.AddMinutes(5), 42), Row("c", t0), Row("d", t0)],
             Deleted = [new SyncTombstone { Id = "b", DeletedUtc = t0.AddMinutes(3) }],
         };
-        var remote = new SyncCatalog { Items = [Row("a", t0), Row("b", t0)] };
+        // Another device deleted d by its address, not by its id.
+        var remote = new SyncCatalog { Items = [Row("a", t0), Row("b", t0)], Deleted = [new SyncTombstone { Id = "https://example.com/d.mp4", DeletedUtc = t0.AddMinutes(1) }] };
 
         var merged = SyncMerge.Merge(local, remote);
 

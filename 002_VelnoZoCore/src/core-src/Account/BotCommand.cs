@@ -112,7 +112,7 @@ public static class BotCommand
         var present = false;
         if (body.TryGetProperty("playlistIndex", out var index) && index.ValueKind != JsonValueKind.Null)
         {
-            if (!index.TryGetInt32(out var number) || number < 0 || number > 499)
+            if (index.ValueKind != JsonValueKind.Number || !index.TryGetInt32(out var number) || number < 0 || number > 499)
             {
                 error = "列表里没有这一条";
                 return false;
@@ -176,7 +176,7 @@ public static class BotCommand
     private static bool TryLevel(JsonElement body, Dictionary<string, object?> values, out string error)
     {
         error = "";
-        if (!body.TryGetProperty("level", out var value) || !value.TryGetInt32(out var number) || number < 0 || number > 100)
+        if (!body.TryGetProperty("level", out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var number) || number < 0 || number > 100)
         {
             error = "缺少音量";
             return false;
@@ -188,7 +188,7 @@ public static class BotCommand
     private static bool TryOffset(JsonElement element, out double value)
     {
         value = 0;
-        if (!element.TryGetDouble(out value) || !double.IsFinite(value) || Math.Abs(value) > 86_400)
+        if (element.ValueKind != JsonValueKind.Number || !element.TryGetDouble(out value) || !double.IsFinite(value) || Math.Abs(value) > 86_400)
             return false;
         value = Math.Round(value, 3);
         return true;

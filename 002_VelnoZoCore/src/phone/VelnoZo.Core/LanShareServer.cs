@@ -165,6 +165,7 @@ public sealed partial class LanShareServer : IDisposable
         {
             UdpReceiveResult packet;
             try { packet = await _discovery.ReceiveAsync(_cancel.Token); }
+            catch (SocketException error) when (error.SocketErrorCode == SocketError.ConnectionReset) { continue; }
             catch { return; }
 
             if (!LanProtocol.IsDiscover(Encoding.UTF8.GetString(packet.Buffer))) continue;

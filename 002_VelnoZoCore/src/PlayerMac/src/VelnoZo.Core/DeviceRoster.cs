@@ -170,7 +170,7 @@ public static class DeviceRoster
             Key = row.Key,
             Title = row.Title,
             Kind = row.Kind.Length > 0 ? row.Kind : kind,
-            Note = row.ThisDevice || row.Online ? "在线" : row.Note,
+            Note = "在线",
             ThisDevice = row.ThisDevice,
             OnLan = true,
             SameAccount = true,

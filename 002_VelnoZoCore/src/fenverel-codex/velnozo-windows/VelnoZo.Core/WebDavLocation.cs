@@ -50,7 +50,7 @@ public static class WebDavLocation
 
     /// <summary>
     /// 把用户填的地址收成一个可以保存的地址：只留协议、主机、端口和 / 路径，
-    /// 带账户、参数、锚点的地址不收，路径做一次百分号解码。
+    /// 带账户、参数、锚点的地址不收，路径做一次百分号解码（% # ? @ 仍写成编码，再读一遍不变）。
     /// 明文 http 只收局域网主机；公网地址收 https，不然密码会裸奔。
     /// </summary>
     public static bool TryCanonical(string baseUrl, string pathPrefix, out string? canonical, out string error)
@@ -115,7 +115,7 @@ public static class WebDavLocation
             error = "路径太长。";
             return false;
         }
-        canonical = Origin(uri, https) + (joined.Length == 0 ? "" : "/" + joined);
+        canonical = Origin(uri, https) + (joined.Length == 0 ? "" : "/" + joined.Replace("%", "%25").Replace("#", "%23").Replace("?", "%3F").Replace("@", "%40"));
         return true;
     }
 
@@ -138,8 +138,8 @@ public static class WebDavLocation
             return false;
         }
         url = baseUrl + "/" + EscapePath(relative);
-        error = "";
-        return !url.Contains('@');
+        error = url.Contains('@') ? "这个地址不正确。" : "";
+        return error.Length == 0;
     }
 
     /// <summary>PROPFIND 用的目录地址；结尾带 / 服务器才返回目录本身的直接孩子。</summary>
@@ -493,7 +493,7 @@ public static class WebDavLocation
     {
         var scheme = https ? "https" : "http";
         var host = uri.HostNameType == UriHostNameType.IPv6
-            ? "[" + uri.Host + "]"
+            ? "[" + uri.IdnHost + "]"
             : uri.HostNameType == UriHostNameType.Dns
                 ? uri.IdnHost.ToLowerInvariant()
                 : uri.Host;
@@ -548,16 +548,8 @@ public static class WebDavLocation
         {
             if (raw.Length == 0)
                 continue;
-            string decoded;
-            try
-            {
-                decoded = Uri.UnescapeDataString(raw.Replace("+", "%2B")).Trim();
-            }
-            catch (UriFormatException)
-            {
-                error = "路径不正确。";
-                return false;
-            }
+            // 进来的路径都已经解码过一次（地址由 Uri 解，列表和片单由各自解），这里不再解。
+            var decoded = raw.Trim();
             if (decoded.Length == 0 || decoded.Length > 255 || decoded == "." || decoded == ".."
                 || decoded.IndexOfAny(new[] { '/', '\\' }) >= 0 || HasBreak(decoded))
             {
