@@ -896,7 +896,7 @@ public sealed class TorrentPlaybackService : IDisposable
         if (_progressPump is not null) {
             return;
         }
-        _progressPump = new Timer(_ => {
+        var pump = new Timer(_ => {
             Slot[] list;
             lock (_gate) {
                 list = _slots.ToArray();
@@ -911,12 +911,15 @@ public sealed class TorrentPlaybackService : IDisposable
                 }
             }
         }, null, 200, 400);
+        // 两条磁力同时打开时只留一个计时器。
+        if (Interlocked.CompareExchange(ref _progressPump, pump, null) is not null) {
+            pump.Dispose();
+        }
     }
 
     private void StopProgressPump()
     {
-        var pump = _progressPump;
-        _progressPump = null;
+        var pump = Interlocked.Exchange(ref _progressPump, null);
         if (pump is null) {
             return;
         }

@@ -581,8 +581,8 @@ public partial class PlayerWindow : Window, IDropTarget
             nextIndex = 0;
         if (_shuffle && _playlist.Count > 1)
         {
-            nextIndex = Random.Shared.Next(_playlist.Count - 1);
-            if (nextIndex >= _currentIndex) nextIndex++;
+            nextIndex = Random.Shared.Next(_currentIndex < 0 ? _playlist.Count : _playlist.Count - 1);
+            if (_currentIndex >= 0 && nextIndex >= _currentIndex) nextIndex++;
         }
         _playerService.ClearABLoop();
         PlayFileAtIndex(nextIndex);
@@ -893,9 +893,10 @@ public partial class PlayerWindow : Window, IDropTarget
                 AddToPlaylist(file);
             }
 
-            if (_playlist.Count > 0)
+            var first = PlaylistRestore.IndexOf(_playlist, files[0]);
+            if (first >= 0)
             {
-                PlayFileAtIndex(0);
+                PlayFileAtIndex(first);
             }
         }
     }

@@ -162,6 +162,10 @@ public static class FriendShareClient
 			return new FriendMeetCall { Message = call.Message };
 		}
 		var meet = ReadMeetCall(call.Id);
+		if (!meet.Ok)
+		{
+			return meet;
+		}
 		meet = new FriendMeetCall
 		{
 			Ok = true, MeetId = meetId,
@@ -478,7 +482,7 @@ public static class FriendShareClient
 		}
 		try
 		{
-			var group = JsonSerializer.Deserialize<FriendGroupView>(call.Id, Json);
+			var group = JsonSerializer.Deserialize<FriendGroupView>(call.Body, Json);
 			return new FriendGroupPage { Ok = group != null, Group = group };
 		}
 		catch (JsonException)
@@ -628,6 +632,6 @@ public static class FriendShareClient
 		{
 			id = text;
 		}
-		return new FriendCall { Ok = ok, Message = message, Id = id, StatusCode = (int)response.StatusCode };
+		return new FriendCall { Ok = ok, Message = message, Id = id, Body = text, StatusCode = (int)response.StatusCode };
 	}
 }

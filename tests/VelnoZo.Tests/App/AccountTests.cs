@@ -41,7 +41,7 @@ public sealed class AccountTests
     public async Task DevicesListKeepsNamedRowsAndSaysSignInOn401()
     {
         using var service = new LoopbackService((request, _) => request.Headers["Authorization"] == "Bearer good"
-            ? (200, "{\"devices\":[{\"name\":\"客厅电脑\",\"platform\":\"windows\",\"online\":true,\"addresses\":[\"192.168.1.5\",\"8.8.8.8\"],\"port\":47651},{\"name\":\"\",\"platform\":\"ios\"}]}")
+            ? (200, "{\"devices\":[{\"name\":\"客厅电脑\",\"platform\":\"windows\",\"online\":true,\"addresses\":[\"192.168.1.5\",\"8.8.8.8\"],\"port\":47651},{\"name\":\"\",\"platform\":\"ios\",\"port\":null}]}")
             : (401, ""));
 
         var list = await AccountClient.DevicesAsync("good", service.Root);
@@ -49,6 +49,20 @@ public sealed class AccountTests
         Assert.Equal(("客厅电脑", true, 47651), (row.Name, row.Online, row.Port));
         Assert.Equal(["192.168.1.5"], row.Addresses);
         Assert.Equal("请先登录", (await AccountClient.DevicesAsync("bad", service.Root)).Message);
+    }
+
+    [Fact]
+    public void BotCommandsWithTextWhereANumberBelongsAreRefusedWithTheirError()
+    {
+        string Refusal(string json)
+        {
+            using var body = System.Text.Json.JsonDocument.Parse(json);
+            Assert.False(VelnoZo.Core.BotCommand.TryNormalize(body.RootElement, out _, out _, out var error));
+            return error;
+        }
+        Assert.Equal("缺少音量", Refusal("{\"action\":\"volume\",\"level\":\"50\"}"));
+        Assert.Equal("列表里没有这一条", Refusal("{\"action\":\"play\",\"playlistIndex\":\"2\"}"));
+        Assert.Equal("缺少时间", Refusal("{\"action\":\"seek\",\"seconds\":true}"));
     }
 
     [Fact]

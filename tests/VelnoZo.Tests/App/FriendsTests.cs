@@ -18,6 +18,7 @@ public sealed class FriendsTests
         {
             "/api/friends" => (200, "{\"friends\":[{\"userId\":\"" + Friend + "\",\"account\":\"b@example.com\",\"nickname\":\"小红\",\"online\":true,\"muted\":true}],\"incoming\":[{\"inviteId\":\"inv-1\",\"account\":\"c@example.com\"}]}"),
             "/api/friends/" + Friend + "/messages" => (200, "{\"id\":\"srv-1\"}"),
+            "/api/groups/g1" => (200, "{\"id\":\"g1\",\"groupId\":\"g1\",\"name\":\"一家人\",\"memberCount\":3}"),
             _ => (404, "{\"message\":\"没有这个\"}"),
         });
         var root = Directory.CreateTempSubdirectory("velnozo-chat-").FullName;
@@ -35,6 +36,20 @@ public sealed class FriendsTests
         var stored = Assert.Single(FriendChatStore.Load(Me, Friend, root));
         Assert.Equal(("srv-1", "一起看吗"), (stored.Id, stored.Body));
         Assert.Contains(service.Requests, request => request.StartsWith("POST /api/friends/" + Friend + "/messages {\"body\":", StringComparison.Ordinal));
+
+        // An older edit arriving late does not undo the newer one.
+        Assert.True(FriendChatStore.TryUpsert(Me, Friend, [FriendChatSend.MarkEdited(stored, "八点一起看", "2026-01-01T10:05:00Z")], root));
+        Assert.True(FriendChatStore.TryUpsert(Me, Friend, [FriendChatSend.MarkEdited(stored, "七点一起看", "2026-01-01T10:01:00Z")], root));
+        Assert.Equal("八点一起看", Assert.Single(FriendChatStore.Load(Me, Friend, root)).Body);
+
+        // While another program holds the file, nothing is written over the history.
+        using (File.Open(FriendChatStore.FilePath(Me, Friend, root), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.False(FriendChatStore.TryAppend(Me, Friend, FriendChatSend.Draft(Me, Friend, "还在吗"), root));
+        Assert.Equal("八点一起看", Assert.Single(FriendChatStore.Load(Me, Friend, root)).Body);
+
+        var group = await FriendShareClient.ReadGroupAsync("t", service.Root, "g1");
+        Assert.True(group.Ok, group.Message);
+        Assert.Equal(("一家人", 3), (group.Group!.Name, group.Group.MemberCount));
     }
 
     [Fact]

@@ -3,8 +3,11 @@ using VelnoZo.Data;
 
 namespace VelnoZo.Tests.App;
 
+[Collection("profile folder")]
 public sealed class PlaylistRulesTests
 {
+    static PlaylistRulesTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("velnozo-profile-").FullName);
+
     [Fact]
     public void RestoreKeepsSavedItemsFirstThenAdoptsLegacyPathsOnce()
     {
@@ -36,5 +39,26 @@ public sealed class PlaylistRulesTests
         Assert.Equal(@"C:\movies\24.mp4", settings.RecentFiles[1]);
         Assert.DoesNotContain(@"C:\movies\10.mp4", settings.RecentFiles);
         Assert.DoesNotContain(@"C:\movies\4.mp4", settings.RecentFiles);
+    }
+
+    [Fact]
+    public void SettingsThatReadWellAreKeptWhenTheirUpgradeCannotBeWritten()
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelnoZo");
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, "settings.json");
+        File.WriteAllText(path, "{\"ApiBaseUrl\":\"http://localhost:5038\",\"RecentFiles\":[\"C:\\\\movies\\\\a.mp4\"]}");
+        Directory.CreateDirectory(path + ".tmp"); // the upgrade's save cannot write its file
+        try
+        {
+            var settings = AppSettings.Load();
+            Assert.Equal([@"C:\movies\a.mp4"], settings.RecentFiles);
+            Assert.True(File.Exists(path));
+        }
+        finally
+        {
+            Directory.Delete(path + ".tmp");
+            File.Delete(path);
+        }
     }
 }

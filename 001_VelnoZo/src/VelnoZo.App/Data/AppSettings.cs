@@ -216,7 +216,12 @@ public class AppSettings
                 dirty = true;
             }
 
-            if (dirty) settings.Save();
+            // 写回失败（文件被占用、磁盘写不进）不算损坏：这次照读到的用，下次加载再迁移。
+            if (dirty)
+            {
+                try { settings.Save(); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            }
 
             return settings;
         }

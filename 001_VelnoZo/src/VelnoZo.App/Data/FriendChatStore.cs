@@ -25,8 +25,13 @@ public static class FriendChatStore
     public static string FilePath(string ownerKey, string peerUserId, string? root = null) =>
         Path.Combine(ResolveRoot(root), SafeSegment(ownerKey), SafeSegment(peerUserId) + ".json");
 
-    public static IReadOnlyList<FriendMessageView> Load(string ownerKey, string peerUserId, string? root = null)
+    public static IReadOnlyList<FriendMessageView> Load(string ownerKey, string peerUserId, string? root = null) =>
+        Load(ownerKey, peerUserId, root, out _);
+
+    // unreadable：文件在，这次却读不出来（被占用）。写的一方见了就不写，免得只剩新的几条、历史全丢。
+    public static IReadOnlyList<FriendMessageView> Load(string ownerKey, string peerUserId, string? root, out bool unreadable)
     {
+        unreadable = false;
         var path = FilePath(ownerKey, peerUserId, root);
         if (!IsUnderRoot(path, root) || !File.Exists(path)) return Array.Empty<FriendMessageView>();
         try
@@ -40,6 +45,7 @@ public static class FriendChatStore
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
+            unreadable = ex is not JsonException;
             return Array.Empty<FriendMessageView>();
         }
     }
@@ -49,7 +55,8 @@ public static class FriendChatStore
     {
         var incomingRows = Normalize(incoming);
         if (incomingRows.Count == 0) return IsUsable(ownerKey, peerUserId, root);
-        var rows = Load(ownerKey, peerUserId, root).ToDictionary(row => row.Id, StringComparer.Ordinal);
+        var rows = Load(ownerKey, peerUserId, root, out var unreadable).ToDictionary(row => row.Id, StringComparer.Ordinal);
+        if (unreadable) return false;
         foreach (var row in incomingRows)
         {
             rows.TryGetValue(row.Id, out var existing);
@@ -67,7 +74,8 @@ public static class FriendChatStore
     {
         var id = (messageId ?? "").Trim();
         if (id.Length == 0) return false;
-        var rows = Load(ownerKey, peerUserId, root).ToList();
+        var rows = Load(ownerKey, peerUserId, root, out var unreadable).ToList();
+        if (unreadable) return false;
         var index = rows.FindIndex(row => string.Equals(row.Id, id, StringComparison.Ordinal));
         if (index < 0) return false;
 
@@ -79,9 +87,10 @@ public static class FriendChatStore
     {
         var id = (messageId ?? "").Trim();
         if (id.Length == 0) return false;
-        var rows = Load(ownerKey, peerUserId, root)
+        var rows = Load(ownerKey, peerUserId, root, out var unreadable)
             .Where(row => !string.Equals(row.Id, id, StringComparison.Ordinal))
             .ToList();
+        if (unreadable) return false;
         return TryWrite(ownerKey, peerUserId, rows, root);
     }
 
@@ -91,11 +100,12 @@ public static class FriendChatStore
         if (replacement is null) return false;
         var from = (localId ?? "").Trim();
         var to = (replacement.Id ?? "").Trim();
-        var rows = Load(ownerKey, peerUserId, root)
+        var rows = Load(ownerKey, peerUserId, root, out var unreadable)
             .Where(row =>
                 !string.Equals(row.Id, from, StringComparison.Ordinal) &&
                 (to.Length == 0 || !string.Equals(row.Id, to, StringComparison.Ordinal)))
             .ToList();
+        if (unreadable) return false;
         rows.Add(FriendChatSend.MarkSent(replacement, replacement.Id));
         return TryWrite(ownerKey, peerUserId, rows, root);
     }

@@ -37,7 +37,7 @@ public partial class PlayerWindow : Window, GongSolutions.Wpf.DragDrop.IDropTarg
 
         int dup = Core.PlaylistRestore.IndexOf(_playlist, item.Source);
         if (dup >= 0) return dup;
-        if (!_isInitializing && _playlist.Count >= TrayFlashMs)
+        if (!_isInitializing && _playlist.Count >= Core.SyncMerge.MaxItems)
         {
             ShowPlaylistLimit();
             return -1;
@@ -74,7 +74,7 @@ public partial class PlayerWindow : Window, GongSolutions.Wpf.DragDrop.IDropTarg
             SaveSettings();
             return true;
         }
-        if (_playlist.Count >= TrayFlashMs) return false;
+        if (_playlist.Count >= Core.SyncMerge.MaxItems) return false;
         incoming.FromGrant = true;
         if (string.IsNullOrEmpty(incoming.ShareState)) incoming.ShareState = "active";
         incoming.UpdatedUtc = System.DateTimeOffset.UtcNow;

@@ -13,7 +13,7 @@ namespace VelnoZo.Views;
 // 窗口外壳：无边框深色外框、最大化/还原、标题栏按钮、托盘图标、启动时的更新检查。
 public partial class PlayerWindow
 {
-    // 托盘图标闪烁的间隔；播放列表的上限与它同值（云端同步一次最多 500 条）。
+    // 托盘图标闪烁的间隔。
     private const int TrayFlashMs = 500;
 
     private AppSettings? _settings;

@@ -30,6 +30,8 @@ public sealed class FriendCall
     public int StatusCode { get; init; }
     public string Message { get; init; } = "";
     public string Id { get; init; } = "";
+    // 回来的整段正文；Id 在正文带 id 时只是那个 id。
+    public string Body { get; init; } = "";
 }
 
 public sealed class FriendImageCall

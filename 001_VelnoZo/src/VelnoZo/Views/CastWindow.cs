@@ -167,13 +167,14 @@ internal sealed class CastWindow : DarkDialogWindow
     }
 
     // 本机文件起一个临时网页地址，电视才拉得到；链接则直接用。
-    string? MediaUrl()
+    string? MediaUrl(bool cast = false)
     {
         if (_offer.Kind == CastOfferKind.DirectUrl) return _offer.Url;
+        Action<string, bool> say = cast ? SetCastLine : SetLine;
         _host ??= LanFileHost.TryStart(_offer.LocalPath);
-        if (_host is null) { SetLine("这个文件已经不在。", true); return null; }
+        if (_host is null) { say("这个文件已经不在。", true); return null; }
         var url = _host.PublicUrl;
-        if (string.IsNullOrWhiteSpace(url)) { SetLine("这台设备没有局域网地址，电视访问不到。请连上同一个 Wi-Fi。", true); return null; }
+        if (string.IsNullOrWhiteSpace(url)) { say("这台设备没有局域网地址，电视访问不到。请连上同一个 Wi-Fi。", true); return null; }
         _localServed = true;
         return url;
     }
@@ -220,7 +221,7 @@ internal sealed class CastWindow : DarkDialogWindow
         _castPush.IsEnabled = false;
         try
         {
-            var url = MediaUrl();
+            var url = MediaUrl(cast: true);
             if (url is null) return;
             SetCastLine("正在投到 " + device.Name + "…", false);
             var line = await Task.Run(() => _cast.Push(device.Host, device.Port, url, DlnaProtocol.Mime(url), _offer.Title));

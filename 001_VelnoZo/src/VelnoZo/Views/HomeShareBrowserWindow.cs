@@ -249,6 +249,7 @@ namespace VelnoZo.Views
             {
                 if (!row.Smb!.TryTarget(out var root, out string? rootError))
                 {
+                    ClearFiles("");
                     DialogKit.Status(_shell.Status, rootError, true);
                     return;
                 }
@@ -263,6 +264,7 @@ namespace VelnoZo.Views
             }
             if (!row.Ftp!.TryEndpoint(out var endpoint, out string? endpointError))
             {
+                ClearFiles("");
                 DialogKit.Status(_shell.Status, endpointError, true);
                 return;
             }

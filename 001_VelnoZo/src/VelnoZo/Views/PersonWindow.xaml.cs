@@ -50,8 +50,8 @@ public sealed partial class PersonWindow : DarkDialogWindow
                 : await SafetyClient.BlockAsync(_token, _apiBaseUrl, _userId);
             if (r.Ok || r.Missing)
             {
-                StatusText.Text = blocked ? "已解除拉黑" : r.Missing ? "已在这台设备拉黑" : "已拉黑";
                 PaintBlock();
+                StatusText.Text = blocked ? "已解除拉黑" : r.Missing ? "已在这台设备拉黑" : "已拉黑";
                 _refresh?.Invoke();
                 return;
             }

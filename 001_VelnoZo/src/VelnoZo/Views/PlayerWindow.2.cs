@@ -228,6 +228,7 @@ setTimeout(function () {
                 await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, profile, envOptions);
             if (token != _youTubeToken || _closing)
             {
+                PlaybackStage.Children.Remove(view);
                 view.Dispose();
                 return;
             }
@@ -235,6 +236,7 @@ setTimeout(function () {
             await view.EnsureCoreWebView2Async(env);
             if (token != _youTubeToken || _closing || view.CoreWebView2 == null)
             {
+                PlaybackStage.Children.Remove(view);
                 view.Dispose();
                 return;
             }

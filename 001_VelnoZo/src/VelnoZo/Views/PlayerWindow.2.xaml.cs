@@ -402,7 +402,7 @@ public partial class PlayerWindow
             if (primary)
             {
                 if (!AddGrantedShare(copy))
-                    DarkNoticeWindow.Show(this, "通知", _playlist.Count >= TrayFlashMs ? "播放列表已满" : "没有放进片单", "知道了");
+                    DarkNoticeWindow.Show(this, "通知", _playlist.Count >= SyncMerge.MaxItems ? "播放列表已满" : "没有放进片单", "知道了");
                 return;
             }
             var reason = PlayGrantedShare(copy);

@@ -36,7 +36,7 @@ public partial class PlayerWindow
 		{
 			if (_flashTimer == null)
 			{
-				_flashTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+				_flashTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(TrayFlashMs) };
 				_flashTimer.Tick += (_, _) =>
 				{
 					if (_notifyIcon == null || _appIcon == null) return;
@@ -143,7 +143,7 @@ public partial class PlayerWindow
 		{
 			if (!string.IsNullOrEmpty(Environment.ProcessPath))
 			{
-				var file = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath);
+				using var file = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath);
 				if (file != null) return (Icon)file.Clone();
 			}
 		}

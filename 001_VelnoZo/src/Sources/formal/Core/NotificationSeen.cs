@@ -41,7 +41,7 @@ public static class NotificationSeen
 
         try
         {
-            var file = Read(path);
+            var file = Read(path, forSave: true);
             file.Accounts ??= new Dictionary<string, List<string>>(StringComparer.Ordinal);
             file.Accounts[owner] = new List<string>(keys ?? new List<string>());
 
@@ -60,7 +60,7 @@ public static class NotificationSeen
         }
     }
 
-    private static SeenFile Read(string? path)
+    private static SeenFile Read(string? path, bool forSave = false)
     {
         var source = string.IsNullOrWhiteSpace(path) ? FilePath : path;
         try
@@ -78,7 +78,8 @@ public static class NotificationSeen
             file.Accounts ??= new Dictionary<string, List<string>>(StringComparer.Ordinal);
             return file;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        // 存的时候读不出来就不写，免得把别的账号的记录冲掉。
+        catch (Exception ex) when (ex is JsonException || (!forSave && ex is IOException or UnauthorizedAccessException))
         {
             return new SeenFile();
         }

@@ -276,7 +276,7 @@ public static class AccountClient
                         }
                     }
                     var port = 0;
-                    if (item.TryGetProperty("port", out var portValue) && portValue.TryGetInt32(out var number))
+                    if (item.TryGetProperty("port", out var portValue) && portValue.ValueKind == JsonValueKind.Number && portValue.TryGetInt32(out var number))
                         port = number;
 
                     var stamp = FormatSingapore(utc);

@@ -60,7 +60,7 @@ namespace VelnoZo.Views
                 return "";
             }
 
-            var host = uri.HostNameType == UriHostNameType.IPv6 ? "[" + uri.Host + "]" : uri.Host;
+            var host = uri.HostNameType == UriHostNameType.IPv6 ? "[" + uri.IdnHost + "]" : uri.Host;
             return uri.Scheme.ToLowerInvariant() + "://" + host + ":" + uri.Port.ToString(CultureInfo.InvariantCulture);
         }
 

@@ -1,6 +1,7 @@
 using CoreStorage = VelnoZo.Core.StorageLocations;
 using PlaybackProxy = VelnoZo.Core.PlaybackProxy;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -119,7 +120,7 @@ namespace VelnoZo.Views
             chkAutoCheckUpdate.IsChecked = _settings.AutoCheckUpdate;
 
             // 匹配速度下拉框
-            string speedText = $"{_settings.DefaultPlaybackSpeed:0.0}x";
+            string speedText = _settings.DefaultPlaybackSpeed.ToString("0.0", CultureInfo.InvariantCulture) + "x";
             foreach (ComboBoxItem item in cmbDefaultSpeed.Items)
             {
                 if (item.Content.ToString() == speedText)
@@ -149,7 +150,7 @@ namespace VelnoZo.Views
             _settings.AutoCheckUpdate = chkAutoCheckUpdate.IsChecked == true;
 
             if (cmbDefaultSpeed.SelectedItem is ComboBoxItem speedItem &&
-                double.TryParse(speedItem.Content.ToString()!.Replace("x", ""), out double speed))
+                double.TryParse(speedItem.Content.ToString()!.Replace("x", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double speed))
             {
                 _settings.DefaultPlaybackSpeed = speed;
             }
