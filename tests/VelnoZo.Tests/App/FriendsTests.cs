@@ -134,4 +134,42 @@ public sealed class FriendsTests
         Assert.Equal(bytes, await File.ReadAllBytesAsync(saved.Path!));
         Assert.Equal("假期.mp4", Path.GetFileName(saved.Path));
     }
+
+    [Fact]
+    public async Task AFileSentOverUdpIsDoneOnBothSidesWhenTheFirstEndReplyIsLost()
+    {
+        const string meetId = "fedcba9876543210fedcba9876543210";
+        var pass = new string('5', 64);
+        var folder = Directory.CreateTempSubdirectory("velnozo-udp-").FullName;
+        var movie = Path.Combine(folder, "片段.mkv");
+        var bytes = new byte[50_000];
+        new Random(5).NextBytes(bytes);
+        await File.WriteAllBytesAsync(movie, bytes);
+
+        using var to = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var from = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var link = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var stop = new CancellationTokenSource();
+        // The network between them loses the receiver's first "saved" reply (0x08).
+        var forward = Task.Run(async () =>
+        {
+            var dropped = false;
+            while (!stop.IsCancellationRequested)
+            {
+                var packet = await link.ReceiveAsync(stop.Token);
+                var toSender = packet.RemoteEndPoint.Equals(to.Client.LocalEndPoint);
+                if (toSender && packet.Buffer[0] == 0x08 && !dropped) { dropped = true; continue; }
+                await link.SendAsync(packet.Buffer, (IPEndPoint)(toSender ? from : to).Client.LocalEndPoint!, stop.Token);
+            }
+        });
+        var received = FriendPipe.ReceiveUdpAsync(to, meetId, (id, proof, _) => Task.FromResult<byte[]?>(
+            proof == LanProtocol.FriendMeetProof(pass, id) ? LanProtocol.FriendMeetSeal(pass, id) : null), Path.Combine(folder, "inbox"), TimeSpan.FromSeconds(10), CancellationToken.None);
+        var sent = await FriendPipe.SendUdpAsync(from, (IPEndPoint)link.Client.LocalEndPoint!, pass, meetId, movie, "书房", TimeSpan.FromSeconds(5), CancellationToken.None);
+        var saved = await received.WaitAsync(TimeSpan.FromSeconds(30));
+        stop.Cancel();
+
+        Assert.True(sent.Ok, sent.Message);
+        Assert.True(saved.Ok, saved.Message);
+        Assert.Equal(bytes, await File.ReadAllBytesAsync(saved.Path!));
+    }
 }
