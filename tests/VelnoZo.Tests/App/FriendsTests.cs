@@ -151,7 +151,7 @@ public sealed class FriendsTests
         using var link = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         using var stop = new CancellationTokenSource();
         // The network between them loses the receiver's first "saved" reply (0x08).
-        var forward = Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             var dropped = false;
             while (!stop.IsCancellationRequested)
