@@ -837,6 +837,12 @@ public static class OnlineSubtitle
             return "";
         }
         var text = value.Trim();
+        // 查询串里的斜杠不算路径分隔；本机路径不会带问号。
+        var query = text.IndexOf('?');
+        if (query > 0)
+        {
+            text = text[..query];
+        }
         var last = Math.Max(text.LastIndexOf('/'), text.LastIndexOf('\\'));
         if (last >= 0 && last < text.Length - 1)
         {
