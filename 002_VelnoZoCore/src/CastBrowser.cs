@@ -24,7 +24,7 @@ public static class CastBrowser
             else foreach (var nic in nics) TryAdd(sockets, nic);
             if (sockets.Count == 0) TryAdd(sockets, IPAddress.Any);
             var query = CastDiscovery.Query();
-            var dest = new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353);
+            var dest = new IPEndPoint(IPAddress.Parse(CastDiscovery.MulticastAddress), CastDiscovery.MulticastPort);
             // 每张卡各发一遍，前后各一次。
             await SendAllAsync(sockets, query, dest, window.Token).ConfigureAwait(false);
             try { await Task.Delay(200, window.Token).ConfigureAwait(false); } catch (OperationCanceledException) { }
@@ -46,7 +46,7 @@ public static class CastBrowser
     private static void TryAdd(List<UdpClient> sockets, IPAddress nic)
     {
         // 优先绑 5353（规范要求从这个口回）；被占就退到随机端口，至少还能发问题。
-        var bound = TryOpen(nic, 5353);
+        var bound = TryOpen(nic, CastDiscovery.MulticastPort);
         if (bound != null)
         {
             sockets.Add(bound);
@@ -66,10 +66,10 @@ public static class CastBrowser
             try { udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ExclusiveAddressUse, false); }
             catch (SocketException) { }
             try { udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.AddSourceMembership, true); }
-            catch (Exception error) when (error is SocketException or ArgumentException or PlatformNotSupportedException or System.ObjectDisposedException) { }
+            catch (Exception error) when (error is SocketException or ArgumentException or PlatformNotSupportedException or ObjectDisposedException) { }
             udp.Client.Bind(new IPEndPoint(nic, port));
             udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 255);
-            var group = IPAddress.Parse("224.0.0.251");
+            var group = IPAddress.Parse(CastDiscovery.MulticastAddress);
             try
             {
                 if (nic.Equals(IPAddress.Any)) udp.JoinMulticastGroup(group);

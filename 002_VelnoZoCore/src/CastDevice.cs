@@ -4,6 +4,6 @@ public sealed class CastDevice
 {
     public string Name { get; init; } = "Chromecast";
     public string Host { get; init; } = "";
-    public int Port { get; init; } = 8009;
+    public int Port { get; init; } = CastWire.DefaultPort;
     public override string ToString() => string.IsNullOrWhiteSpace(Name) ? "Chromecast" : Name;
 }

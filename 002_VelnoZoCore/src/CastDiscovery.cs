@@ -78,7 +78,7 @@ public sealed class CastRoster
             {
                 if (!TryHost(slot, out var host))
                     continue;
-                var port = slot.Port is > 0 and <= 65535 ? slot.Port : 8009;
+                var port = slot.Port is > 0 and <= 65535 ? slot.Port : CastWire.DefaultPort;
                 var uniqueKey = host + ":" + port.ToString(CultureInfo.InvariantCulture);
                 if (!seen.Add(uniqueKey))
                     continue;

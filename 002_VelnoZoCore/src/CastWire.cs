@@ -41,10 +41,10 @@ public sealed class CastWire : IDisposable
         _closed = false;
         var resolvedPort = port is > 0 and <= 65535 ? port : DefaultPort;
         if (!Connect(host, resolvedPort, generation))
-            return Fail("投到 Chromecast 失败了。请确认电视开着，并且在同一个网。", generation);
+            return Fail(CastOffer.CastFailed, generation);
         var current = _stream;
         if (current is null)
-            return Fail("投到 Chromecast 失败了。请确认电视开着，并且在同一个网。", generation);
+            return Fail(CastOffer.CastFailed, generation);
         var worker = new Thread(() => ReadLoop(current, generation))
         {
             IsBackground = true,
@@ -61,9 +61,9 @@ public sealed class CastWire : IDisposable
             generation,
             text => text.Contains(AppId, StringComparison.Ordinal) && text.Contains("transportId", StringComparison.Ordinal),
             8000);
-        if (launchJson is null) return Fail("投到 Chromecast 失败了。请确认电视开着，并且在同一个网。", generation);
+        if (launchJson is null) return Fail(CastOffer.CastFailed, generation);
         var transport = TransportId(launchJson);
-        if (string.IsNullOrEmpty(transport)) return Fail("投到 Chromecast 失败了。请确认电视开着，并且在同一个网。", generation);
+        if (string.IsNullOrEmpty(transport)) return Fail(CastOffer.CastFailed, generation);
         _transportId = transport;
         Send(generation, "sender-0", transport, ConnectionNamespace, """{"type":"CONNECT","origin":{}}""");
         Send(generation, "sender-0", transport, MediaNamespace, LoadJson(NextId(), url, mime, title));
@@ -72,15 +72,15 @@ public sealed class CastWire : IDisposable
             text => text.Contains("MEDIA_STATUS", StringComparison.Ordinal) || text.Contains("LOAD_FAILED", StringComparison.Ordinal),
             8000);
         if (loadJson is null || loadJson.Contains("LOAD_FAILED", StringComparison.Ordinal))
-            return Fail("投到 Chromecast 失败了。请确认电视开着，并且在同一个网。", generation);
+            return Fail(CastOffer.CastFailed, generation);
         _mediaSessionId = MediaSessionId(loadJson);
-        return "已经投到 Chromecast。";
+        return CastOffer.CastOk;
     }
 
     public string Pause()
     {
         if (_transportId.Length == 0 || _mediaSessionId <= 0)
-            return "还没连上 Chromecast。";
+            return CastOffer.CastNotConnected;
         Send(
             _generation,
             "sender-0",
@@ -93,7 +93,7 @@ public sealed class CastWire : IDisposable
     public string StopPlayback()
     {
         if (_transportId.Length == 0)
-            return "还没连上 Chromecast。";
+            return CastOffer.CastNotConnected;
         var session = _mediaSessionId > 0 ? _mediaSessionId : 1;
         Send(
             _generation,

@@ -20,7 +20,7 @@ public static class DlnaProtocol
             $"M-SEARCH * HTTP/1.1\r\nHOST: {MulticastAddress}:{MulticastPort.ToString(CultureInfo.InvariantCulture)}\r\n"
             + "MAN: \"ssdp:discover\"\r\n"
             + $"MX: {mx.ToString(CultureInfo.InvariantCulture)}\r\n"
-            + "ST: urn:schemas-upnp-org:device:MediaRenderer:1\r\n\r\n";
+            + "ST: " + MediaRenderer + "\r\n\r\n";
     }
 
     /// <summary>True when the SSDP text is a MediaRenderer notify/search reply with a LOCATION.</summary>
@@ -84,7 +84,7 @@ public static class DlnaProtocol
         "<?xml version=\"1.0\" encoding=\"utf-8\"?>"
         + "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" "
         + "s:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\">"
-        + "<s:Body><u:" + action + " xmlns:u=\"urn:schemas-upnp-org:service:AVTransport:1\">"
+        + "<s:Body><u:" + action + " xmlns:u=\"" + AvTransport + "\">"
         + inner + "</u:" + action + "></s:Body></s:Envelope>";
 
     public static string SetUri(string uri, string title, string mime)
@@ -113,7 +113,7 @@ public static class DlnaProtocol
     public static string Stop() => Soap("Stop", "<InstanceID>0</InstanceID>");
 
     public static string SoapAction(string action) =>
-        "\"urn:schemas-upnp-org:service:AVTransport:1#" + action + "\"";
+        "\"" + AvTransport + "#" + action + "\"";
 
     public static string Mime(string nameOrUrl)
     {
@@ -147,12 +147,12 @@ public static class DlnaProtocol
 
     public static string Explain(int status, string? body)
     {
-        if (status == 0) return "连不上这台电视。请确认它开着、支持 DLNA，并且和这台设备在同一个网。";
+        if (status == 0) return CastOffer.Unreachable;
         var fault = FaultText(body);
         if (fault.Contains("701", StringComparison.Ordinal)
             || fault.Contains("Transition", StringComparison.OrdinalIgnoreCase))
-            return "这台电视没有暂停。";
-        if (fault.Length == 0) return "投过去失败了。请确认电视开着、支持 DLNA，并且和这台设备在同一个网。";
+            return CastOffer.NoPause;
+        if (fault.Length == 0) return CastOffer.PushFailed;
         if (fault.Length > 60) fault = fault[..60];
         return "电视拒绝了这次投屏（" + fault + "）。请确认它开着、支持 DLNA，并且在同一个网。";
     }
@@ -220,11 +220,10 @@ public static class DlnaProtocol
     private static string FaultText(string? body)
     {
         if (string.IsNullOrWhiteSpace(body)) return "";
-        var xml = body;
-        var description = Between(xml, "errorDescription");
+        var description = Between(body, "errorDescription");
         if (description.Length > 0) return description.Trim();
-        var code = Between(xml, "errorCode");
-        var fault = Between(xml, "faultstring");
+        var code = Between(body, "errorCode");
+        var fault = Between(body, "faultstring");
         if (code.Length > 0 && fault.Length > 0) return (code + " " + fault).Trim();
         return fault.Trim();
     }

@@ -40,7 +40,7 @@ public static class DlnaTransport
     public static Task<DlnaCall> PostAsync(Uri control, string action, string envelope, CancellationToken cancellation, bool allowLoopback = false)
     {
         if (control is null || !DlnaProtocol.IsControlHost(control.Host, allowLoopback))
-            return Task.FromResult(Fail(0, "连不上这台电视。请确认它开着、支持 DLNA，并且和这台设备在同一个网。"));
+            return Task.FromResult(Fail(0, CastOffer.Unreachable));
         return SendAsync(control, action, envelope, cancellation);
     }
 
@@ -70,7 +70,7 @@ public static class DlnaTransport
                                          or TaskCanceledException
                                          or IOException)
         {
-            return Fail(0, "连不上这台电视。请确认它开着、支持 DLNA，并且和这台设备在同一个网。");
+            return Fail(0, CastOffer.Unreachable);
         }
     }
 

@@ -15,7 +15,7 @@ public static class FriendChatImage
         {
             "image" or "picture" or "photo" => KindImage,
             "voice" or "audio" => FriendChatVoice.KindVoice,
-            "sticker" => "sticker",
+            "sticker" => FriendChatSticker.KindSticker,
             _ => KindText,
         };
     }

@@ -348,7 +348,7 @@ public static class FriendChatSend
             Body = body ?? "",
             CreatedUtc = when.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
             SendState = Sending,
-            Kind = "text",
+            Kind = FriendChatImage.KindText,
             GroupId = (groupId ?? "").Trim()
         };
     }
@@ -357,7 +357,7 @@ public static class FriendChatSend
     public static FriendMessageView DraftImage(string fromUserId, string toUserId, string localPath, DateTimeOffset? at = null, string? groupId = null)
     {
         var draft = Draft(fromUserId, toUserId, "", at, groupId);
-        draft.Kind = "image";
+        draft.Kind = FriendChatImage.KindImage;
         draft.LocalPath = (localPath ?? "").Trim();
         return draft;
     }
@@ -366,7 +366,7 @@ public static class FriendChatSend
         int seconds, DateTimeOffset? at = null, string? groupId = null)
     {
         var draft = Draft(fromUserId, toUserId, "", at, groupId);
-        draft.Kind = "voice";
+        draft.Kind = FriendChatVoice.KindVoice;
         draft.LocalPath = (localPath ?? "").Trim();
         draft.DurationSeconds = seconds > 0 ? seconds : 0;
         return draft;
@@ -376,7 +376,7 @@ public static class FriendChatSend
     {
         FriendChatSticker.CheckId(stickerId, out var id);
         var draft = Draft(fromUserId, toUserId, id, at, groupId);
-        draft.Kind = "sticker";
+        draft.Kind = FriendChatSticker.KindSticker;
         return draft;
     }
 

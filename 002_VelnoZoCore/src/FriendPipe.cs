@@ -277,7 +277,7 @@ public static class FriendPipe
 
         var proof = LanProtocol.FriendMeetProof(pass, meetId);
         var key = LanProtocol.FriendMeetSeal(pass, meetId);
-        if (proof.Length != 64 || key.Length != UdpWindow)
+        if (proof.Length != 64 || key.Length != HMACSHA256.HashSizeInBytes)
         {
             return new LanSendResult { Message = "配对没有通过" };
         }
@@ -350,7 +350,7 @@ public static class FriendPipe
         }
 
         var key = await admit(fields[1], fields[2].ToLowerInvariant(), cancellation);
-        if (key is null || key.Length != UdpWindow)
+        if (key is null || key.Length != HMACSHA256.HashSizeInBytes)
         {
             await WriteAscii(stream, "NO\n", cancellation);
             return Fail("配对没有通过");
@@ -440,22 +440,22 @@ public static class FriendPipe
             return new LanSendResult { Message = ready.Message };
         }
 
-        var salt = LanProtocol.FriendMeetProof(pass, meetId);
+        var proof = LanProtocol.FriendMeetProof(pass, meetId);
         var key = LanProtocol.FriendMeetSeal(pass, meetId);
         var id = meetId.Trim().ToLowerInvariant();
-        if (salt.Length != 64 || key.Length != UdpWindow || !LanProtocol.IsMeetId(id))
+        if (proof.Length != 64 || key.Length != HMACSHA256.HashSizeInBytes || !LanProtocol.IsMeetId(id))
         {
             return new LanSendResult { Message = "配对没有通过" };
         }
 
         var hello = Packet(0x01, Encoding.ASCII.GetBytes(id));
-        var hola = Packet(0x02, Encoding.ASCII.GetBytes(id + salt));
+        var helloProof = Packet(0x02, Encoding.ASCII.GetBytes(id + proof));
         var helloUntil = DateTimeOffset.UtcNow.Add(helloWait);
         var accepted = false;
         while (DateTimeOffset.UtcNow < helloUntil && !accepted)
         {
             await client.SendAsync(hello, remote, cancellation);
-            await client.SendAsync(hola, remote, cancellation);
+            await client.SendAsync(helloProof, remote, cancellation);
             var round = DateTimeOffset.UtcNow.AddMilliseconds(200);
             while (DateTimeOffset.UtcNow < round && !accepted)
             {
@@ -656,14 +656,14 @@ public static class FriendPipe
             }
 
             var requestedId = Encoding.ASCII.GetString(packet, 1, 32);
-            var salt = Encoding.ASCII.GetString(packet, 33, 64).ToLowerInvariant();
+            var proof = Encoding.ASCII.GetString(packet, 33, 64).ToLowerInvariant();
             if (!string.Equals(requestedId, id, StringComparison.Ordinal))
             {
                 continue;
             }
 
-            var candidateKey = await admit(requestedId, salt, cancellation);
-            if (candidateKey is null || candidateKey.Length != UdpWindow)
+            var candidateKey = await admit(requestedId, proof, cancellation);
+            if (candidateKey is null || candidateKey.Length != HMACSHA256.HashSizeInBytes)
             {
                 await client.SendAsync(Packet(0x04, Array.Empty<byte>()), from, cancellation);
                 return Fail("配对没有通过");
@@ -798,7 +798,7 @@ public static class FriendPipe
             return new LanSendResult { Message = "读不到文件大小，没有发送" };
         }
 
-        if (length > 34359738368L)
+        if (length > LanTransfer.MaxBytes)
         {
             return new LanSendResult { Message = "文件太大" };
         }
@@ -945,9 +945,9 @@ public static class FriendPipe
                             return Fail("没有发出去");
                         }
 
-                        if (length <= 0 || length > 34359738368L)
+                        if (length <= 0 || length > LanTransfer.MaxBytes)
                         {
-                            return Fail(length > 34359738368L ? "文件太大" : "读不到文件大小，没有发送");
+                            return Fail(length > LanTransfer.MaxBytes ? "文件太大" : "读不到文件大小，没有发送");
                         }
 
                         try
@@ -1084,14 +1084,14 @@ public static class FriendPipe
 
             while (_pending.Length - _pending.Position == 0 && _produced < _length && !_ended)
             {
-                var headerOfParts = await ReadExact(_inner, 4, cancellationToken);
-                if (headerOfParts is null)
+                var lengthPrefix = await ReadExact(_inner, 4, cancellationToken);
+                if (lengthPrefix is null)
                 {
                     Failed = true;
                     return 0;
                 }
 
-                var chunk = BinaryPrimitives.ReadInt32BigEndian(headerOfParts);
+                var chunk = BinaryPrimitives.ReadInt32BigEndian(lengthPrefix);
                 if (chunk == 0)
                 {
                     _ended = true;

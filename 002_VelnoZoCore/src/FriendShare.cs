@@ -426,7 +426,7 @@ public sealed class FriendDirectory
 
     public List<FriendGroupView> Groups { get; set; } = [];
 
-    public int Limit { get; set; } = 50;
+    public int Limit { get; set; } = FriendShare.MaxFriends;
 }
 
 public sealed class ShareGrantView

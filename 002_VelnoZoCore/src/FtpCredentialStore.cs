@@ -50,9 +50,9 @@ public sealed class FtpCredentialStore
         }
 
         var json = JsonSerializer.Serialize(new Payload { Username = user, Password = pass });
-        var sealedAn = _protector.Protect(json);
+        var protectedText = _protector.Protect(json);
         var index = _entries.FindIndex(item => item.Id == siteId);
-        var entry = new Entry { Id = siteId, Protected = sealedAn };
+        var entry = new Entry { Id = siteId, Protected = protectedText };
         if (index >= 0)
         {
             _entries[index] = entry;

@@ -72,8 +72,8 @@ public static class HomeShareLocation
         return protocol switch
         {
             HomeShareProtocol.WebDav => ssl ? 443 : 80,
-            HomeShareProtocol.Ftp => 21,
-            HomeShareProtocol.Sftp => 22,
+            HomeShareProtocol.Ftp => FtpLocation.FtpPort,
+            HomeShareProtocol.Sftp => FtpLocation.SftpPort,
             _ => 445,
         };
     }
@@ -100,7 +100,7 @@ public static class HomeShareLocation
             error = LocalPath;
             return false;
         }
-        if (!SmbLocation.TrySecret(username, password, out string um, out string pw, out error))
+        if (!SmbLocation.TrySecret(username, password, out string user, out string pass, out error))
             return false;
 
         text = NormalizeSlashes(text);
@@ -108,13 +108,13 @@ public static class HomeShareLocation
             text = RewriteWebDavScheme(text);
 
         if (HasFtpScheme(text))
-            return TryFtp(text, um, pw, out draft, out error);
+            return TryFtp(text, user, pass, out draft, out error);
         if (HasHttpScheme(text))
-            return TryWebDav(text, um, pw, out draft, out error);
+            return TryWebDav(text, user, pass, out draft, out error);
         if (HasSmbScheme(text) || SmbLocation.IsUnc(text))
-            return TrySmb(text, um, pw, out draft, out error);
+            return TrySmb(text, user, pass, out draft, out error);
         if (LooksLikeBareShare(text))
-            return TrySmb("\\\\" + text.Replace('/', '\\').TrimStart('\\'), um, pw, out draft, out error);
+            return TrySmb("\\\\" + text.Replace('/', '\\').TrimStart('\\'), user, pass, out draft, out error);
 
         error = HasScheme(text) ? UnknownAddress : NeedShare;
         return false;
@@ -168,35 +168,35 @@ public static class HomeShareLocation
     {
         fields = null;
         error = "";
-        string text2 = (text ?? "").Trim();
-        text2 = NormalizeSlashes(text2);
-        if (text2.Length == 0 || !LooksLikeAddress(text2))
+        string pasted = (text ?? "").Trim();
+        pasted = NormalizeSlashes(pasted);
+        if (pasted.Length == 0 || !LooksLikeAddress(pasted))
             return false;
 
-        if (HasWebDavScheme(text2))
-            text2 = RewriteWebDavScheme(text2);
+        if (HasWebDavScheme(pasted))
+            pasted = RewriteWebDavScheme(pasted);
 
-        if (HasFtpScheme(text2))
+        if (HasFtpScheme(pasted))
         {
-            if (!FtpLocation.TryParseUrl(text2, out FtpParsedInput ftp0, out error))
+            if (!FtpLocation.TryParseUrl(pasted, out FtpParsedInput ftp, out error))
                 return false;
-            FtpEndpoint ep = ftp0.Endpoint;
+            FtpEndpoint ep = ftp.Endpoint;
             string rest = ep.StartPath == "/" ? "" : ep.StartPath.Trim('/');
             fields = new HomeShareFields
             {
                 Protocol = ep.Protocol == FtpProtocol.Sftp ? HomeShareProtocol.Sftp : HomeShareProtocol.Ftp,
                 HostPath = JoinHostPath(ep.Host, rest, '/'),
                 Port = ep.Port.ToString(CultureInfo.InvariantCulture),
-                Username = ftp0.Username,
-                Password = ftp0.Password,
+                Username = ftp.Username,
+                Password = ftp.Password,
                 Ssl = ep.Ftps,
             };
             return true;
         }
 
-        if (HasHttpScheme(text2))
+        if (HasHttpScheme(pasted))
         {
-            if (!TrySplitHttp(text2, out string cleaned, out string um, out string pw, out error))
+            if (!TrySplitHttp(pasted, out string cleaned, out string user, out string pass, out error))
                 return false;
             if (!Uri.TryCreate(cleaned, UriKind.Absolute, out Uri? uri))
             {
@@ -211,16 +211,16 @@ public static class HomeShareLocation
                 Protocol = HomeShareProtocol.WebDav,
                 HostPath = JoinHostPath(DisplayHost(uri), rest, '/'),
                 Port = port.ToString(CultureInfo.InvariantCulture),
-                Username = um,
-                Password = pw,
+                Username = user,
+                Password = pass,
                 Ssl = https,
             };
             return true;
         }
 
-        if (HasSmbScheme(text2) || SmbLocation.IsUnc(text2))
+        if (HasSmbScheme(pasted) || SmbLocation.IsUnc(pasted))
         {
-            if (!SmbLocation.TryParse(text2, out SmbParsedInput parsed, out error))
+            if (!SmbLocation.TryParse(pasted, out SmbParsedInput parsed, out error))
             {
                 if (error is "请写成 \\\\电脑\\共享。" or "请写上共享名。")
                     error = NeedShare;
@@ -309,7 +309,7 @@ public static class HomeShareLocation
         else
             sb.Append("ftp://");
         sb.Append(host);
-        int standard = protocol == FtpProtocol.Sftp ? 22 : ftps ? 990 : 21;
+        int standard = protocol == FtpProtocol.Sftp ? FtpLocation.SftpPort : ftps ? FtpLocation.FtpsImplicitPort : FtpLocation.FtpPort;
         if (port != standard)
         {
             sb.Append(':');
@@ -391,7 +391,7 @@ public static class HomeShareLocation
                 else
                     sb.Append("ftp://");
                 sb.Append(host);
-                int standard = sftp ? 22 : tls ? 990 : 21;
+                int standard = sftp ? FtpLocation.SftpPort : tls ? FtpLocation.FtpsImplicitPort : FtpLocation.FtpPort;
                 if (portNumber != standard)
                 {
                     sb.Append(':');
@@ -566,9 +566,9 @@ public static class HomeShareLocation
             result = CloneSecret(draft, user, pass);
             return true;
         }
-        if (!SmbLocation.TrySecret(draft.Username, draft.Password, out string umOnly, out string pwOnly, out error))
+        if (!SmbLocation.TrySecret(draft.Username, draft.Password, out string smbUser, out string smbPass, out error))
             return false;
-        result = CloneSecret(draft, umOnly, pwOnly);
+        result = CloneSecret(draft, smbUser, smbPass);
         return true;
     }
 

@@ -31,8 +31,8 @@ public static class LanFileKeys
             }
             sb.Append(c);
         }
-        string f = sb.ToString();
-        return LanProtocol.SafeId(f) ? f : "";
+        string stripped = sb.ToString();
+        return LanProtocol.SafeId(stripped) ? stripped : "";
     }
 
     public static string PathKey(string? source)

@@ -25,7 +25,7 @@ public sealed partial class LanShareServer : IDisposable
     private string _code;
     private DateTimeOffset _codeUntil;
     private volatile bool _paused;
-    private TcpListener? _stream;
+    private TcpListener? _listener;
     private UdpClient? _discovery;
     private int _port;
     private int _discoveryPort;
@@ -121,9 +121,9 @@ public sealed partial class LanShareServer : IDisposable
     /// <summary>Bind the stream and start answering discovery.</summary>
     public void Start(int streamPort = 47651, int discoveryPort = 47650)
     {
-        _stream = new TcpListener(IPAddress.Any, streamPort);
-        _stream.Start();
-        _port = ((IPEndPoint)_stream.LocalEndpoint).Port;
+        _listener = new TcpListener(IPAddress.Any, streamPort);
+        _listener.Start();
+        _port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _ = Task.Run(AcceptLoop);
 
         try
@@ -142,17 +142,17 @@ public sealed partial class LanShareServer : IDisposable
     public void Dispose()
     {
         _cancel.Cancel();
-        try { _stream?.Stop(); } catch { /* closing */ }
+        try { _listener?.Stop(); } catch { /* closing */ }
         try { _discovery?.Dispose(); } catch { /* closing */ }
     }
 
     private async Task AcceptLoop()
     {
-        if (_stream is null) return;
+        if (_listener is null) return;
         while (!_cancel.IsCancellationRequested)
         {
             TcpClient client;
-            try { client = await _stream.AcceptTcpClientAsync(_cancel.Token); }
+            try { client = await _listener.AcceptTcpClientAsync(_cancel.Token); }
             catch { return; }
             _ = Task.Run(() => Serve(client));
         }
@@ -364,7 +364,7 @@ public sealed partial class LanShareServer : IDisposable
         var declared = ReadHeader(header, "Content-Length");
         if (!long.TryParse(declared, NumberStyles.None, CultureInfo.InvariantCulture, out var length) || length <= 0)
         { await WriteStatus(stream, 400, "读不到文件大小，没有发送"); return; }
-        if (length > 32L * 1024 * 1024 * 1024) { await WriteStatus(stream, 413, "文件太大"); return; }
+        if (length > LanTransfer.MaxBytes) { await WriteStatus(stream, 413, "文件太大"); return; }
 
         // A long send should not die at the generic request timeout.
         stream.ReadTimeout = Timeout.Infinite;
@@ -419,7 +419,7 @@ public sealed partial class LanShareServer : IDisposable
         var declared = ReadHeader(header, "Content-Length");
         if (!long.TryParse(declared, NumberStyles.None, CultureInfo.InvariantCulture, out var length) || length <= 0)
         { SetLine("读不到文件大小，没有发送"); await WriteStatus(stream, 400, "读不到文件大小，没有发送"); return; }
-        if (length > 32L * 1024 * 1024 * 1024 + 1024 * 1024)
+        if (length > LanTransfer.MaxBytes + 1024 * 1024)
         { SetLine("文件太大"); await WriteStatus(stream, 413, "文件太大"); return; }
 
         stream.ReadTimeout = Timeout.Infinite;

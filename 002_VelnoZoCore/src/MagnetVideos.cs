@@ -34,7 +34,7 @@ public static class MagnetVideos
     /// <summary>Shown when a magnet has no playable video among its files.</summary>
     public const string NoVideoMessage = "这个磁力里没有能播的影片。";
 
-    /// <summary>Video extensions accepted for playback. Norn's file list can be the
+    /// <summary>Video extensions accepted for playback. MonoTorrent's file list can be the
     /// whole torrent (e.g. .exe + .mp4), so we pick by extension, not only the
     /// engine's default index.</summary>
     static readonly HashSet<string> Extensions =
@@ -103,7 +103,7 @@ public static class MagnetVideos
     }
 
     /// <summary>
-    /// Build the choosable list from Norn's reported files. Only entries with a
+    /// Build the choosable list from MonoTorrent's reported files. Only entries with a
     /// supported video extension; ignores zero length. Order preserved.
     /// </summary>
     public static IReadOnlyList<MagnetVideoRow> Collect(IReadOnlyList<(int Index, string Path, long Length)> files)
@@ -150,7 +150,7 @@ public static class MagnetVideos
         return -1;
     }
 
-    /// <summary>True when Norn refused add/load because a manager already exists (stale handle).</summary>
+    /// <summary>True when MonoTorrent refused add/load because a manager already exists (stale handle).</summary>
     public static bool IsStaleManager(string message)
     {
         return !string.IsNullOrEmpty(message)
@@ -160,7 +160,7 @@ public static class MagnetVideos
     }
 
     /// <summary>
-    /// True for loopback HTTP URLs (Fenverel's embedded Norn stream). History must
+    /// True for loopback HTTP URLs (Fenverel's embedded MonoTorrent stream). History must
     /// not save these: they disappear when the app restarts or recreates the engine.
     /// </summary>
     public static bool IsLoopbackPlayUrl(string url)
@@ -232,7 +232,7 @@ public static class MagnetVideos
 
     /// <summary>
     /// Use a file on disk for playback only when every file is present
-    /// (Norn's <c>have == size</c>) and the path still exists.
+    /// (MonoTorrent's <c>have == size</c>) and the path still exists.
     /// </summary>
     public static bool UseLocalFile(bool allPiecesPresent, string fullPath)
     {

@@ -286,15 +286,15 @@ public static class OnlineSubtitle
     {
         var format = FormatOf(fileName) ?? "srt";
         var display = FileName(Path.GetFileNameWithoutExtension(FileName(fileName)));
-        var display2 = new StringBuilder();
+        var kept = new StringBuilder();
         foreach (var c in display)
         {
             if (char.IsLetterOrDigit(c) || c is ' ' or '-' or '.' or '_' || c > 127)
             {
-                display2.Append(c);
+                kept.Append(c);
             }
         }
-        var readable = display2.ToString().Trim();
+        var readable = kept.ToString().Trim();
         if (readable.Length == 0)
         {
             readable = "subtitle";
@@ -334,7 +334,7 @@ public static class OnlineSubtitle
                 items = Array.Empty<OnlineSubtitleHit>();
                 return true;
             }
-            var items2 = new List<OnlineSubtitleHit>();
+            var hits = new List<OnlineSubtitleHit>();
             foreach (var item in array.EnumerateArray())
             {
                 if (item.ValueKind != JsonValueKind.Object || !TryReadId(item, "fileId", out var id))
@@ -354,7 +354,7 @@ public static class OnlineSubtitle
                 }
                 var hashMatch = item.TryGetProperty("hashMatch", out var matchElement)
                     && matchElement.ValueKind == JsonValueKind.True;
-                items2.Add(new OnlineSubtitleHit(
+                hits.Add(new OnlineSubtitleHit(
                     id,
                     ReadString(item, "language"),
                     ReadString(item, "title"),
@@ -365,7 +365,7 @@ public static class OnlineSubtitle
                     format,
                     hashMatch));
             }
-            items = items2;
+            items = hits;
             return true;
         }
         catch (JsonException)
