@@ -139,14 +139,14 @@ public static class MediaSourceParser
             return ParseResult.Fail("电驴链接不能播放。");
         }
 
-        if (FtpLocation.TryParsePlayUri(work, out FtpPlayRef sharedRef))
+        if (FtpLocation.TryParsePlayUri(work, out FtpPlayRef playRef))
         {
-            string variant = FtpLocation.ToPlayUri(sharedRef.Protocol, sharedRef.Id, sharedRef.Path);
+            string playUri = FtpLocation.ToPlayUri(playRef.Protocol, playRef.Id, playRef.Path);
             return ParseResult.Success(new MediaItem
             {
                 Kind = PlaybackSourceKind.RemoteFile,
-                Source = variant,
-                DisplayName = FtpLocation.FileName(sharedRef.Path),
+                Source = playUri,
+                DisplayName = FtpLocation.FileName(playRef.Path),
                 AllowsStreamRecord = false,
             });
         }
@@ -652,13 +652,13 @@ public static class MediaSourceParser
 
         // Prefer BTIH hash for the fallback label, else the last segment of btmh.
         int colon = xt.LastIndexOf(':');
-        string short_ = colon >= 0 ? xt.Substring(colon + 1) : xt;
-        if (short_.Length > 6)
+        string hashPrefix = colon >= 0 ? xt.Substring(colon + 1) : xt;
+        if (hashPrefix.Length > 6)
         {
-            short_ = short_.Substring(0, 6);
+            hashPrefix = hashPrefix.Substring(0, 6);
         }
 
-        return "磁力 " + short_;
+        return "磁力 " + hashPrefix;
     }
 
     private static bool StartsWithScheme(string value, string scheme)

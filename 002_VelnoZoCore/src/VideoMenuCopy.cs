@@ -38,7 +38,7 @@ public static class VideoMenuCopy
     public static readonly string[] TopLevel =
     [
         OpenFile, PasteLink, OpenFolder, HomeShare,
-        FullScreen, Picture, Order, Audio, Screenshot, "投屏...", More
+        FullScreen, Picture, Order, Audio, Screenshot, CastOffer.MenuOpen, More
     ];
     public static readonly string[] OrderEntries = [Previous, Next, Recent];
     public static readonly string[] MoreEntries = [AddToPlaylist, MoreSources, Send, Subtitles];
