@@ -1,908 +1,555 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Microsoft.Win32;
-using System.IO.Pipes;
-using GongSolutions.Wpf.DragDrop;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Forms = System.Windows.Forms;
+using WpfDragDrop = GongSolutions.Wpf.DragDrop;
 using VelnoZo.Core;
 using VelnoZo.Data;
 using VelnoZo.Infrastructure;
-using Velopack;
+using VelnoZo.Services;
 
 namespace VelnoZo.Views;
 
-/// <summary>
-/// 播放器主窗口
-/// </summary>
-public partial class PlayerWindow : Window, IDropTarget
+public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
 {
-    private static bool IsNetworkSource(MediaItem item)
+    private string _controlNote = "";
+    private IReadOnlyList<LanShareItem> _lanItems = Array.Empty<LanShareItem>();
+    private readonly HashSet<string> _meetBusy = new(System.StringComparer.Ordinal);
+    private int _sendPercent = -1;
+    private string _wifiFault = "";
+    private string _magnetBusyHash = "";
+    private readonly MagnetBoard _magnetBoard = new();
+    private readonly List<MagnetTaskRow> _magnetTaskRows = new();
+    private readonly Dictionary<string, CancellationTokenSource> _magnetRuns =
+        new(System.StringComparer.Ordinal);
+    private string _magnetFocusHash = "";
+    private string _bufferCueText = "";
+    private double _bufferWatchPosition = double.NaN;
+    private string _seenOwner = "";
+    private bool _flashOn = true;
+    private DateTimeOffset _lastFullNotify = DateTimeOffset.MinValue;
+    private List<string> _seenOrder = new();
+    private List<AnnouncementNote> _announcements = new();
+    private List<FriendInviteView> _incoming = new();
+    private List<FriendPerson> _notifyFriends = new();
+    private List<FriendGroupView> _notifyGroups = new();
+    private List<ShareGrantView> _received = new();
+    private List<FriendMessageView> _chatNotices = new();
+    private List<NotificationItem> _notices = new();
+    private string _balloonPeerId = "";
+    private string _adjacentPane = SidebarRail.DefaultPane;
+    private readonly List<MenuItem> _fitItems = new();
+    private readonly List<MenuItem> _topMostItems = new();
+    private string _videoFit = "fit";
+    private readonly DispatcherTimer _pauseMarkTimer = new();
+    private readonly DispatcherTimer _pauseCursorTimer = new();
+    private DateTime _limitPromptUtc = DateTime.MinValue;
+    private readonly DispatcherTimer _progressTimer = new();
+    private readonly PlaybackWake _playbackWake =
+        WindowsPlaybackWake.Create();
+    private ResizeMode _resizeModeBeforeFullscreen = ResizeMode.CanResize;
+    private double _sliderHoldSeconds = double.NaN;
+    private int _previousVolume = 80;
+    private readonly DispatcherTimer _mouseCheckTimer = new();
+    private readonly DispatcherTimer _bottomBarTimer = new();
+    private bool _isInitializing = true;
+    private readonly List<MediaItem> _playlist = new();
+    private int _currentIndex = -1;
+    private double _lastPlaylistWidth = 334.0;
+    private readonly DispatcherTimer _savePositionTimer = new();
+    private List<MediaItem> _emptyKeptItems = new();
+    private List<string> _emptyKeptPaths = new();
+    private List<DeletedItem> _emptyKeptDeleted = new();
+    private int _emptyKeptIndex = -1;
+    private string _emptyKeptPath = "";
+    private readonly List<string> _pendingExternal = new();
+    private DateTime _captionToggleUtc = DateTime.MinValue;
+    private int _volumeWheelTick = int.MinValue;
+    private string _youTubeEnvKey = "";
+    private DateTime _youTubeFullscreenUtc = DateTime.MinValue;
+
+    public PlayerWindow(bool skipResume = false, bool emptyLaunch = false)
     {
-        if (item == null || string.IsNullOrWhiteSpace(item.Source))
-            return false;
-        return SmbLocation.IsUnc(item.Source)
-            || WebDavLocation.IsPlaylistSource(item.Source)
-            || FtpLocation.IsPlayUri(item.Source);
-    }
+        _skipResume = skipResume;
+        _emptyLaunch = emptyLaunch;
+        InitializeComponent();
+        VideoPanel.MouseMove += VideoPanel_MouseMove;
+        VideoPanel.MouseDoubleClick += VideoPanel_MouseDoubleClick;
+        VideoPanel.MouseClick += VideoPanel_MouseClick;
+        VideoPanel.MouseWheel += VideoPanel_MouseWheel;
+        VideoPanel.BackColor = System.Drawing.Color.Black;
 
-    // 播放新文件,根据类型进入不同播放模式
-    // index: 播放列表索引
-    // startupResume: 是否启动续播模式
-    // item 为空 / 路径为空：不放；fromControl 时交回原因。
-    private void PlayFileAtIndex(int index, bool startupResume = false, bool fromControl = false)
-    {
-        if (index < 0 || index >= _playlist.Count)
+        // 将键盘与滚轮处理挂载到窗口本体 (PreviewKeyDown 隧道事件)
+        PreviewKeyDown += PlayerWindow_KeyDown;
+        PreviewMouseWheel += PlayerWindow_PreviewMouseWheel;
+
+        SourceInitialized += PlayerWindow_SourceInitialized;
+        StateChanged += PlayerWindow_StateChanged;
+        DpiChanged += PlayerWindow_DpiChanged;
+        Loaded += PlayerWindow_Loaded;
+        ContentRendered += PlayerWindow_ContentRendered;
+
+        VideoHost.Loaded += VideoHost_Loaded;
+
+        AllowDrop = true;
+        _settings = AppSettings.Load();
+
+        if (_emptyLaunch)
         {
-            if (fromControl)
-            {
-                _controlFailed = true;
-                _controlNote = "播放器还没准备好";
-            }
-            return;
-        }
-        var item = _playlist[index];
-        // 网络播放链还没连好时换了片，旧号的结果就别再用。
-        var playTicket = ++_playTicket;
-        var blocked = FriendShare.DisabledCopy(item.ShareState);
-        if (blocked.Length > 0)
-        {
-            if (fromControl)
-            {
-                _controlFailed = true;
-                _controlNote = blocked;
-            }
-            else if (!startupResume)
-            {
-                var notice = blocked;
-                Dispatcher.BeginInvoke(() => DarkNoticeWindow.Show(this, "好友分享", notice, "知道了"));
-            }
-            return;
-        }
-        if (YouTubeVideo.IsPage(item.Source) || YouTubeVideo.TryGetId(item.Source, out _))
-        {
-            PlayYouTubeItem(index, item, startupResume);
-            return;
+            KeepPlaylistForEmptyLaunch();
         }
 
-        if (_playerService == null)
-        {
-            if (fromControl)
-            {
-                _controlFailed = true;
-                _controlNote = "播放器还没准备好";
-            }
-            return;
-        }
-
-        // 顺下一条的自动切换不算换片，不该清记忆
-        if (!_autoEmbedHop)
-            _embedHopUsed = false;
-        _autoEmbedHop = false;
-
-        if (!_hostReady)
-        {
-            if (item.Kind == PlaybackSourceKind.Magnet)
-            {
-                _pendingControlPlay = fromControl;
-                _pendingNetworkSource = item.Source;
-                // 先出封面，等窗口就绪再起种子
-                ShowMagnetCover(item);
-            }
-            else if (IsNetworkSource(item))
-            {
-                _pendingNetworkSource = item.Source;
-            }
-            else
-            {
-                _pendingExternal.Add(item.Source);
-            }
-            ShowVideoSurface();
-            EnsureVideoHost();
-            return;
-        }
-
-        if (!startupResume)
-        {
-            _startupResumeActive = false;
-            _resumeSeekPending = false;
-        }
-
-        if (item.Kind == PlaybackSourceKind.Magnet && MagnetSessionBusy(item.Source))
-        {
-            if (!startupResume)
-                RevealPlaylistRow(index);
-            FocusMagnetPanel(item);
-            // 已经能播的就直接播
-            if (!startupResume
-                && _torrentPlayback != null
-                && _torrentPlayback.TryGetReady(item.Source, out var ready))
-                StartReadyMagnet(index, item, ready);
-            return;
-        }
-
-        if (item.Kind != PlaybackSourceKind.Magnet
-            && (_magnetPreparing || (_torrentPlayback?.HasLiveSession() == true)))
-            CancelMagnetUi();
-
-        if (WebDavLocation.IsPlaylistSource(item.Source))
-        {
-            if (!WebDavPlayback.TryResolve(item.Source, out var browseUrl, out var header, out var authFail))
-            {
-                FailNetworkPlay(item, startupResume,
-                    string.IsNullOrEmpty(authFail) ? "没有连上。" : authFail, fromControl);
-                return;
-            }
-            CommitPlayback(index, item, browseUrl, header, null, startupResume, network: true,
-                fromControl: fromControl);
-            return;
-        }
-
-        if (FtpLocation.IsPlayUri(item.Source))
-        {
-            // 连服务器、拿播放地址都要等网络，放到后台
-            Task.Run(() =>
-            {
-                var ok = FtpPlayback.TryOpen(item.Source, out var httpUrl, out var hold, out var why);
-                Dispatcher.BeginInvoke(() =>
-                {
-                    if (playTicket != _playTicket)
-                    {
-                        hold?.Dispose();
-                        return;
-                    }
-                    if (!ok)
-                    {
-                        hold?.Dispose();
-                        FailNetworkPlay(item, startupResume,
-                            string.IsNullOrEmpty(why)
-                                ? "连不上这台服务器。"
-                                : why,
-                            fromControl);
-                        return;
-                    }
-                    CommitPlayback(index, item, httpUrl, null, hold, startupResume, network: true,
-                        fromControl: fromControl);
-                });
-            });
-            return;
-        }
-
-        if (item.Kind == PlaybackSourceKind.Magnet)
-        {
-            if (startupResume)
-            {
-                // 启动续播不自动起种子
-                return;
-            }
-            if (!fromControl)
-            {
-                _botMagnet = false;
-                _botMagnetIndex = null;
-                _botMagnetName = null;
-            }
-            BeginBotMagnet(item);
-            return;
-        }
-
-        if (item.Kind == PlaybackSourceKind.Empty)
-        {
-            AppLog.Info("片单保留这条，当前窗口不播 " + item.Kind.ToString());
-            if (fromControl)
-            {
-                _controlFailed = true;
-                _controlNote = "这条地址还不能在窗口里播。";
-            }
-            else if (!startupResume)
-            {
-                DarkNoticeWindow.Show(this, "看看播放器", "这条地址还不能在窗口里播。", "知道了");
-            }
-            return;
-        }
-
-        if (item.Kind == PlaybackSourceKind.LocalFile && SmbLocation.IsUnc(item.Source))
-        {
-            // 共享先恢复一次连线，再看文件在不在
-            WindowsSmbSession.TryRestoreIfUnc(item.Source,
-                System.TimeSpan.FromSeconds(startupResume ? 2 : 4));
-            if (!WindowsSmbSession.TryExists(item.Source,
-                    System.TimeSpan.FromSeconds(startupResume ? 2 : 3)))
-            {
-                FailNetworkPlay(item, startupResume, "这个文件没有播起来。", fromControl);
-                return;
-            }
-        }
-        else if (item.Kind == PlaybackSourceKind.LocalFile && !File.Exists(item.Source))
-        {
-            if (fromControl)
-            {
-                _controlFailed = true;
-                _controlNote = "这个文件没有播起来。";
-            }
-            else if (!startupResume)
-            {
-                DarkNoticeWindow.Show(this, "看看播放器", "这个文件没有播起来。", "知道了");
-            }
-            return;
-        }
-
-        CommitPlayback(index, item, item.Source, null, null, startupResume, network: false,
-            fromControl: fromControl);
-    }
-
-    private void CommitPlayback(int index, MediaItem item, string mpvPath, string? header, IDisposable? hold,
-        bool startupResume, bool network, bool fromControl = false)
-    {
-        if (_playerService == null || item == null || string.IsNullOrEmpty(mpvPath))
-        {
-            hold?.Dispose();
-            return;
-        }
-
-        _suppressPlaylistEvent = true;
         try
         {
-            PlaylistListBox.SelectedIndex = index;
-            PlaylistListBox.ScrollIntoView(PlaylistListBox.SelectedItem);
+            _playerService = new MpvPlayerService(_settings.HardwareDecoding);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error("播放器没有打开 " + ex.Message);
+            DarkNoticeWindow.Show(this, "看看播放器", "播放器没有打开。请重新启动看看播放器。", "知道了");
+        }
+        _bottomBarTimer.Interval = TimeSpan.FromMilliseconds(800);
+        _bottomBarTimer.Tick += BottomBarTimer_Tick;
+
+        // 强制初始化状态
+        if (BottomControlBorder != null)
+        {
+            BottomControlBorder.RenderTransform = BottomBarTranslate;
+            BottomControlBorder.Visibility = Visibility.Visible;
+            BottomControlBorder.Opacity = 1;
+            BottomBarTranslate.Y = 0;
+        }
+
+        // 恢复记忆的窗口尺寸与位置
+        if (_settings.WindowLeft > 0 && _settings.WindowTop > 0)
+        {
+            Left = _settings.WindowLeft;
+            Top = _settings.WindowTop;
+        }
+        if (_settings.WindowWidth > 100 && _settings.WindowHeight > 100)
+        {
+            Width = _settings.WindowWidth;
+            Height = _settings.WindowHeight;
+        }
+        if (_settings.IsMaximized)
+        {
+            RememberNormalBounds();
+            WindowState = WindowState.Maximized;
+        }
+
+        // 构建右键菜单
+        MyContextMenu();
+        BuildPlaylistMenu();
+        BuildAccountMenu();
+        EnablePlaylistReorder();
+        ApplyAdjacentPane();
+
+        // 恢复记忆的音量
+        int initVol = _settings.RememberVolume ? _settings.LastVolume : 80;
+        if (initVol < 0)
+        {
+            initVol = 0;
+        }
+        if (initVol > 100)
+        {
+            initVol = 100;
+        }
+        VolumeSlider.Value = initVol;
+        if (initVol > 0)
+        {
+            _previousVolume = initVol;
+        }
+        else
+        {
+            _isMuted = true;
+            SetMuteGlyph(true);
+        }
+
+        _progressTimer.Interval = TimeSpan.FromMilliseconds(300);
+        _progressTimer.Tick += ProgressTimer_Tick;
+        _savePositionTimer.Interval = TimeSpan.FromSeconds(5);
+        _savePositionTimer.Tick += SavePositionTimer_Tick;
+
+        ProgressSlider.IsMoveToPointEnabled = false;
+        ProgressSlider.AddHandler(Thumb.DragStartedEvent,
+            new DragStartedEventHandler((s, e) => BeginProgressGesture()));
+        ProgressSlider.ValueChanged += ProgressSlider_ValueChanged;
+        ProgressSlider.AddHandler(Thumb.DragCompletedEvent,
+            new DragCompletedEventHandler((s, e) => SeekFromSlider()));
+
+        ProgressSlider.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent,
+            new MouseButtonEventHandler(ProgressSlider_PreviewMouseLeftButtonDown), true);
+        ProgressSlider.AddHandler(UIElement.PreviewMouseMoveEvent,
+            new MouseEventHandler(ProgressSlider_PreviewMouseMove), true);
+        ProgressSlider.AddHandler(UIElement.PreviewMouseLeftButtonUpEvent,
+            new MouseButtonEventHandler(ProgressSlider_PreviewMouseLeftButtonUp), true);
+        ProgressSlider.LostMouseCapture += ProgressSlider_LostMouseCapture;
+
+        _isInitializing = true;
+        if (!_emptyLaunch)
+        {
+            var restoredPlaylist = PlaylistRestore.Load(
+                _settings.MediaItems,
+                _settings.Playlist);
+            foreach (var item in restoredPlaylist)
+            {
+                AddMedia(item, true);
+            }
+        }
+        if (_settings.LastPlayedIndex >= 0 && _settings.LastPlayedIndex < _playlist.Count)
+        {
+            _suppressPlaylistEvent = true;
+            PlaylistListBox.SelectedIndex = _settings.LastPlayedIndex;
+            _suppressPlaylistEvent = false;
+        }
+        UpdatePlaylistEmpty();
+        _isInitializing = false;
+
+        // 恢复保存的共享
+        Task.Run(() => WindowsSmbSession.RestoreSavedShares(TimeSpan.FromSeconds(4)));
+        if (NeedsVideoSurfaceOnStartup())
+        {
+            if (VideoHost != null)
+            {
+                VideoHost.Visibility = Visibility.Visible;
+            }
+            if (PlaybackEmpty != null)
+            {
+                PlaybackEmpty.Visibility = Visibility.Collapsed;
+            }
+        }
+        ApplyAccountSlot();
+        EnsureTray();
+        PublishInitialBotGate();
+        if (!_emptyLaunch && AccountSession.TryLoad() != null)
+        {
+            StartSyncLoop();
+        }
+        AnalyticsService.ReportAsync("launch");
+        Dispatcher.BeginInvoke(new Action(() => CheckForUpdatesOnStartupAsync()));
+        WarmMagnetEngine();
+    }
+
+    private void MyContextMenu()
+    {
+        DarkMenus.KeepAbove(FriendsMenu);
+
+        ContextMenu menu = DarkMenus.Menu();
+        _videoMenu = menu;
+        menu.Opened += (_, _) => PrepareVideoMenu();
+        menu.Items.Add(DarkMenus.Item("打开文件...", (_, _) => BtnOpen_Click(null, null)));
+        menu.Items.Add(DarkMenus.Item("粘贴链接或磁力...", (_, _) => OpenAddressAndPlay()));
+        menu.Items.Add(DarkMenus.Item("打开文件夹...", (_, _) => MenuItem_OpenFolder_Click(null, null)));
+
+        var openHomeRight = DarkMenus.Item(
+            "打开远程连接...",
+            (_, _) => OpenHomeShareAndPlay());
+        openHomeRight.InputGestureText = "Alt+F12";
+        menu.Items.Add(openHomeRight);
+        menu.Items.Add(DarkMenus.Line());
+
+        menu.Items.Add(DarkMenus.Item("全屏", (_, _) => ToggleFullScreen()));
+
+        MenuItem pictureMenu = CreatePictureMenu();
+        MenuItem speedMenu = DarkMenus.Item("播放速度");
+        speedMenu.Items.Add(DarkMenus.Item("0.5x", (_, _) => SetPlaybackSpeed(0.5)));
+        speedMenu.Items.Add(DarkMenus.Item("0.75x", (_, _) => SetPlaybackSpeed(0.75)));
+        speedMenu.Items.Add(DarkMenus.Item("1.0x正常", (_, _) => SetPlaybackSpeed(1.0)));
+        speedMenu.Items.Add(DarkMenus.Item("1.25x", (_, _) => SetPlaybackSpeed(1.25)));
+        speedMenu.Items.Add(DarkMenus.Item("1.5x", (_, _) => SetPlaybackSpeed(1.5)));
+        speedMenu.Items.Add(DarkMenus.Item("2.0x", (_, _) => SetPlaybackSpeed(2.0)));
+        pictureMenu.Items.Add(speedMenu);
+        menu.Items.Add(pictureMenu);
+
+        MenuItem orderMenu = DarkMenus.Item("播放顺序");
+        orderMenu.Items.Add(DarkMenus.Item("上一个", (_, _) => BtnPrevious_Click(null, null)));
+        orderMenu.Items.Add(DarkMenus.Item("下一个", (_, _) => BtnNext_Click(null, null)));
+        var recent = DarkMenus.Item("最近播放");
+        recent.SubmenuOpened += RecentMenu_SubmenuOpened;
+        recent.Items.Add(DarkMenus.Item("（无）"));
+        orderMenu.Items.Add(recent);
+        menu.Items.Add(orderMenu);
+
+        var audio = DarkMenus.Item("音轨");
+        audio.SubmenuOpened += AudioTrackMenu_SubmenuOpened;
+        audio.Items.Add(DarkMenus.Item("（无）"));
+        menu.Items.Add(audio);
+
+        menu.Items.Add(DarkMenus.Item("截图", (_, _) => TakeScreenshot()));
+        _castMenuItem = DarkMenus.Item("投屏...", (_, _) => ShowCast());
+        menu.Items.Add(_castMenuItem);
+
+        // 更多 (收拢低频工具)
+        menu.Items.Add(BuildVideoMoreMenu());
+    }
+
+    private MenuItem BuildVideoMoreMenu()
+    {
+        MenuItem more = DarkMenus.Item("更多");
+
+        more.Items.Add(DarkMenus.Item(
+            "加入播放列表...",
+            (_, _) => AddFilesToPlaylist_Click(null, null)));
+
+        MenuItem sources = DarkMenus.Item("更多来源");
+        sources.Items.Add(DarkMenus.Item(
+            "国内网盘",
+            (_, _) => OpenChinaCloudAndPlay()));
+        sources.Items.Add(DarkMenus.Item(
+            "精选",
+            (_, _) => OpenFeaturedShelf()));
+        more.Items.Add(sources);
+
+        MenuItem sendTo = DarkMenus.Item("发送");
+        sendTo.Items.Add(DarkMenus.Item("发送给好友…", (_, _) => MenuSendToFriend()));
+        sendTo.Items.Add(DarkMenus.Item(
+            "附近设备",
+            (_, _) => SendSelectedToLan()));
+        more.Items.Add(sendTo);
+
+        more.Items.Add(BuildSubtitleMenu());
+
+        more.Items.Add(DarkMenus.Item(
+            "播放列表",
+            (_, _) => BtnTogglePlaylist_Click(null, null)));
+
+        MenuItem loopMenu = DarkMenus.Item("A-B 循环");
+        loopMenu.Items.Add(DarkMenus.Item(
+            "设置 A 点（开始）",
+            (_, _) => SetABLoopPoint(true)));
+        loopMenu.Items.Add(DarkMenus.Item(
+            "设置 B 点（结束）",
+            (_, _) => SetABLoopPoint(false)));
+        loopMenu.Items.Add(DarkMenus.Line());
+        loopMenu.Items.Add(DarkMenus.Item(
+            "清除 A-B 循环",
+            (_, _) => ClearABLoop()));
+        more.Items.Add(loopMenu);
+
+        more.Items.Add(DarkMenus.Item(
+            "Wi-Fi 收文件...",
+            (_, _) => ShowWifiReceive()));
+        more.Items.Add(DarkMenus.Item(
+            "局域网配对码...",
+            (_, _) => ShowLanCode()));
+        more.Items.Add(DarkMenus.Item(
+            "设置...",
+            (_, _) => MenuItem_Settings_Click(null, null)));
+        more.Items.Add(DarkMenus.Item(
+            "设置为默认播放器",
+            (_, _) => MenuItem_SetAsDefaultPlayer_Click(null, null)));
+        more.Items.Add(DarkMenus.Item(
+            "关于看看播放器",
+            (_, _) => MenuItem_About_Click(null, null)));
+        more.Items.Add(DarkMenus.Item("退出", (_, _) => MenuItem_Exit_Click(null, null)));
+        return more;
+    }
+
+    private MenuItem BuildSubtitleMenu()
+    {
+        MenuItem subMenu = DarkMenus.Item("字幕");
+        subMenu.Items.Add(DarkMenus.Item(
+            "加载字幕...",
+            (_, _) => MenuItem_LoadSubtitle_Click(null, null)));
+        subMenu.Items.Add(DarkMenus.Item(
+            "在线字幕...",
+            (_, _) => ShowOnlineSubtitle()));
+        var trackMenu = DarkMenus.Item("字幕轨道");
+        trackMenu.SubmenuOpened += SubtitleTrackMenu_SubmenuOpened;
+        trackMenu.Items.Add(DarkMenus.Item("（无）"));
+        subMenu.Items.Add(trackMenu);
+
+        MenuItem delayMenu = DarkMenus.Item("字幕延迟");
+        delayMenu.Items.Add(DarkMenus.Item(
+            "延迟 0.5 秒 (+0.5s)",
+            (_, _) => MenuItem_SubDelayPlus_Click(null, null)));
+        delayMenu.Items.Add(DarkMenus.Item(
+            "提前 0.5 秒 (-0.5s)",
+            (_, _) => MenuItem_SubDelayMinus_Click(null, null)));
+        delayMenu.Items.Add(DarkMenus.Line());
+        delayMenu.Items.Add(DarkMenus.Item(
+            "重置字幕延迟",
+            (_, _) => MenuItem_ResetSubDelay_Click(null, null)));
+        subMenu.Items.Add(delayMenu);
+
+        MenuItem sizeMenu = DarkMenus.Item("字幕大小");
+        sizeMenu.Items.Add(DarkMenus.Item(
+            "小",
+            (_, _) => MenuItem_SubtitleSizeSmall_Click(null, null)));
+        sizeMenu.Items.Add(DarkMenus.Item(
+            "正常",
+            (_, _) => MenuItem_SubtitleSizeNormal_Click(null, null)));
+        sizeMenu.Items.Add(DarkMenus.Item(
+            "大",
+            (_, _) => MenuItem_SubtitleSizeLarge_Click(null, null)));
+        sizeMenu.Items.Add(DarkMenus.Item(
+            "超大",
+            (_, _) => MenuItem_SubtitleSizeExtraLarge_Click(null, null)));
+        subMenu.Items.Add(sizeMenu);
+        return subMenu;
+    }
+
+    private void ShowVideoMenu()
+    {
+        if (_videoMenu is null)
+        {
+            return;
+        }
+
+        _videoMenu.PlacementTarget = this;
+        _videoMenu.Placement = PlacementMode.MousePoint;
+        _videoMenu.IsOpen = true;
+    }
+
+    private bool AnyMenuOpen()
+    {
+        if (_videoMenu is not null && _videoMenu.IsOpen)
+        {
+            return true;
+        }
+
+        if (_accountMenu is not null && _accountMenu.IsOpen)
+        {
+            return true;
+        }
+
+        if (PlaylistListBox is not null &&
+            PlaylistListBox.ContextMenu is not null &&
+            PlaylistListBox.ContextMenu.IsOpen)
+        {
+            return true;
+        }
+
+        if (FriendsMenu is not null && FriendsMenu.IsOpen)
+        {
+            return true;
+        }
+
+        return false;
+    }
+
+    internal void HoldFullscreenZOrder()
+    {
+        _ownedDialogs += 1;
+    }
+
+    internal void ReleaseFullscreenZOrder()
+    {
+        if (_ownedDialogs > 0)
+        {
+            _ownedDialogs -= 1;
+        }
+
+        if (_ownedDialogs == 0 && _isFullScreen && !_applyingFullscreen && !_yieldTopmost)
+        {
+            DarkWindowFrame.SetTopmost(new WindowInteropHelper(this).Handle, true);
+        }
+    }
+
+    private T ShowAbovePlayer<T>(Func<T> show)
+    {
+        bool raised = _isFullScreen || Topmost;
+        if (!raised)
+        {
+            return show();
+        }
+
+        if (_videoMenu is not null)
+        {
+            _videoMenu.IsOpen = false;
+        }
+
+        _yieldTopmost = true;
+        try
+        {
+            Topmost = false;
+            DarkWindowFrame.SetTopmost(new WindowInteropHelper(this).Handle, false);
+            return show();
         }
         finally
         {
-            _suppressPlaylistEvent = false;
+            bool wanted = _isFullScreen || _alwaysOnTop;
+            _yieldTopmost = false;
+            Topmost = wanted;
+            DarkWindowFrame.SetTopmost(new WindowInteropHelper(this).Handle, wanted);
         }
-        // 换片时 A-B 循环归零
+    }
+
+    private void VideoPanel_MouseMove(object? sender, Forms.MouseEventArgs e)
+    {
+        ShowPauseMark(true);
+        // 鼠标移动时检查是否需要显示底部控制栏
+        if (BottomControlBorder == null) { return; }
+
+        // 将屏幕坐标转换为窗口坐标并检查是否在底部区域
         try
         {
-            _playerService.ClearABLoop();
-        }
-        catch
-        {
-        }
-
-        _currentIndex = index;
-        _pauseReassertTicks = 0;
-        _sliderHoldTicks = 0;
-        _sliderHoldSeconds = double.NaN;
-        ShowVideoSurface();
-        EnsureVideoHost();
-
-        // 换了别的片，进度从头算
-        if (!startupResume && _settings != null && !string.Equals(
-                item.Source, _settings.LastPlayedFilePath, StringComparison.OrdinalIgnoreCase))
-        {
-            _settings.LastPlayedPosition = 0;
-            if (Math.Abs(item.PositionSeconds) >= 1)
+            var mousePos = Forms.Cursor.Position;
+            var screenPos = PointFromScreen(new Point(mousePos.X, mousePos.Y));
+            var windowHeight = ActualHeight;
+            if (screenPos.Y > windowHeight - 100)
             {
-                item.PositionSeconds = 0;
-                item.UpdatedUtc = DateTimeOffset.UtcNow;
-                NoteSyncDirty();
+                if (!_isMouseOverBottom)
+                {
+                    _isMouseOverBottom = true;
+                    ShowBottomControlBar();
+                }
+                _bottomBarTimer.Stop();
             }
             else
             {
-                // 没跳动就只改记忆，免得无谓地碰同步档
-                item.PositionSeconds = 0;
-            }
-        }
-
-        if (_settings != null && _settings.DefaultPlaybackSpeed > 0)
-        {
-            _playerService.SetSpeed(_settings.DefaultPlaybackSpeed);
-        }
-
-        var committed = false;
-        try
-        {
-            ArmHttpHeader(header);
-            if (network)
-                _playerService.SetNetworkTimeout(60);
-            if (YouTubeVideo.IsPage(mpvPath) || YouTubeVideo.IsPage(item.Source))
-            {
-                hold?.Dispose();
-                AppLog.Info("YouTube 网页不交给 libmpv");
-                PlayYouTubeItem(index, item, startupResume);
-                return;
-            }
-            _currentPlayPath = mpvPath;
-            _streamBuffer = network && MagnetVideos.IsLoopbackPlayUrl(mpvPath);
-            bool bufferWarm = _streamBuffer && !startupResume;
-            if (!_streamBuffer)
-            {
-                _cacheStalled = false;
-                _bufferOsd = false;
-                _magnetPreroll = false;
-                SetBufferCue(false);
-                PaintDownloadBar();
-            }
-            _applyVideoFit = true;
-            _playerService.SetPlaybackProxy(ProxyFor(mpvPath));
-            if (bufferWarm)
-                _playerService.ArmMagnetPreroll(4);
-            _magnetPreroll = bufferWarm;
-            if (bufferWarm)
-                _magnetPrerollUtc = DateTime.UtcNow;
-            _playerService.Play(mpvPath, startupResume | bufferWarm);
-            if (hold != null || _remotePlay != null)
-            {
-                AdoptRemotePlay(hold);
-                committed = true;
-                hold = null;
-            }
-            _playerService.SetVolume((int)VolumeSlider.Value);
-            _playerService.SetVideoFit(_videoFit);
-            var toast = item.DisplayName;
-            if (string.IsNullOrWhiteSpace(toast))
-            {
-                toast = item.Kind == PlaybackSourceKind.LocalFile
-                    ? Path.GetFileName(item.Source)
-                    : string.Equals(mpvPath, item.Source, StringComparison.Ordinal)
-                        ? item.Source
-                        : MediaSourceParser.Redact(item.Source);
-            }
-            _playerService.ShowText(toast, 2500);
-        }
-        catch (Exception ex)
-        {
-            if (!committed)
-                hold?.Dispose();
-            ReleaseRemotePlay();
-            AppLog.Error("没有播起来 " + ex.Message);
-            _startupResumeActive = false;
-            _resumeSeekPending = false;
-            if (!startupResume)
-            {
-                if (fromControl)
+                if (_isMouseOverBottom)
                 {
-                    _controlFailed = true;
-                    _controlNote = "这个文件没有播起来。";
-                    ShowLightToast(_controlNote, 2200);
+                    _isMouseOverBottom = false;
+                    _bottomBarTimer.Start();
                 }
-                else if (network)
-                    FailNetworkPlay(item, startupResume: false, "这个文件没有播起来。");
-                else
-                    DarkNoticeWindow.Show(this, "看看播放器", "这个文件没有播起来。", "知道了");
-            }
-            return;
-        }
-        AppLog.Info("播放 " + item.Source);
-        if (!startupResume)
-        {
-            // 新片进度条从零开始
-            if (ProgressSlider.Value > 0)
-                ProgressSlider.Value = 0;
-        }
-        _progressTimer.Start();
-        _savePositionTimer.Start();
-        if (!WebDavLocation.IsPlaylistSource(item.Source))
-            AddToRecentFiles(item.Source);
-        SetWindowTitle(item);
-        RefreshPlayingMarks();
-        
-        if (_settings != null)
-        {
-            _settings.LastPlayedFilePath = item.Source;
-            _settings.LastPlayedIndex = index;
-            if (!startupResume)
-                _settings.LastPlayedPosition = item.PositionSeconds;
-        }
-
-        if (startupResume)
-        {
-            try { _playerService.Pause(); } catch { }
-            SetPlayGlyph(false);
-            if (!_resumeSeekPending)
-                _startupResumeActive = false;
-        }
-        else if (_magnetPreroll)
-        {
-            // 缓冲够了内部会放行
-            SetPlayGlyph(false);
-            NoteMagnetBuffer(0, 0);
-        }
-        else
-        {
-            SetPlayGlyph(true);
-        }
-        try
-        { 
-            _playerService.ResetSubtitleScale();
-            if (item.Kind == PlaybackSourceKind.LocalFile)
-            {
-                _playerService.TryLoadSubtitleAutomatically(item.Source);
             }
         }
-        catch
-        {
-        }
+        catch { }
     }
 
-    private void FailNetworkPlay(MediaItem item, bool startupResume, string message, bool fromControl = false)
+    private void MouseCheckTimer_Tick(object? sender, EventArgs e)
     {
-        AppLog.Info("没有播起来");
-        if (startupResume)
-        {
-            _startupResumeActive = false;
-            _resumeSeekPending = false;
-            return;
-        }
-        if (fromControl)
-        {
-            _controlFailed = true;
-            _controlNote = string.IsNullOrEmpty(message) ? "这个文件没有播起来。" : message;
-            ShowLightToast(_controlNote, 2200);
-            return;
-        }
-        DarkNoticeWindow.Show(this, NetworkNoticeTitle(item), string.IsNullOrEmpty(message) ? "这个文件没有播起来。" : message, "知道了");
-    }
+        if (BottomControlBorder == null || _isFullScreen) { return; }
 
-    private static string NetworkNoticeTitle(MediaItem item)
-    {
-        if (item == null || string.IsNullOrWhiteSpace(item.Source))
-            return "看看播放器";
-        if (FtpLocation.IsPlayUri(item.Source))
-            return "FTP/SFTP";
-        if (SmbLocation.IsUnc(item.Source))
-            return "网络共享";
-        if (WebDavLocation.TryParsePlaylist(item.Source, out var root, out _))
-        {
-            try
-            {
-                var rec = WebDavStores.OpenCatalog().Find(root);
-                if (rec != null && WebDavLocation.NormalizeRole(rec.Role) == "alist")
-                    return "国内网盘";
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
-            {
-                // 目录没读到就按 WebDAV 报错
-            }
-            return "WebDAV";
-        }
-        return "WebDAV";
-    }
-
-    /// <summary>一条片要带好几片 CDN 头时，不贴上一片的 headers。</summary>
-    private void ArmHttpHeader(string? header)
-    {
-        if (string.IsNullOrEmpty(header))
-        {
-            if (!_httpHeaderSet)
-                return;
-            _playerService.SetHttpHeaderFields(null);
-            _httpHeaderSet = false;
-            return;
-        }
-        _playerService.SetHttpHeaderFields(header);
-        _httpHeaderSet = true;
-    }
-
-    /// <summary>
-    /// 接管这次播放要保持的远程连接，换下来的旧连接释放掉。
-    /// </summary>
-    private void AdoptRemotePlay(IDisposable? next)
-    {
-        var old = _remotePlay;
-        _remotePlay = next;
-        if (!ReferenceEquals(old, next))
-            old?.Dispose();
-    }
-
-    /// <summary>
-    /// 释放当前播放保持的远程连接。
-    /// </summary>
-    private void ReleaseRemotePlay()
-    {
-        var hold = _remotePlay;
-        _remotePlay = null;
-        hold?.Dispose();
-    }
-
-    private void OpenHomeShareAndPlay()
-    {
-        var win = new HomeShareBrowserWindow { Owner = this };
-        if (win.ShowDialog() != true)
-            return;
-        // 选中的共享夹网址直接交给播放器
-        if (!string.IsNullOrWhiteSpace(win.SelectedUnc))
-        {
-            PlayAddedItem(new MediaItem
-            {
-                Kind = PlaybackSourceKind.LocalFile,
-                Source = win.SelectedUnc,
-                DisplayName = string.IsNullOrWhiteSpace(win.SelectedName)
-                    ? Path.GetFileName(win.SelectedUnc)
-                    : win.SelectedName,
-                AllowsStreamRecord = false,
-                UpdatedUtc = DateTimeOffset.UtcNow
-            });
-            return;
-        }
-        if (string.IsNullOrWhiteSpace(win.SelectedSource))
-            return;
-        // WebDAV 片单地址直接播放；其余 URL 退到整条解析
-        if (WebDavLocation.IsPlaylistSource(win.SelectedSource))
-        {
-            PlayAddedItem(WebDavLocation.ToMediaItem(win.SelectedSource, win.SelectedName));
-            return;
-        }
-        var result = MediaSourceParser.Parse(win.SelectedSource);
-        if (!result.Ok || result.Item == null)
-        {
-            DarkNoticeWindow.Show(this, "打开远程连接", string.IsNullOrEmpty(result.Error) ? "这个文件不能播放。" : result.Error, "知道了");
-            return;
-        }
-        // 选中的名字写进片单显示名
-        if (!string.IsNullOrWhiteSpace(win.SelectedName))
-            result.Item.DisplayName = win.SelectedName;
-        PlayAddedItem(result.Item);
-    }
-
-    /// <summary>国内网盘走 WebDAV 浏览窗，角色是 AList。</summary>
-    private void OpenChinaCloudAndPlay()
-    {
-        OpenWebDavBrowser("alist");
-    }
-
-    /// <summary>同一个浏览窗，AList 进就带「国内网盘」标记，各存各的。</summary>
-    private void OpenWebDavBrowser(string role)
-    {
-        var win = new WebDavBrowserWindow(role) { Owner = this };
-        if (win.ShowDialog() != true || string.IsNullOrWhiteSpace(win.SelectedSource))
-            return;
-        PlayAddedItem(WebDavLocation.ToMediaItem(win.SelectedSource, win.SelectedName));
-    }
-
-    /// <summary>加进片单并立刻播放。</summary>
-    private void PlayAddedItem(MediaItem? item)
-    {
-        if (item == null || string.IsNullOrWhiteSpace(item.Source))
-        {
-            DarkNoticeWindow.Show(this, "看看播放器", "这个文件不能播放。", "知道了");
-            return;
-        }
-        // 片单里顺着排，不另开窗口
-        int at = AddMedia(item, true);
-        if (at < 0)
-        {
-            DarkNoticeWindow.Show(this, "看看播放器", "没有放进片单。", "知道了");
-            return;
-        }
-        SaveSettings();
-        PlayFileAtIndex(at);
-    }
-
-    /// <summary>播放下一个。到末尾回到第一条。</summary>
-    private void PlayNext()
-    {
-        if (_playlist.Count == 0) return;
-        var nextIndex = _currentIndex + 1;
-        if (nextIndex >= _playlist.Count)
-            nextIndex = 0;
-        if (_shuffle && _playlist.Count > 1)
-        {
-            nextIndex = Random.Shared.Next(_currentIndex < 0 ? _playlist.Count : _playlist.Count - 1);
-            if (_currentIndex >= 0 && nextIndex >= _currentIndex) nextIndex++;
-        }
-        _playerService.ClearABLoop();
-        PlayFileAtIndex(nextIndex);
-    }
-
-    /// <summary>播放上一个。到头是回到最后一条。</summary>
-    private void PlayPrevious()
-    {
-        if (_playlist.Count == 0) return;
-        var prevIndex = _currentIndex - 1;
-        if (prevIndex < 0)
-            prevIndex = _playlist.Count - 1;
-        _playerService.ClearABLoop();
-        PlayFileAtIndex(prevIndex);
-    }
-
-    private void OpenSettingsFolder()
-    {
-        var appData = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "VelnoZo");
-        if (Directory.Exists(appData))
-        {
-            Process.Start("explorer.exe", appData);
-        }
-        else
-        {
-            DarkNoticeWindow.Show(this, "看看播放器", "配置文件目录不存在", "知道了");
-        }
-    }
-    // 右键片单前，把选择移到被点的行。
-    // 右键选中一片后，「删除」「分享给朋友」都照这条走，不用另起一套片单。
-    private void PlaylistContextMenu_Opened(object sender, RoutedEventArgs e)
-    {
-        if (PlaylistListBox == null) return;
-        var element = PlaylistListBox.InputHitTest(Mouse.GetPosition(PlaylistListBox)) as DependencyObject;
-        while (element != null && element is not System.Windows.Controls.ListBoxItem)
-            element = System.Windows.Media.VisualTreeHelper.GetParent(element);
-        if (element is System.Windows.Controls.ListBoxItem lbi && !lbi.IsSelected)
-            PlaylistListBox.SelectedItem = lbi.Content;
-    }
-
-    // ========== 菜单栏处理器 ==========
-    private void MenuItem_ShareWithFriends_Click(object sender, RoutedEventArgs e)
-    {
-        ShowFriendShare(SelectedPlaylistItems(), true, null, false, false);
-    }
-    private void MenuItem_Delete_Click(object sender, RoutedEventArgs e)
-    {
-        var toDelete = new List<MediaItem>();
-        foreach (var obj in PlaylistListBox.SelectedItems)
-        {
-            if (obj is PlaylistRow gr)
-                toDelete.Add(gr.Item);
-            else if (obj is MediaItem m)
-                toDelete.Add(m);
-        }
-
-        if (toDelete.Count == 0) return;
-
-        string? playingSrc = _currentIndex >= 0 && _currentIndex < _playlist.Count
-            ? _playlist[_currentIndex].Source
-            : null;
-
-        bool deletedCurrent = false;
-        int firstRemoved = _playlist.Count;
-        for (int i = _playlist.Count - 1; i >= 0; i--)
-        {
-            if (!toDelete.Contains(_playlist[i])) continue;
-            if (i < firstRemoved) firstRemoved = i;
-            if (playingSrc != null && string.Equals(
-                    _playlist[i].Source, playingSrc, StringComparison.OrdinalIgnoreCase))
-                deletedCurrent = true;
-            _playlist.RemoveAt(i);
-            PlaylistListBox.Items.RemoveAt(i);
-        }
-        // 删掉中间的片，后面的顺序号要重写
-        if (firstRemoved < _playlist.Count)
-            StampOrder(firstRemoved, _playlist.Count - 1);
-        RememberDeleted(toDelete);
-        PlaylistCountText.Text = $"({_playlist.Count})";
-        UpdatePlaylistEmpty();
-
-        if (deletedCurrent)
-        {
-            try { _playerService?.Stop(); } catch { }
-            _progressTimer.Stop();
-            _currentIndex = -1;
-            SetPlayGlyph(playing: false);
-            SetWindowTitle(null);
-            RefreshPlayingMarks();
-            ProgressSlider.Value = 0;
-            CurrentTimeText.Text = "00:00";
-            
-        }
-        else if (playingSrc != null)
-        {
-            _currentIndex = PlaylistRestore.IndexOf(_playlist, playingSrc);
-        }
-
-        if (_currentIndex < 0)
-            ShowPlaybackEmpty();
-
-        RefreshPlayingMarks();
-        RefreshLanItems();
-        SaveSettings();
-    }
-
-    private void MenuItem_ClearAll_Click(object sender, RoutedEventArgs e)
-    {
-        if (!DarkNoticeWindow.Confirm(this, "确认", "确定要清空整个播放列表吗？", "清空", "取消")) return;
-        
-        RememberDeleted(_playlist.ToList());
-        _playlist.Clear();
-        PlaylistListBox.Items.Clear();
-        PlaylistCountText.Text = "(0)";
-        UpdatePlaylistEmpty();
-        RefreshLanItems();
-        
-        _currentIndex = -1;
-        try { _playerService?.Stop(); } catch { }
-        _progressTimer.Stop();
-        SetPlayGlyph(playing: false);
-        SetWindowTitle(null);
-        ShowPlaybackEmpty();
-        RefreshPlayingMarks();
-        if (_settings != null) _settings.LastPlayedIndex = -1;
-        SaveSettings();
-    }
-
-    private void MenuItem_LoadSubtitle_Click(object sender, RoutedEventArgs e)
-    {
-        if (_currentIndex < 0)
-        {
-            DarkNoticeWindow.Show(this, "看看播放器", "先播放片子，再加载字幕", "知道了");
-            return;
-        }
-
-        var dialog = new OpenFileDialog
-        {
-            Filter = "字幕文件|*.srt;*.ass;*.ssa;*.vtt;*.sub|所有文件|*.*"
-        };
-        if (ShowAbovePlayer(() => dialog.ShowDialog(this) == true))
-        {
-            _playerService.LoadSubtitle(dialog.FileName);
-        }
-    }
-
-    private void MenuItem_SubDelayPlus_Click(object sender, RoutedEventArgs e)
-    {
-        var delay = _playerService.GetSubtitleDelay();
-        _playerService.SetSubtitleDelay(delay + 0.5);
-    }
-
-    private void MenuItem_SubDelayMinus_Click(object sender, RoutedEventArgs e)
-    {
-        var delay = _playerService.GetSubtitleDelay();
-        _playerService.SetSubtitleDelay(delay - 0.5);
-    }
-
-    private void MenuItem_ResetSubDelay_Click(object sender, RoutedEventArgs e)
-    {
-        _playerService.SetSubtitleDelay(0);
-    }
-
-    private void MenuItem_SubtitleSizeSmall_Click(object sender, RoutedEventArgs e)
-    {
-        _playerService.SetSubtitleScale(0.6);
-    }
-
-    private void MenuItem_SubtitleSizeNormal_Click(object sender, RoutedEventArgs e)
-    {
-        _playerService.SetSubtitleScale(1.0);
-    }
-
-    private void MenuItem_SubtitleSizeLarge_Click(object sender, RoutedEventArgs e)
-    {
-        _playerService.SetSubtitleScale(1.5);
-    }
-
-    private void MenuItem_SubtitleSizeExtraLarge_Click(object sender, RoutedEventArgs e)
-    {
-        _playerService.SetSubtitleScale(2.0);
-    }
-    // 片单拖动走 DragDrop，附 DropTargetAdorner 按插入条引导。
-
-    void IDropTarget.DragOver(IDropInfo dropInfo)
-    {
-        if (dropInfo.Data is string[])
-        {
-            dropInfo.Effects = DragDropEffects.Copy;
-        }
-        else if (dropInfo.Data is PlaylistRow || dropInfo.Data is MediaItem)
-        {
-            dropInfo.DropTargetAdorner = DropTargetAdorners.Insert;
-            dropInfo.Effects = DragDropEffects.Move;
-        }
-    }
-    // 按 InsertIndex 算落点。
-    void IDropTarget.Drop(IDropInfo dropInfo)
-    {
-        // 外部文件放入片单窗口，入口在 DropVideos
-        if (dropInfo.Data is string[] droppedPaths)
-        {
-            DropVideos(droppedPaths);
-            return;
-        }
-        if (!(dropInfo.Data is PlaylistRow) && !(dropInfo.Data is MediaItem))
-            return;
-        int fromIdx = dropInfo.DragInfo?.SourceIndex ?? -1;
-        if (!PlaylistOrder.TryMove(
-                _playlist.Count, fromIdx, dropInfo.InsertIndex, _currentIndex,
-                out var toIdx, out var newCurrent))
-            return;
-
-        var item = PlaylistListBox.Items[fromIdx];
-        PlaylistOrder.Move(_playlist, fromIdx, toIdx);
-        PlaylistListBox.Items.RemoveAt(fromIdx);
-        PlaylistListBox.Items.Insert(toIdx, item);
-        _currentIndex = newCurrent;
-        int a = Math.Min(fromIdx, toIdx), z = Math.Max(fromIdx, toIdx);
-        StampOrder(a, z);
-        RefreshPlayingMarks();
-
-        SaveSettings();
-        PlaylistListBox.SelectedIndex = toIdx;
-    }
-
-    public void PlayFileFromCommandLine(string filePath)
-    {
-        var item = PlaylistRestore.Adopt(filePath);
-        if (item == null
-            || item.Kind != PlaybackSourceKind.LocalFile
-            || !File.Exists(item.Source))
-            return;
-        // 同一路径是续播，别清掉进度
-        if (_settings != null
-            && !string.Equals(item.Source, _settings.LastPlayedFilePath,
-                StringComparison.OrdinalIgnoreCase))
-        {
-            _settings.LastPlayedFilePath = item.Source;
-            _settings.LastPlayedPosition = 0;
-            item.PositionSeconds = 0;
-        }
-        int idx = AddMedia(item, true);
-        if (idx >= 0) PlayFileAtIndex(idx);
-    }
-
-    private void MenuItem_Exit_Click(object sender, RoutedEventArgs e)
-    {
-        RequestExit();
-    }
-
-    private void MenuItem_SetAsDefaultPlayer_Click(object sender, RoutedEventArgs e)
-    {
         try
         {
-            FileAssociationHelper.RegisterFileAssociations();
-            DarkNoticeWindow.Show(this, "提示",
-                $"已成功注册！\n\nVelnoZo 现在会出现在「打开方式」列表中。\n如需设为默认播放器，请按以下步骤操作：\n\n1. 右键任意 .mp4 或 .mkv 文件 → 属性 → 更改\n2. 或者去「设置 → 应用 → 默认应用」中手动设置",
-                "知道了");
-        }
-        catch (Exception ex)
-        {
-            DarkNoticeWindow.Show(this, "错误", $"设置失败：{ex.Message}", "知道了");
-        }
-    }
-    private void MenuItem_Settings_Click(object sender, RoutedEventArgs e)
-    {
-        var win = new SettingsWindow { Owner = this };
-        win.Closed += (_, _) =>
-        {
-            _settings = AppSettings.Load();
-            PersistPlaylist();
-            ApplySettings();
-        };
-        win.ShowDialog();
-    }
-    private void MenuItem_OpenFolder_Click(object sender, RoutedEventArgs e)
-    {
-        // 文件夹对话框挂在播放器窗口上，免得被压在下面。
-        var dialog = new System.Windows.Forms.FolderBrowserDialog
-        {
-            Description = "请选择包含视频文件的文件夹",
-                ShowNewFolderButton = false
-        };
-        var folderOwner = new NativeDialogOwner(
-            new System.Windows.Interop.WindowInteropHelper(this).Handle);
-        if (ShowAbovePlayer(() => dialog.ShowDialog(folderOwner)) == System.Windows.Forms.DialogResult.OK)
-        {
-            // 只看这一层，不钻子文件夹
-            var folderPath = dialog.SelectedPath;
-            var exts = new[] { "*.mp4", "*.mkv", "*.avi", "*.mov", "*.flv", "*.wmv", "*.m4v", "*.ts", "*.mpg", "*.mpeg" };
-            var files = new List<string>();
-            foreach (var ext in exts)
-            {
-                files.AddRange(Directory.GetFiles(folderPath, ext, SearchOption.TopDirectoryOnly));
-            }
+            // 使用 WPF 的 Mouse.GetPosition 来检测鼠标位置
+            var pos = System.Windows.Input.Mouse.GetPosition(this);
+            double windowHeight = ActualHeight;
 
-            if (files.Count == 0)
+            // 鼠标在窗口底部 100px 范围内
+            if (pos.Y > windowHeight - 100)
             {
-                DarkNoticeWindow.Show(this, "看看播放器", "这个文件夹里没有可播放的影片。", "知道了");
-                return;
+                if (!_isMouseOverBottom)
+                {
+                    _isMouseOverBottom = true;
+                    ShowBottomControlBar();
+                }
+                _bottomBarTimer.Stop();
             }
-
-            foreach (var file in files)
+            else
             {
-                AddToPlaylist(file);
-            }
-
-            var first = PlaylistRestore.IndexOf(_playlist, files[0]);
-            if (first >= 0)
-            {
-                PlayFileAtIndex(first);
+                if (_isMouseOverBottom)
+                {
+                    _isMouseOverBottom = false;
+                    _bottomBarTimer.Start();
+                }
             }
         }
+        catch { }
     }
 
-    private void SetPlaybackSpeed(double speed)
-    {
-        _playerService.SetSpeed(speed);
-    }
 }
