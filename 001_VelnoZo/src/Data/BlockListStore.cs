@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace VelnoZo.Data;
 
-/// <summary>Blocked user ids stored in %APPDATA%\KankanPlayer\blocks.json.</summary>
+/// <summary>Blocked user ids stored in %APPDATA%\VelnoZo\blocks.json.</summary>
 public static class BlockListStore
 {
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };

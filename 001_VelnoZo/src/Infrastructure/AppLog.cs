@@ -2,7 +2,7 @@ using System.IO;
 
 namespace VelnoZo.Infrastructure;
 
-/// <summary>Daily diagnostic log at %LOCALAPPDATA%\KankanPlayer\logs.</summary>
+/// <summary>Daily diagnostic log at %LOCALAPPDATA%\VelnoZo\logs.</summary>
 public static class AppLog
 {
     private const long MaxBytes = 2 * 1024 * 1024;

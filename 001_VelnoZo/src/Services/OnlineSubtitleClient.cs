@@ -53,7 +53,7 @@ public static class OnlineSubtitleClient
         var text = parsed.Text;
         if (text.Length == 0)
         {
-            return new OnlineSubtitlePage { Message = "先填片名或文件名" };
+            return new OnlineSubtitlePage { Message = OnlineSubtitle.NeedQuery };
         }
         var explicitSeason = season ?? parsed.Season;
         var explicitEpisode = episode ?? parsed.Episode;
@@ -61,46 +61,46 @@ public static class OnlineSubtitleClient
         var path = OnlineSubtitle.HouseSearchPath(text, hash, explicitSeason, explicitEpisode);
         try
         {
-            using var message = new HttpRequestMessage(HttpMethod.Get, AccountClient.Root(apiBaseUrl) + path);
-            using var response = Http.Send(message);
+            using var request = new HttpRequestMessage(HttpMethod.Get, AccountClient.Root(apiBaseUrl) + path);
+            using var response = Http.Send(request);
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-            if (!OnlineSubtitle.TryParseCatalog(body, out var message2, out var items))
+            if (!OnlineSubtitle.TryParseCatalog(body, out var message, out var items))
             {
-                return SearchPublic(text, hash, explicitSeason, explicitEpisode, "网络不好，稍后再试");
+                return SearchPublic(text, hash, explicitSeason, explicitEpisode, OnlineSubtitle.Offline);
             }
             var ok = response.StatusCode == HttpStatusCode.OK;
-            if (!ok && message2.Length == 0)
+            if (!ok && message.Length == 0)
             {
-                message2 = response.StatusCode == HttpStatusCode.ServiceUnavailable
-                    ? "暂时找不到在线字幕，稍后再试"
-                    : "网络不好，稍后再试";
+                message = response.StatusCode == HttpStatusCode.ServiceUnavailable
+                    ? OnlineSubtitle.NotEnabled
+                    : OnlineSubtitle.Offline;
             }
-            if (ok && items.Count == 0 && message2.Length == 0)
+            if (ok && items.Count == 0 && message.Length == 0)
             {
-                message2 = "没有找到字幕";
+                message = OnlineSubtitle.NoResults;
             }
             var result = new OnlineSubtitlePage
             {
                 Ok = ok,
-                Message = message2,
+                Message = message,
                 Items = OnlineSubtitle.Order(items)
             };
             if (result.Items.Count > 0)
             {
-                return result.Message != "暂时找不到在线字幕，稍后再试"
+                return result.Message != OnlineSubtitle.NotEnabled
                     ? result
                     : new OnlineSubtitlePage { Ok = true, Items = result.Items };
             }
-            if (result.Ok && result.Message != "暂时找不到在线字幕，稍后再试") return result;
-            if (result.Message == "暂时找不到在线字幕，稍后再试" && !HasPublicKey())
+            if (result.Ok && result.Message != OnlineSubtitle.NotEnabled) return result;
+            if (result.Message == OnlineSubtitle.NotEnabled && !HasPublicKey())
             {
-                return new OnlineSubtitlePage { Message = "暂时找不到在线字幕，稍后再试" };
+                return new OnlineSubtitlePage { Message = OnlineSubtitle.NotEnabled };
             }
             return SearchPublic(text, hash, explicitSeason, explicitEpisode, result.Message);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
         {
-            return SearchPublic(text, hash, explicitSeason, explicitEpisode, "网络不好，稍后再试");
+            return SearchPublic(text, hash, explicitSeason, explicitEpisode, OnlineSubtitle.Offline);
         }
     }
 
@@ -123,23 +123,23 @@ public static class OnlineSubtitleClient
                 AddPublicHeaders(request);
                 using var response = Http.Send(request);
                 var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                if (!response.IsSuccessStatusCode) return ClosedOr(houseMessage, "网络不好，稍后再试");
+                if (!response.IsSuccessStatusCode) return ClosedOr(houseMessage, OnlineSubtitle.Offline);
                 items = OnlineSubtitle.ParseUpstream(body);
                 if (items.Count > 0) break;
             }
-            return new OnlineSubtitlePage { Ok = true, Items = items, Message = items.Count == 0 ? "没有找到字幕" : "" };
+            return new OnlineSubtitlePage { Ok = true, Items = items, Message = items.Count == 0 ? OnlineSubtitle.NoResults : "" };
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or JsonException)
         {
-            return ClosedOr(houseMessage, "网络不好，稍后再试");
+            return ClosedOr(houseMessage, OnlineSubtitle.Offline);
         }
     }
 
     private static OnlineSubtitlePage ClosedOr(string houseMessage, string fallback)
     {
-        if (houseMessage == "暂时找不到在线字幕，稍后再试")
+        if (houseMessage == OnlineSubtitle.NotEnabled)
         {
-            return new OnlineSubtitlePage { Message = "暂时找不到在线字幕，稍后再试" };
+            return new OnlineSubtitlePage { Message = OnlineSubtitle.NotEnabled };
         }
         return new OnlineSubtitlePage { Message = string.IsNullOrEmpty(houseMessage) ? fallback : houseMessage };
     }
@@ -149,11 +149,11 @@ public static class OnlineSubtitleClient
     {
         if (!OnlineSubtitle.TryFileId(hit.FileId, out var fileId))
         {
-            return new OnlineSubtitleDownload { Message = "没有找到字幕" };
+            return new OnlineSubtitleDownload { Message = OnlineSubtitle.NoResults };
         }
         if (OnlineSubtitle.FormatOf(hit.FileName) is null)
         {
-            return new OnlineSubtitleDownload { Message = "这个字幕格式不支持" };
+            return new OnlineSubtitleDownload { Message = OnlineSubtitle.BadFormat };
         }
         try
         {
@@ -162,22 +162,22 @@ public static class OnlineSubtitleClient
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                var message = "网络不好，稍后再试";
+                var message = OnlineSubtitle.Offline;
                 if (OnlineSubtitle.TryParseCatalog(body, out var serverMessage, out _) && serverMessage.Length > 0)
                 {
                     message = serverMessage;
                 }
                 else if (response.StatusCode == HttpStatusCode.UnsupportedMediaType)
                 {
-                    message = "这个字幕格式不支持";
+                    message = OnlineSubtitle.BadFormat;
                 }
-                if (message == "暂时找不到在线字幕，稍后再试" || response.StatusCode == HttpStatusCode.ServiceUnavailable)
+                if (message == OnlineSubtitle.NotEnabled || response.StatusCode == HttpStatusCode.ServiceUnavailable)
                 {
                     return DownloadPublic(hit);
                 }
                 return new OnlineSubtitleDownload
                 {
-                    Message = message == "暂时找不到在线字幕，稍后再试"
+                    Message = message == OnlineSubtitle.NotEnabled
                         ? "这条字幕没下下来，换一条试试。"
                         : message
                 };
@@ -185,7 +185,7 @@ public static class OnlineSubtitleClient
             var bytes = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
             if (bytes.Length == 0 || bytes.Length > 2_000_000)
             {
-                return new OnlineSubtitleDownload { Message = "网络不好，稍后再试" };
+                return new OnlineSubtitleDownload { Message = OnlineSubtitle.Offline };
             }
             var name = response.Content.Headers.ContentDisposition?.FileNameStar
                        ?? response.Content.Headers.ContentDisposition?.FileName
@@ -194,12 +194,12 @@ public static class OnlineSubtitleClient
             if (OnlineSubtitle.FormatOf(name) is null) name = hit.FileName;
             if (OnlineSubtitle.FormatOf(name) is null)
             {
-                return new OnlineSubtitleDownload { Message = "这个字幕格式不支持" };
+                return new OnlineSubtitleDownload { Message = OnlineSubtitle.BadFormat };
             }
             var unpacked = OnlineSubtitle.Unpack(bytes, name);
             if (!unpacked.Ok)
             {
-                return new OnlineSubtitleDownload { Message = "这个字幕格式不支持" };
+                return new OnlineSubtitleDownload { Message = OnlineSubtitle.BadFormat };
             }
             var folder = CacheDirectory();
             Directory.CreateDirectory(folder);
@@ -218,7 +218,7 @@ public static class OnlineSubtitleClient
     {
         if (!OnlineSubtitle.TryFileId(hit.FileId, out var fileId))
         {
-            return new OnlineSubtitleDownload { Message = "没有找到字幕" };
+            return new OnlineSubtitleDownload { Message = OnlineSubtitle.NoResults };
         }
         try
         {
@@ -235,26 +235,26 @@ public static class OnlineSubtitleClient
                 return new OnlineSubtitleDownload { Message = "这条字幕没下下来，换一条试试。" };
             }
             using var doc = JsonDocument.Parse(body);
-            var link = doc.RootElement.TryGetProperty("link", out var link0) ? link0.GetString() ?? "" : "";
-            var name = doc.RootElement.TryGetProperty("file_name", out var name0) ? name0.GetString() ?? "" : hit.FileName;
+            var link = doc.RootElement.TryGetProperty("link", out var linkElement) ? linkElement.GetString() ?? "" : "";
+            var name = doc.RootElement.TryGetProperty("file_name", out var nameElement) ? nameElement.GetString() ?? "" : hit.FileName;
             if (!Uri.TryCreate(link, UriKind.Absolute, out var linkUri) || !AllowedSubtitleHost(linkUri))
             {
                 return new OnlineSubtitleDownload { Message = "这条字幕没下下来，换一条试试。" };
             }
-            using var request3 = new HttpRequestMessage(HttpMethod.Get, linkUri);
-            request3.Headers.UserAgent.ParseAdd("VelnoZo/1.0");
-            using var response3 = Http.Send(request3);
-            if (response3.StatusCode != HttpStatusCode.OK)
+            using var fileRequest = new HttpRequestMessage(HttpMethod.Get, linkUri);
+            fileRequest.Headers.UserAgent.ParseAdd("VelnoZo/1.0");
+            using var fileResponse = Http.Send(fileRequest);
+            if (fileResponse.StatusCode != HttpStatusCode.OK)
             {
                 return new OnlineSubtitleDownload { Message = "这条字幕没下下来，换一条试试。" };
             }
-            var bytes = response3.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+            var bytes = fileResponse.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
             var unpacked = OnlineSubtitle.Unpack(bytes, name);
             if (!unpacked.Ok)
             {
                 return new OnlineSubtitleDownload
                 {
-                    Message = unpacked.TooLarge ? "网络不好，稍后再试" : "这个字幕格式不支持"
+                    Message = unpacked.TooLarge ? OnlineSubtitle.Offline : OnlineSubtitle.BadFormat
                 };
             }
             var folder = CacheDirectory();

@@ -36,14 +36,14 @@ public partial class PlayerWindow
         if (!me.Ok) return;
         var next = SidebarCopy.PublishNickname(me.Nickname);
         var avatar = AccountAvatar.Resolve(me.AvatarId);
-        bool gainSpot = LanProtocol.IsUserId(me.AccountId)
+        bool accountIdChanged = LanProtocol.IsUserId(me.AccountId)
             && !string.Equals(session.AccountId ?? "", me.AccountId.Trim(), StringComparison.OrdinalIgnoreCase);
-        bool fishSpot = LanProtocol.IsLanKey(me.LanKey)
+        bool lanKeyChanged = LanProtocol.IsLanKey(me.LanKey)
             && !string.Equals(session.LanKey ?? "", me.LanKey.Trim(), StringComparison.OrdinalIgnoreCase);
         bool moved = !string.Equals(session.AvatarId ?? "", avatar, StringComparison.Ordinal);
-        if (gainSpot) session.AccountId = me.AccountId.Trim().ToLowerInvariant();
-        if (fishSpot) session.LanKey = me.LanKey.Trim().ToLowerInvariant();
-        if (!string.Equals(session.Nickname ?? "", next, StringComparison.Ordinal) || gainSpot || fishSpot || moved)
+        if (accountIdChanged) session.AccountId = me.AccountId.Trim().ToLowerInvariant();
+        if (lanKeyChanged) session.LanKey = me.LanKey.Trim().ToLowerInvariant();
+        if (!string.Equals(session.Nickname ?? "", next, StringComparison.Ordinal) || accountIdChanged || lanKeyChanged || moved)
         {
             session.Nickname = next;
             session.AvatarId = avatar;

@@ -351,9 +351,9 @@ public partial class PlayerWindow : Window, IDropTarget
                 return;
             }
             var found = await LoadNearbyAsync(userId);
-            var devices = found.Item1;
-            var sight = found.Item2;
-            var inital = found.Item3;
+            var devices = found.Roster;
+            var sight = found.Sight;
+            var signedOut = found.SignedOut;
             if (_closing)
             {
                 return;
@@ -369,7 +369,7 @@ public partial class PlayerWindow : Window, IDropTarget
                         break;
                     }
                 }
-                DarkNoticeWindow.Show(this, "附近设备", SidebarCopy.EmptyLanReason(sight.Blocked, !loop, inital), "知道了");
+                DarkNoticeWindow.Show(this, "附近设备", SidebarCopy.EmptyLanReason(sight.Blocked, !loop, signedOut), "知道了");
                 return;
             }
             var picked = new DevicePickWindow(devices, sight.Blocked ? "系统拦了局域网" : "")

@@ -73,9 +73,9 @@ public partial class PlayerWindow
         if (!streamingWait) _bufferStuckTicks = 0;
         // 缓完了续一次过（管线要一拍把排好的帧推出来）。
         if (_cacheStalled && !streamingWait && !_magnetPreroll
-            && _streamBuffer && _playerService is { } ds
+            && _streamBuffer && _playerService is { } player
             && PauseGlyph != null && PauseGlyph.Visibility == Visibility.Visible && !_userPaused)
-            try { if (!ds.IsPlaying()) ds.Resume(); } catch { }
+            try { if (!player.IsPlaying()) player.Resume(); } catch { }
         _cacheStalled = streamingWait;
         var peers = 0;
         if (_torrentPlayback is { } pl && FindTask(pl.Tasks, _magnetFocusHash) is { } row) peers = row.Activity.Peers;
