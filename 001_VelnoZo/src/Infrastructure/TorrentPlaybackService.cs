@@ -406,7 +406,7 @@ public sealed class TorrentPlaybackService : IDisposable
             throw new MagnetPlaybackException("这个磁力链接不完整");
         }
 
-        status("连接中…");
+        status(MagnetProgressCopy.Connecting);
         await _engineGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         ClientEngine engine;
         TorrentManager manager;
@@ -459,7 +459,7 @@ public sealed class TorrentPlaybackService : IDisposable
         var videos = MagnetVideos.Collect(rows);
         if (videos.Count == 0) {
             AppLog.Info("磁力里没有能播的影片，共 " + manager.Files.Count + " 个文件");
-            throw new MagnetPlaybackException("这个磁力里没有能播的影片。");
+            throw new MagnetPlaybackException(MagnetVideos.NoVideoMessage);
         }
 
         foreach (var file in manager.Files) {
@@ -489,7 +489,7 @@ public sealed class TorrentPlaybackService : IDisposable
         if (chosenIndex < 0
             || chosenIndex >= manager.Files.Count
             || !MagnetVideos.IsVideo(manager.Files[chosenIndex].Path)) {
-            throw new MagnetPlaybackException("这个磁力里没有能播的影片。");
+            throw new MagnetPlaybackException(MagnetVideos.NoVideoMessage);
         }
         var chosen = manager.Files[chosenIndex];
         foreach (var index in pick.DownloadIndexes) {

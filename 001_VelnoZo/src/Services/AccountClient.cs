@@ -239,7 +239,7 @@ public static class AccountClient
             // The client's own device key lets the VPS tell which device is asking.
             var own = (deviceId ?? "").Trim();
             if (own.Length > 0)
-                request.Headers.TryAddWithoutValidation("X-Fenverel-Device", own);
+                request.Headers.TryAddWithoutValidation(DeviceRoster.CallerHeader, own);
 
             // Bounded by the singleton client's 20s ceiling (see HttpClient.Timeout).
             using var response = await Http.SendAsync(request);

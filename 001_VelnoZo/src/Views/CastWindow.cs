@@ -152,7 +152,7 @@ internal sealed class CastWindow : DarkDialogWindow
 
         _dlna.Items.Clear();
         foreach (var renderer in found) _dlna.Items.Add(renderer);
-        if (found.Count == 0) SetLine("没有找到电视。请确认电视开着、开了 DLNA，并且和这台设备在同一个网。", true);
+        if (found.Count == 0) SetLine(CastOffer.NoRenderer, true);
         else SetLine("找到 " + found.Count + " 台电视。", false);
 
         IReadOnlyList<CastDevice> casts;
@@ -162,7 +162,7 @@ internal sealed class CastWindow : DarkDialogWindow
 
         _casts.Items.Clear();
         foreach (var cast in casts) _casts.Items.Add(cast);
-        if (casts.Count == 0) SetCastLine("没有找到 Chromecast。请确认电视开着，并且在同一个网。", true);
+        if (casts.Count == 0) SetCastLine(CastOffer.NoCast, true);
         else SetCastLine("找到 " + casts.Count + " 台 Chromecast。", false);
     }
 
@@ -172,9 +172,9 @@ internal sealed class CastWindow : DarkDialogWindow
         if (_offer.Kind == CastOfferKind.DirectUrl) return _offer.Url;
         Action<string, bool> say = cast ? SetCastLine : SetLine;
         _host ??= LanFileHost.TryStart(_offer.LocalPath);
-        if (_host is null) { say("这个文件已经不在。", true); return null; }
+        if (_host is null) { say(CastOffer.MissingFile, true); return null; }
         var url = _host.PublicUrl;
-        if (string.IsNullOrWhiteSpace(url)) { say("这台设备没有局域网地址，电视访问不到。请连上同一个 Wi-Fi。", true); return null; }
+        if (string.IsNullOrWhiteSpace(url)) { say(CastOffer.NoLan, true); return null; }
         _localServed = true;
         return url;
     }
@@ -195,7 +195,7 @@ internal sealed class CastWindow : DarkDialogWindow
             SetLine("正在投到 " + renderer.Name + "…", false);
             var result = await DlnaBrowser.PushAsync(renderer, url, _offer.Title);
             if (result.Ok) { AppLog.Info("投屏 已推送"); SetLine("已经投到 " + renderer.Name + "。", false); }
-            else { AppLog.Error("投屏 失败"); SetLine(string.IsNullOrEmpty(result.Message) ? "投过去失败了。请确认电视开着、支持 DLNA，并且和这台设备在同一个网。" : result.Message, true); }
+            else { AppLog.Error("投屏 失败"); SetLine(string.IsNullOrEmpty(result.Message) ? CastOffer.PushFailed : result.Message, true); }
         }
         finally
         {
@@ -210,7 +210,7 @@ internal sealed class CastWindow : DarkDialogWindow
         try
         {
             var result = await call(_control, CancellationToken.None);
-            SetLine(result.Ok ? done : string.IsNullOrEmpty(result.Message) ? "连不上这台电视。请确认它开着、支持 DLNA，并且和这台设备在同一个网。" : result.Message, !result.Ok);
+            SetLine(result.Ok ? done : string.IsNullOrEmpty(result.Message) ? CastOffer.Unreachable : result.Message, !result.Ok);
         }
         finally { if (!_closed) _push.IsEnabled = true; }
     }
@@ -225,9 +225,9 @@ internal sealed class CastWindow : DarkDialogWindow
             if (url is null) return;
             SetCastLine("正在投到 " + device.Name + "…", false);
             var line = await Task.Run(() => _cast.Push(device.Host, device.Port, url, DlnaProtocol.Mime(url), _offer.Title));
-            if (line == "已经投到 Chromecast。") AppLog.Info("投屏 Chromecast 已推送");
+            if (line == CastOffer.CastOk) AppLog.Info("投屏 Chromecast 已推送");
             else AppLog.Error("投屏 Chromecast 失败");
-            SetCastLine(string.IsNullOrEmpty(line) ? "投到 Chromecast 失败了。请确认电视开着，并且在同一个网。" : line, line != "已经投到 Chromecast。");
+            SetCastLine(string.IsNullOrEmpty(line) ? CastOffer.CastFailed : line, line != CastOffer.CastOk);
         }
         finally { if (!_closed) _castPush.IsEnabled = true; }
     }

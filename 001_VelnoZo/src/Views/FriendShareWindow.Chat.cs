@@ -431,7 +431,7 @@ public sealed partial class FriendShareWindow
         if (found == null) return;
         if (row.ImageMessage) { await ResendImageAsync(found); return; }
         if (row.VoiceMessage) { await ResendVoiceAsync(found); return; }
-        var sending = FriendChatSend.WithState(found, "sending", null);
+        var sending = FriendChatSend.WithState(found, FriendChatSend.Sending, null);
         await PersistOutgoingAsync(sending);
         if (_closed) return;
         if (row.StickerMessage) await DispatchStickerAsync(sending);
@@ -473,7 +473,7 @@ public sealed partial class FriendShareWindow
             FriendChatStore.TryReplace(owner, thread, draft.Id, FriendChatSend.MarkSent(draft, call.Id));
         else
         {
-            FriendChatStore.TrySetState(owner, thread, draft.Id, "failed");
+            FriendChatStore.TrySetState(owner, thread, draft.Id, FriendChatSend.Failed);
             if (!_closed) SetStatus(SidebarCopy.FriendFailure(call.Message), true);
         }
         if (_closed || thread != _peerId) return;

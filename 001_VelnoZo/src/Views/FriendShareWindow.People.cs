@@ -46,7 +46,7 @@ public sealed partial class FriendShareWindow
         {
             menu.Items.Add(DarkMenus.Item("资料", (_, _) => ShowPerson()));
             menu.Items.Add(DarkMenus.Item("拉黑", async (_, _) => await RunAsync(() => BlockPeerAsync(_peerId))));
-            menu.Items.Add(DarkMenus.Item("举报", (_, _) => ShowReport("friend", _peerId)));
+            menu.Items.Add(DarkMenus.Item("举报", (_, _) => ShowReport(SafetyCopy.KindFriend, _peerId)));
             menu.Items.Add(DarkMenus.Item("解除好友", async (_, _) => await RunAsync(UnfriendAsync)));
         }
         menu.PlacementTarget = MoreButton;
@@ -243,7 +243,7 @@ public sealed partial class FriendShareWindow
         }
         if (_pending.Count > 50)
         {
-            SetStatus("一次最多分享 50 条", true);
+            SetStatus(FriendShare.TooManyItems, true);
             return false;
         }
         var links = new List<ShareItemInput>();
@@ -269,7 +269,7 @@ public sealed partial class FriendShareWindow
         }
         if (files.Count > 0 && _sendLocal is null)
         {
-            SetStatus("本地文件不能分享", true);
+            SetStatus(FriendShare.LocalFile, true);
             return false;
         }
         _posting = true;
@@ -456,7 +456,7 @@ public sealed partial class FriendShareWindow
         if (result.Ok || result.Missing)
         {
             ShowList();
-            await ReloadAsync(result.Missing ? "已在这台设备拉黑" : "已拉黑");
+            await ReloadAsync(result.Missing ? SafetyCopy.LocalOnly : SafetyCopy.Blocked);
             return;
         }
         SetStatus(string.IsNullOrWhiteSpace(result.Message) ? "没有完成" : result.Message, true);

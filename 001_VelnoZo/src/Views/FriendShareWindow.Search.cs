@@ -85,7 +85,7 @@ public sealed partial class FriendShareWindow : DarkDialogWindow
             SetStatus(error ?? "没有读到这张图。", true);
             return;
         }
-        var sending = FriendChatSend.WithState(found, "sending", null);
+        var sending = FriendChatSend.WithState(found, FriendChatSend.Sending, null);
         await PersistOutgoingAsync(sending);
         if (_closed) return;
         await DispatchImageAsync(sending, bytes, format);
@@ -105,7 +105,7 @@ public sealed partial class FriendShareWindow : DarkDialogWindow
             SetStatus(error ?? "没有读到这段语音。", true);
             return;
         }
-        var sending = FriendChatSend.WithState(found, "sending", null);
+        var sending = FriendChatSend.WithState(found, FriendChatSend.Sending, null);
         sending.DurationSeconds = seconds;
         await PersistOutgoingAsync(sending);
         if (_closed) return;

@@ -362,7 +362,7 @@ public sealed partial class FriendShareWindow : DarkDialogWindow
         }
         if (_pending.Count + picked.Count > 50)
         {
-            SetStatus("一次最多分享 50 条", true);
+            SetStatus(FriendShare.TooManyItems, true);
             return;
         }
         _pending.AddRange(picked);

@@ -99,8 +99,8 @@ namespace VelnoZo.Views
 
         public HomeShareBrowserWindow()
         {
-            _shell = DialogKit.Browser(this, "打开远程连接",
-                "把家里或网上的片子加进来。在外面看，请用网页盘或 FTP，填上公网地址或动态域名，以及转发后的端口。");
+            _shell = DialogKit.Browser(this, HomeShareLocation.WindowTitle,
+                HomeShareLocation.Intro);
             _shell.Path.Text = "选择左边的位置";
             _shell.Places.SelectionChanged += (_, _) => { if (!_filling) OpenSelectedPlace(); };
             _shell.Add.Click += (_, _) => AddPlace();
@@ -209,7 +209,7 @@ namespace VelnoZo.Views
                 }
                 foreach (var record in WebDavStores.OpenCatalog().Locations)
                 {
-                    if (WebDavLocation.NormalizeRole(record.Role) != "nas") continue;
+                    if (WebDavLocation.NormalizeRole(record.Role) != WebDavLocation.RoleNas) continue;
                     int index = _shell.Places.Items.Add(PlaceRow.From(record));
                     if (selectKind == HomeShareKind.WebDav && record.Id == selectId) selectIndex = index;
                 }
@@ -233,7 +233,7 @@ namespace VelnoZo.Views
             if (_shell.Places.Items.Count == 0)
             {
                 _pendingPlay = null;
-                ClearFiles("点添加，填上主机和端口就能连。也可以把完整地址贴进去。");
+                ClearFiles(HomeShareLocation.EmptyList);
                 return;
             }
             _shell.Places.SelectedIndex = selectIndex >= 0 ? selectIndex : 0;

@@ -1,4 +1,5 @@
 using System.Windows;
+using VelnoZo.Core;
 using VelnoZo.Data;
 using VelnoZo.Services;
 
@@ -26,14 +27,14 @@ public sealed partial class PersonWindow : DarkDialogWindow
     private void PaintBlock()
     {
         var blocked = BlockListStore.Contains(_userId);
-        BlockButton.Content = blocked ? "解除拉黑" : "拉黑";
+        BlockButton.Content = blocked ? SafetyCopy.Unblock : SafetyCopy.Block;
         StatusText.Text = blocked ? "已拉黑" : "也可以写信到 privacy@player.example";
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => DialogResult = false;
 
     private void Report_Click(object sender, RoutedEventArgs e) =>
-        new ReportWindow(_token, _apiBaseUrl, "friend", _userId) { Owner = this }.ShowDialog();
+        new ReportWindow(_token, _apiBaseUrl, SafetyCopy.KindFriend, _userId) { Owner = this }.ShowDialog();
 
     private async void Block_Click(object sender, RoutedEventArgs e)
     {
@@ -51,7 +52,7 @@ public sealed partial class PersonWindow : DarkDialogWindow
             if (r.Ok || r.Missing)
             {
                 PaintBlock();
-                StatusText.Text = blocked ? "已解除拉黑" : r.Missing ? "已在这台设备拉黑" : "已拉黑";
+                StatusText.Text = blocked ? SafetyCopy.Unblocked : r.Missing ? SafetyCopy.LocalOnly : SafetyCopy.Blocked;
                 _refresh?.Invoke();
                 return;
             }

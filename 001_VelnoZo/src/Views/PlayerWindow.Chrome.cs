@@ -71,7 +71,7 @@ public partial class PlayerWindow
         {
             if (person == null || string.IsNullOrWhiteSpace(person.UserId)) return;
             if (!EnsureBrandLogin("举报")) return;
-            ShowReport("friend", person.UserId);
+            ShowReport(SafetyCopy.KindFriend, person.UserId);
         }));
         menu.Items.Add(DarkMenus.Item("发送给好友…", (_, _) => OpenFriendThread(person, false)));
     }
@@ -145,9 +145,8 @@ public partial class PlayerWindow
         {
             try
             {
-                var ep = await LanTransfer.DiscoverSightAsync(47650, _lan.Port, TimeSpan.FromSeconds(1),
+                sight = await LanTransfer.DiscoverSightAsync(47650, _lan.Port, TimeSpan.FromSeconds(1),
                     CancellationToken.None);
-                sight = ep;
             }
             catch (Exception ex) when (ex is IOException or System.Net.Sockets.SocketException)
             {
@@ -185,7 +184,7 @@ public partial class PlayerWindow
 
     private MenuItem CreatePictureMenu()
     {
-        var picture = DarkMenus.Item("画面调节", null);
+        var picture = DarkMenus.Item(VideoMenuCopy.Picture, null);
         picture.Items.Add(FitItem("适应窗口", "fit"));
         picture.Items.Add(FitItem("16:9", "16:9"));
         picture.Items.Add(FitItem("铺满", "fill"));
@@ -294,7 +293,7 @@ public partial class PlayerWindow
             DarkNoticeWindow.Show(this, "举报", "请先选一部片子", "知道了");
             return;
         }
-        ShowReport("content", row.Item.Id);
+        ShowReport(SafetyCopy.KindContent, row.Item.Id);
     }
 
     private void ShowReport(string kind, string targetId)
@@ -307,19 +306,19 @@ public partial class PlayerWindow
     private async Task BlockPersonAsync(SidebarPerson? person)
     {
         if (person == null || string.IsNullOrWhiteSpace(person.UserId)) return;
-        if (!EnsureBrandLogin("拉黑")) return;
+        if (!EnsureBrandLogin(SafetyCopy.Block)) return;
         var session = AccountSession.TryLoad();
         if (session == null) return;
         var result = await SafetyClient.BlockAsync(session.Token, _settings?.ApiBaseUrl, person.UserId);
-        string msg = result.Ok ? "已拉黑" : result.Missing ? "已在这台设备拉黑" : string.IsNullOrWhiteSpace(result.Message) ? "没有完成" : result.Message;
-        DarkNoticeWindow.Show(this, "拉黑", msg, "知道了");
+        string msg = result.Ok ? SafetyCopy.Blocked : result.Missing ? SafetyCopy.LocalOnly : string.IsNullOrWhiteSpace(result.Message) ? "没有完成" : result.Message;
+        DarkNoticeWindow.Show(this, SafetyCopy.Block, msg, SafetyCopy.Know);
         if (result.Ok || result.Missing) LoadPeople();
     }
 
     private void ShowPerson(SidebarPerson? person)
     {
         if (person == null || string.IsNullOrWhiteSpace(person.UserId)) return;
-        if (!EnsureBrandLogin("资料")) return;
+        if (!EnsureBrandLogin(SafetyCopy.PersonTitle)) return;
         var session = AccountSession.TryLoad();
         if (session == null) return;
         new PersonWindow(session.Token, _settings?.ApiBaseUrl, person.UserId, person.Title, LoadPeople) { Owner = this }.ShowDialog();
@@ -327,7 +326,7 @@ public partial class PlayerWindow
 
     private void ShowBlockList()
     {
-        if (!EnsureBrandLogin("黑名单")) return;
+        if (!EnsureBrandLogin(SafetyCopy.BlockList)) return;
         var session = AccountSession.TryLoad();
         if (session == null) return;
         new BlockListWindow(session.Token, _settings?.ApiBaseUrl, LoadPeople) { Owner = this }.ShowDialog();
@@ -340,29 +339,29 @@ public partial class PlayerWindow
         if (session == null)
         {
             if (dialogOwner == null) ShowLogin();
-            else DarkNoticeWindow.Show(owner, "删除账号", "请先登录", "知道了");
+            else DarkNoticeWindow.Show(owner, SafetyCopy.DeleteAccount, SafetyCopy.NeedLogin, SafetyCopy.Know);
             return;
         }
-        if (!DarkNoticeWindow.Confirm(owner, "删除账号", "删除不可恢复，资料与好友关系会被清除。", "继续", "取消"))
+        if (!DarkNoticeWindow.Confirm(owner, SafetyCopy.DeleteAccount, SafetyCopy.DeleteBody, SafetyCopy.Continue, SafetyCopy.Cancel))
             return;
-        if (!DarkNoticeWindow.Confirm(owner, "删除账号", "再点一次才会删除。删除不可恢复，资料与好友关系会被清除。", "删除账号", "取消"))
+        if (!DarkNoticeWindow.Confirm(owner, SafetyCopy.DeleteAccount, SafetyCopy.DeleteAgain, SafetyCopy.DeleteAccount, SafetyCopy.Cancel))
             return;
         var deleted = await SafetyClient.DeleteMeAsync(session.Token, _settings?.ApiBaseUrl);
         if (!deleted.Ok)
         {
-            DarkNoticeWindow.Show(owner, "删除账号",
+            DarkNoticeWindow.Show(owner, SafetyCopy.DeleteAccount,
                 deleted.Missing || deleted.Status == 0
                     ? "账号还没删掉。请写信到 privacy@vendor.example，或稍后再试。"
-                    : string.IsNullOrWhiteSpace(deleted.Message) ? "没有删掉，稍后再试" : deleted.Message,
-                "知道了");
+                    : string.IsNullOrWhiteSpace(deleted.Message) ? SafetyCopy.DeleteFailed : deleted.Message,
+                SafetyCopy.Know);
             return;
         }
         AccountSession.Clear();
         BlockListStore.Clear();
         StopSyncLoop();
-        ApplyBotAccess("login");
+        ApplyBotAccess(BotAccess.Login);
         ApplyAccountSlot();
-        DarkNoticeWindow.Show(owner, "删除账号", "账号已删除", "知道了");
+        DarkNoticeWindow.Show(owner, SafetyCopy.DeleteAccount, SafetyCopy.DeleteDone, SafetyCopy.Know);
     }
 
     private void HookStageMarks()

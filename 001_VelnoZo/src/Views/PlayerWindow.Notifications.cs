@@ -81,7 +81,7 @@ public partial class PlayerWindow
         if (_torrentPlayback is { } pl && FindTask(pl.Tasks, _magnetFocusHash) is { } row) peers = row.Activity.Peers;
         var starting = peers <= 0 && MagnetProgressCopy.PercentValue(percent) <= 0;
         var bufferLine = streamingWait
-            ? (starting ? "在找源…" : MagnetProgressCopy.BufferLine(percent))
+            ? (starting ? MagnetProgressCopy.Finding : MagnetProgressCopy.BufferLine(percent))
             : "";
         var cueOnStage = MagnetStageCue.ShowOnStage(
             _magnetExpanded && _magnetCoverOpen, _magnetCoverOpen, bufferLine);

@@ -450,7 +450,7 @@ public partial class PlayerWindow : Window, IDropTarget
             try
             {
                 var rec = WebDavStores.OpenCatalog().Find(root);
-                if (rec != null && WebDavLocation.NormalizeRole(rec.Role) == "alist")
+                if (rec != null && WebDavLocation.NormalizeRole(rec.Role) == WebDavLocation.RoleAlist)
                     return "国内网盘";
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
@@ -541,7 +541,7 @@ public partial class PlayerWindow : Window, IDropTarget
     /// <summary>国内网盘走 WebDAV 浏览窗，角色是 AList。</summary>
     private void OpenChinaCloudAndPlay()
     {
-        OpenWebDavBrowser("alist");
+        OpenWebDavBrowser(WebDavLocation.RoleAlist);
     }
 
     /// <summary>同一个浏览窗，AList 进就带「国内网盘」标记，各存各的。</summary>

@@ -205,7 +205,7 @@ public partial class PlayerWindow : Window, GongSolutions.Wpf.DragDrop.IDropTarg
         }
         if (preset.Count > 50)
         {
-            DarkNoticeWindow.Show(this, "发送给好友…", "一次最多分享 50 条", "知道了");
+            DarkNoticeWindow.Show(this, "发送给好友…", FriendShare.TooManyItems, "知道了");
             return;
         }
         if (preset.Count > 0)
@@ -319,7 +319,7 @@ public partial class PlayerWindow : Window, GongSolutions.Wpf.DragDrop.IDropTarg
             await PushSnapshotAsync(session, System.TimeSpan.FromSeconds(5));
             var err = await Services.AccountClient.LogoutAsync(session, _settings?.ApiBaseUrl);
             StopSyncLoop();
-            ApplyBotAccess("login");
+            ApplyBotAccess(BotAccess.Login);
             ApplyAccountSlot();
             if (!string.IsNullOrEmpty(err))
                 DarkNoticeWindow.Show(this, "退出登录", err, "知道了");
@@ -331,7 +331,7 @@ public partial class PlayerWindow : Window, GongSolutions.Wpf.DragDrop.IDropTarg
             if (Data.AccountSession.TryLoad() == null)
             {
                 StopSyncLoop();
-                ApplyBotAccess("login");
+                ApplyBotAccess(BotAccess.Login);
             }
             DarkNoticeWindow.Show(this, "登录", "没有完成。请再试一次。", "知道了");
         }
@@ -575,7 +575,7 @@ public partial class PlayerWindow : Window, GongSolutions.Wpf.DragDrop.IDropTarg
         if (repeatMagnet)
         {
             RevealPlaylistRow(row);
-            ShowLightToast("这条已在列表里。", 2200);
+            ShowLightToast(MagnetProgressCopy.AlreadyInList, 2200);
             if (MagnetSessionBusy(item.Source)) return;
         }
         PlayFileAtIndex(row);

@@ -335,8 +335,8 @@ public partial class PlayerWindow
 		list.Height = list.Items.Count * 30d;
 	}
 
-	private void RailPlaylist_Click(object sender, RoutedEventArgs e) => ShowAdjacent("playlist");
-	private void RailFriends_Click(object sender, RoutedEventArgs e) => ShowAdjacent("friends");
+	private void RailPlaylist_Click(object sender, RoutedEventArgs e) => ShowAdjacent(SidebarRail.PlaylistPane);
+	private void RailFriends_Click(object sender, RoutedEventArgs e) => ShowAdjacent(SidebarRail.FriendsPane);
 
 	/// 切到点中的那块；侧栏收着时先展开
 	private void ShowAdjacent(string tapped)
@@ -368,7 +368,7 @@ public partial class PlayerWindow
 	/// 切到好友面板，并把好友或设备那一块滚进视口
 	private void RevealPeople(bool friends)
 	{
-		ShowAdjacent("friends");
+		ShowAdjacent(SidebarRail.FriendsPane);
 		var header = friends ? FriendsHeaderText : DevicesHeaderText;
 		if (header == null) return;
 		header.BringIntoView();

@@ -249,21 +249,21 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
         ContextMenu menu = DarkMenus.Menu();
         _videoMenu = menu;
         menu.Opened += (_, _) => PrepareVideoMenu();
-        menu.Items.Add(DarkMenus.Item("打开文件...", (_, _) => BtnOpen_Click(null, null)));
-        menu.Items.Add(DarkMenus.Item("粘贴链接或磁力...", (_, _) => OpenAddressAndPlay()));
-        menu.Items.Add(DarkMenus.Item("打开文件夹...", (_, _) => MenuItem_OpenFolder_Click(null, null)));
+        menu.Items.Add(DarkMenus.Item(VideoMenuCopy.OpenFile, (_, _) => BtnOpen_Click(null, null)));
+        menu.Items.Add(DarkMenus.Item(VideoMenuCopy.PasteLink, (_, _) => OpenAddressAndPlay()));
+        menu.Items.Add(DarkMenus.Item(VideoMenuCopy.OpenFolder, (_, _) => MenuItem_OpenFolder_Click(null, null)));
 
         var openHomeRight = DarkMenus.Item(
-            "打开远程连接...",
+            VideoMenuCopy.HomeShare,
             (_, _) => OpenHomeShareAndPlay());
         openHomeRight.InputGestureText = "Alt+F12";
         menu.Items.Add(openHomeRight);
         menu.Items.Add(DarkMenus.Line());
 
-        menu.Items.Add(DarkMenus.Item("全屏", (_, _) => ToggleFullScreen()));
+        menu.Items.Add(DarkMenus.Item(VideoMenuCopy.FullScreen, (_, _) => ToggleFullScreen()));
 
         MenuItem pictureMenu = CreatePictureMenu();
-        MenuItem speedMenu = DarkMenus.Item("播放速度");
+        MenuItem speedMenu = DarkMenus.Item(VideoMenuCopy.Speed);
         speedMenu.Items.Add(DarkMenus.Item("0.5x", (_, _) => SetPlaybackSpeed(0.5)));
         speedMenu.Items.Add(DarkMenus.Item("0.75x", (_, _) => SetPlaybackSpeed(0.75)));
         speedMenu.Items.Add(DarkMenus.Item("1.0x正常", (_, _) => SetPlaybackSpeed(1.0)));
@@ -273,22 +273,22 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
         pictureMenu.Items.Add(speedMenu);
         menu.Items.Add(pictureMenu);
 
-        MenuItem orderMenu = DarkMenus.Item("播放顺序");
-        orderMenu.Items.Add(DarkMenus.Item("上一个", (_, _) => BtnPrevious_Click(null, null)));
-        orderMenu.Items.Add(DarkMenus.Item("下一个", (_, _) => BtnNext_Click(null, null)));
-        var recent = DarkMenus.Item("最近播放");
+        MenuItem orderMenu = DarkMenus.Item(VideoMenuCopy.Order);
+        orderMenu.Items.Add(DarkMenus.Item(VideoMenuCopy.Previous, (_, _) => BtnPrevious_Click(null, null)));
+        orderMenu.Items.Add(DarkMenus.Item(VideoMenuCopy.Next, (_, _) => BtnNext_Click(null, null)));
+        var recent = DarkMenus.Item(VideoMenuCopy.Recent);
         recent.SubmenuOpened += RecentMenu_SubmenuOpened;
         recent.Items.Add(DarkMenus.Item("（无）"));
         orderMenu.Items.Add(recent);
         menu.Items.Add(orderMenu);
 
-        var audio = DarkMenus.Item("音轨");
+        var audio = DarkMenus.Item(VideoMenuCopy.Audio);
         audio.SubmenuOpened += AudioTrackMenu_SubmenuOpened;
         audio.Items.Add(DarkMenus.Item("（无）"));
         menu.Items.Add(audio);
 
-        menu.Items.Add(DarkMenus.Item("截图", (_, _) => TakeScreenshot()));
-        _castMenuItem = DarkMenus.Item("投屏...", (_, _) => ShowCast());
+        menu.Items.Add(DarkMenus.Item(VideoMenuCopy.Screenshot, (_, _) => TakeScreenshot()));
+        _castMenuItem = DarkMenus.Item(CastOffer.MenuOpen, (_, _) => ShowCast());
         menu.Items.Add(_castMenuItem);
 
         // 更多 (收拢低频工具)
@@ -297,13 +297,13 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
 
     private MenuItem BuildVideoMoreMenu()
     {
-        MenuItem more = DarkMenus.Item("更多");
+        MenuItem more = DarkMenus.Item(VideoMenuCopy.More);
 
         more.Items.Add(DarkMenus.Item(
-            "加入播放列表...",
+            VideoMenuCopy.AddToPlaylist,
             (_, _) => AddFilesToPlaylist_Click(null, null)));
 
-        MenuItem sources = DarkMenus.Item("更多来源");
+        MenuItem sources = DarkMenus.Item(VideoMenuCopy.MoreSources);
         sources.Items.Add(DarkMenus.Item(
             "国内网盘",
             (_, _) => OpenChinaCloudAndPlay()));
@@ -312,7 +312,7 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
             (_, _) => OpenFeaturedShelf()));
         more.Items.Add(sources);
 
-        MenuItem sendTo = DarkMenus.Item("发送");
+        MenuItem sendTo = DarkMenus.Item(VideoMenuCopy.Send);
         sendTo.Items.Add(DarkMenus.Item("发送给好友…", (_, _) => MenuSendToFriend()));
         sendTo.Items.Add(DarkMenus.Item(
             "附近设备",
@@ -322,10 +322,10 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
         more.Items.Add(BuildSubtitleMenu());
 
         more.Items.Add(DarkMenus.Item(
-            "播放列表",
+            VideoMenuCopy.PlaylistToggle,
             (_, _) => BtnTogglePlaylist_Click(null, null)));
 
-        MenuItem loopMenu = DarkMenus.Item("A-B 循环");
+        MenuItem loopMenu = DarkMenus.Item(VideoMenuCopy.AbLoop);
         loopMenu.Items.Add(DarkMenus.Item(
             "设置 A 点（开始）",
             (_, _) => SetABLoopPoint(true)));
@@ -339,39 +339,39 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
         more.Items.Add(loopMenu);
 
         more.Items.Add(DarkMenus.Item(
-            "Wi-Fi 收文件...",
+            VideoMenuCopy.WifiReceive,
             (_, _) => ShowWifiReceive()));
         more.Items.Add(DarkMenus.Item(
-            "局域网配对码...",
+            VideoMenuCopy.LanCode,
             (_, _) => ShowLanCode()));
         more.Items.Add(DarkMenus.Item(
-            "设置...",
+            VideoMenuCopy.Settings,
             (_, _) => MenuItem_Settings_Click(null, null)));
         more.Items.Add(DarkMenus.Item(
-            "设置为默认播放器",
+            VideoMenuCopy.DefaultPlayer,
             (_, _) => MenuItem_SetAsDefaultPlayer_Click(null, null)));
         more.Items.Add(DarkMenus.Item(
-            "关于看看播放器",
+            VideoMenuCopy.About,
             (_, _) => MenuItem_About_Click(null, null)));
-        more.Items.Add(DarkMenus.Item("退出", (_, _) => MenuItem_Exit_Click(null, null)));
+        more.Items.Add(DarkMenus.Item(VideoMenuCopy.Exit, (_, _) => MenuItem_Exit_Click(null, null)));
         return more;
     }
 
     private MenuItem BuildSubtitleMenu()
     {
-        MenuItem subMenu = DarkMenus.Item("字幕");
+        MenuItem subMenu = DarkMenus.Item(VideoMenuCopy.Subtitles);
         subMenu.Items.Add(DarkMenus.Item(
-            "加载字幕...",
+            VideoMenuCopy.LoadSubtitle,
             (_, _) => MenuItem_LoadSubtitle_Click(null, null)));
         subMenu.Items.Add(DarkMenus.Item(
-            "在线字幕...",
+            VideoMenuCopy.OnlineSubtitle,
             (_, _) => ShowOnlineSubtitle()));
-        var trackMenu = DarkMenus.Item("字幕轨道");
+        var trackMenu = DarkMenus.Item(VideoMenuCopy.SubtitleTrack);
         trackMenu.SubmenuOpened += SubtitleTrackMenu_SubmenuOpened;
         trackMenu.Items.Add(DarkMenus.Item("（无）"));
         subMenu.Items.Add(trackMenu);
 
-        MenuItem delayMenu = DarkMenus.Item("字幕延迟");
+        MenuItem delayMenu = DarkMenus.Item(VideoMenuCopy.SubtitleDelay);
         delayMenu.Items.Add(DarkMenus.Item(
             "延迟 0.5 秒 (+0.5s)",
             (_, _) => MenuItem_SubDelayPlus_Click(null, null)));
@@ -384,7 +384,7 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
             (_, _) => MenuItem_ResetSubDelay_Click(null, null)));
         subMenu.Items.Add(delayMenu);
 
-        MenuItem sizeMenu = DarkMenus.Item("字幕大小");
+        MenuItem sizeMenu = DarkMenus.Item(VideoMenuCopy.SubtitleSize);
         sizeMenu.Items.Add(DarkMenus.Item(
             "小",
             (_, _) => MenuItem_SubtitleSizeSmall_Click(null, null)));

@@ -27,7 +27,7 @@ internal sealed class WebDavBrowserWindow : DarkDialogWindow
     public WebDavBrowserWindow(string role)
     {
         _role = WebDavLocation.NormalizeRole(role);
-        var domestic = _role == "alist";
+        var domestic = _role == WebDavLocation.RoleAlist;
         _intro = domestic
             ? "看看不自带网盘。添加你的 Alist 或 OpenList。"
             : "添加家里的 WebDAV。不登录也能看。";
@@ -88,7 +88,7 @@ internal sealed class WebDavBrowserWindow : DarkDialogWindow
         var record = SelectedPlace();
         if (record == null)
             return;
-        bool domestic = _role == "alist";
+        bool domestic = _role == WebDavLocation.RoleAlist;
         string title = domestic ? "国内网盘" : "WebDAV";
         string message = domestic
             ? "不再记住这个国内网盘？已经保存的密码会从这台电脑删掉。"
@@ -142,7 +142,7 @@ internal sealed class WebDavBrowserWindow : DarkDialogWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             _filling = false;
-            DialogKit.Status(_shell.Status, _role == "alist"
+            DialogKit.Status(_shell.Status, _role == WebDavLocation.RoleAlist
                 ? "读不了已保存的国内网盘。"
                 : "读不了已保存的 WebDAV。", true);
             return;

@@ -39,7 +39,7 @@ internal sealed class WebDavLocationWindow : DarkDialogWindow
         _existing = existing;
         _existingSecret = existingSecret;
         _role = WebDavLocation.NormalizeRole(existing?.Role ?? role);
-        _china = _role == "alist";
+        _china = _role == WebDavLocation.RoleAlist;
         string title = _china
             ? (existing == null ? "添加国内网盘" : "修改国内网盘")
             : (existing == null ? "添加 WebDAV" : "修改 WebDAV");
