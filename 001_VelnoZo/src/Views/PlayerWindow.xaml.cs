@@ -150,7 +150,7 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
         }
 
         // 构建右键菜单
-        MyContextMenu();
+        BuildVideoMenu();
         BuildPlaylistMenu();
         BuildAccountMenu();
         EnablePlaylistReorder();
@@ -242,7 +242,7 @@ public partial class PlayerWindow : Window, WpfDragDrop.IDropTarget
         WarmMagnetEngine();
     }
 
-    private void MyContextMenu()
+    private void BuildVideoMenu()
     {
         DarkMenus.KeepAbove(FriendsMenu);
 
